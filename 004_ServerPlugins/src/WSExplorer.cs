@@ -547,7 +547,7 @@ namespace ServerPlugins
             }
             catch (Exception)
             {
-                Close();
+                Sessions.CloseSession(ID);
                 return false;
             }
             return true;

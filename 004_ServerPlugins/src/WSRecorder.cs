@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using ErrorEventArgs = WebSocketSharp.ErrorEventArgs;
 
 namespace ServerPlugins
 {
@@ -457,7 +458,7 @@ namespace ServerPlugins
             }
             catch (Exception)
             {
-                Close();
+                Sessions.CloseSession(ID);
                 return false;
             }
             return true;
