@@ -10,6 +10,7 @@ namespace ServerPlugins
     /// </summary>
     class BrowserIEObject : RecordObject
     {
+        public BrowserIEObject(int x, int y, int iStartX = 0, int iStartY = 0) => throw new NotImplementedException();
         public BrowserIEObject(IntPtr hWnd, string custId) => throw new NotImplementedException();
         public BrowserIEObject(IntPtr hWnd, JObject jSelector) => throw new NotImplementedException();
         public override JObject Selector => throw new NotImplementedException();
