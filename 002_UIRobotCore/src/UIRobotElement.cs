@@ -1496,9 +1496,8 @@ namespace UIRobotCore
         /// <summary>
         /// Finds the iOccDest-th match, counting on from the value iOccCur already holds so a
         /// caller can continue across lines. With fewer matches, pos is the last match found (or
-        /// -1) and iOccCur stays below iOccDest, which is why callers test both. Only instr uses
-        /// plain search. Every other rule, exactly included, is treated as a case-insensitive
-        /// regex.
+        /// -1) and iOccCur stays below iOccDest, which is why callers test both. instr uses plain
+        /// search, exactly compares the whole text, and any other rule is a case-insensitive regex.
         /// </summary>
         protected Range TextMatchPosition(string txt, string sText, Common.TextMatchRule iRule, ref int iOccCur, int iOccDest)
         {
@@ -1514,6 +1513,15 @@ namespace UIRobotCore
                     ++iOccCur;
                     if (iOccCur == iOccDest)
                         break;
+                }
+            }
+            else if (iRule == Common.TextMatchRule.exactly)
+            {
+                if (txt.Equals(sText))
+                {
+                    pos = 0;
+                    len = txt.Length;
+                    ++iOccCur;
                 }
             }
             else

@@ -1065,7 +1065,7 @@ namespace ServerPlugins
                             // object stands for the window node added next.
                             if (nextAcc == null ||
                                 prevAcc.Window != nextAcc.Window ||
-                                nextAcc.RoleIndex == 9)        //9 is ROLE_SYSTEM_CLIENT
+                                nextAcc.RoleIndex == 10)        //10 is ROLE_SYSTEM_CLIENT
                             {
                                 break;
                             }

@@ -45,7 +45,17 @@ namespace ServerPlugins
         public string captureSavePath;
         public int command;
 
-        public RecordMessage(JToken reqId, int command, string captureSavePath) => throw new NotImplementedException();
+        public RecordMessage(JToken reqId, int command, string captureSavePath)
+        {
+            this.command = command;
+            this.captureSavePath = captureSavePath;
+            result = new JObject
+            {
+                ["ReqId"] = reqId,
+                ["Method"] = ((RecordCommands)command).ToString(),
+                ["Status"] = 0,
+            };
+        }
     }
 
     class NodeRecordMessage : RecordMessage

@@ -2,6 +2,7 @@
 // and UI Automation stand-ins work on, loaded from desktop.json beside the program.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -60,6 +61,7 @@ public static class DesktopModel
         string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "desktop.json");
         foreach (JObject w in (JArray)JObject.Parse(File.ReadAllText(path))["windows"])
             TopLevel.Add(LoadWindow(w, null));
+        DesktopView.Show();
     }
 
     public static Rectangle ParseRect(JToken t) => new Rectangle((int)t[0], (int)t[1], (int)t[2], (int)t[3]);
@@ -129,4 +131,166 @@ public static class DesktopModel
     }
 
     public static void RaiseChanged() => Changed?.Invoke();
+
+    // ---- state of the desktop: foreground, focus, cursor ----
+    /// <summary>The foreground top-level window; null: the top of the z-order.</summary>
+    public static ModelWindow Foreground;
+    /// <summary>The window holding the keyboard focus, and the element inside it that has it (or null).</summary>
+    public static ModelWindow FocusWindow;
+    public static ModelElement FocusElement;
+    public static Point Cursor = new Point(640, 512);
+
+    public static void Log(string line) => Console.Error.WriteLine("[desktop] " + line);
+
+    /// <summary>Whether a top-level window is listed now (OnlyWhileProcess: only while a process of that name runs).</summary>
+    public static bool IsListed(ModelWindow w)
+    {
+        if (w.OnlyWhileProcess == null)
+            return true;
+        Process[] ps = Process.GetProcessesByName(w.OnlyWhileProcess);
+        foreach (Process p in ps) p.Dispose();
+        return ps.Length > 0;
+    }
+
+    /// <summary>Listed top-level windows, bottom first: listing order, the foreground window last (on top).</summary>
+    public static List<ModelWindow> ZOrder()
+    {
+        List<ModelWindow> z;
+        lock (Lock) z = TopLevel.Where(IsListed).ToList();
+        if (Foreground != null && z.Remove(Foreground))
+            z.Add(Foreground);
+        return z;
+    }
+
+    public static ModelWindow Root(ModelWindow w)
+    {
+        while (w?.Parent != null) w = w.Parent;
+        return w;
+    }
+
+    public static bool IsVisible(ModelWindow w)
+    {
+        for (; w != null; w = w.Parent)
+            if (!w.Visible || (w.Style & 0x10000000) == 0) return false;
+        return true;
+    }
+
+    /// <summary>The deepest visible window at a screen point, or null.</summary>
+    public static ModelWindow WindowAt(Point p)
+    {
+        List<ModelWindow> z = ZOrder();
+        for (int i = z.Count - 1; i >= 0; i--)
+            if (IsVisible(z[i]) && z[i].Rect.Contains(p))
+                return ChildAt(z[i], p);
+        return null;
+    }
+
+    private static ModelWindow ChildAt(ModelWindow w, Point p)
+    {
+        foreach (ModelWindow c in w.Children)
+            if (c.Visible && (c.Style & 0x10000000) != 0 && c.Rect.Contains(p))
+                return ChildAt(c, p);
+        return w;
+    }
+
+    /// <summary>The deepest visible element of a window at a screen point, or null.</summary>
+    public static ModelElement ElementAt(ModelWindow w, Point p) => ElementAt(w.Elements, p);
+
+    private static ModelElement ElementAt(List<ModelElement> list, Point p)
+    {
+        for (int i = list.Count - 1; i >= 0; i--)
+            if (!list[i].Invisible && list[i].Rect.Contains(p))
+                return ElementAt(list[i].Children, p) ?? list[i];
+        return null;
+    }
+
+    // ---- what the stand-in draws: title strip, list rows, check boxes ----
+    public const int TitleHeight = 24;
+
+    /// <summary>The client area: a top-level window's rect below its title strip; a child window's whole rect.</summary>
+    public static Rectangle ClientRect(ModelWindow w) =>
+        w.Parent != null ? w.Rect : new Rectangle(w.Rect.X, w.Rect.Y + TitleHeight, w.Rect.Width, w.Rect.Height - TitleHeight);
+
+    public const int ItemHeight = 20;
+    public static bool IsCheckBox(ModelWindow w) => w.Class == "Button" && (w.Style & 0xF) == 3;   // BS_AUTOCHECKBOX
+
+    /// <summary>Screen rect of item i of a ListBox (rows from the top) or, for a ComboBox, of the shown (selected) item.</summary>
+    public static Rectangle ItemRect(ModelWindow w, int i)
+    {
+        if (w.Class == "ComboBox")
+            return i == w.SelectedIndex ? new Rectangle(w.Rect.X + 2, w.Rect.Y + 2, w.Rect.Width - 24, w.Rect.Height - 4) : Rectangle.Empty;
+        return new Rectangle(w.Rect.X + 2, w.Rect.Y + 2 + i * ItemHeight, w.Rect.Width - 4, ItemHeight);
+    }
+
+    public static int ItemAt(ModelWindow w, Point p)
+    {
+        for (int i = 0; i < w.Items.Count; i++)
+            if (ItemRect(w, i).Contains(p) && w.Rect.Contains(p)) return i;
+        return -1;
+    }
+
+    // ---- actions that input (User32) and the accessibility stand-ins apply to the model ----
+    /// <summary>Moves the keyboard focus to a window and, inside it, an element (or none).</summary>
+    public static void SetFocus(ModelWindow w, ModelElement e)
+    {
+        lock (Lock)
+        {
+            if (FocusElement != null) FocusElement.Focused = false;
+            FocusWindow = w;
+            FocusElement = e;
+            if (e != null) e.Focused = true;
+            if (w != null) Foreground = Root(w);
+        }
+        Log("focus " + Describe(w, e));
+    }
+
+    /// <summary>Presses what is at p in window w (p: screen point, or null for the window or element itself):
+    /// a check box toggles, a list item is selected, a button is pressed.</summary>
+    public static void Press(ModelWindow w, ModelElement e, Point? p)
+    {
+        lock (Lock)
+        {
+            if (e != null)
+            {
+                if (e.Role == "checkbox") e.Checked = !e.Checked;
+                else if (e.Role == "listitem") Select(e, true);
+            }
+            else if (IsCheckBox(w)) w.Checked = !w.Checked;
+            else if ((w.Class == "ListBox" || w.Class == "ComboBox") && p.HasValue && ItemAt(w, p.Value) >= 0)
+                w.SelectedIndex = ItemAt(w, p.Value);
+        }
+        Log("press " + Describe(w, e));
+    }
+
+    /// <summary>Selects an element; exclusive: its siblings are unselected.</summary>
+    public static void Select(ModelElement e, bool exclusive)
+    {
+        lock (Lock)
+        {
+            if (exclusive)
+                foreach (ModelElement s in e.Parent != null ? e.Parent.Children : e.Window.Elements)
+                    s.Selected = false;
+            e.Selected = true;
+        }
+    }
+
+    /// <summary>Types a character into an element's value (role text/editable) or an Edit window's text; backspace removes one.</summary>
+    public static void Type(ModelWindow w, ModelElement e, char c)
+    {
+        lock (Lock)
+        {
+            bool multiLine = e != null || (w.Style & 4) != 0;   // ES_MULTILINE
+            string text = e != null ? e.Value : w.Text;
+            if (e != null ? (e.Role != "text" && e.Role != "editable") : w.Class != "Edit")
+                return;
+            text = text ?? "";
+            if (c == '\b') text = text.Length > 0 ? text.Substring(0, text.Length - 1) : text;
+            else if (c == '\r' || c == '\n') { if (multiLine) text += "\n"; }
+            else if (c >= ' ' || c == '\t') text += c;
+            if (e != null) e.Value = text; else w.Text = text;
+        }
+    }
+
+    public static string Describe(ModelWindow w, ModelElement e) =>
+        w == null ? "(none)" : $"{w.Class} \"{w.Title}\" 0x{w.Handle.ToInt64():X}" + (e == null ? "" : $" / {e.Role} \"{e.Name}\"");
 }

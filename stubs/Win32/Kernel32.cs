@@ -3,5 +3,7 @@ using System;
 
 public static class Kernel32
 {
-    public static int GetCurrentThreadId() => throw new NotImplementedException();
+#pragma warning disable CS0618
+    public static int GetCurrentThreadId() => AppDomain.GetCurrentThreadId();
+#pragma warning restore CS0618
 }

@@ -1,5 +1,8 @@
 // Stand-in for user32.dll: the members the project calls, working on the desktop model (DesktopModel.cs).
 using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Linq;
 using System.Text;
 
 public static class User32
@@ -40,7 +43,7 @@ public static class User32
         public int bottom;
         public int Width => right - left;
         public int Height => bottom - top;
-        public bool Contains(int x, int y) => throw new NotImplementedException();
+        public bool Contains(int x, int y) => left <= x && x < right && top <= y && y < bottom;
     }
 
     public struct POINT
@@ -84,32 +87,363 @@ public static class User32
 
     public delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
 
-    public static IntPtr WindowFromPhysicalPoint(int x, int y) => throw new NotImplementedException();
-    public static IntPtr GetAncestor(IntPtr hWnd, int flags) => throw new NotImplementedException();
-    public static IntPtr GetParent(IntPtr hWnd) => throw new NotImplementedException();
-    public static IntPtr GetDesktopWindow() => throw new NotImplementedException();
-    public static IntPtr GetForegroundWindow() => throw new NotImplementedException();
-    public static bool SetForegroundWindow(IntPtr hWnd) => throw new NotImplementedException();
-    public static bool GetWindowRect(IntPtr hWnd, ref RECT rect) => throw new NotImplementedException();
-    public static int GetClassName(IntPtr hWnd, StringBuilder className, int maxCount) => throw new NotImplementedException();
-    public static int GetWindowThreadProcessId(IntPtr hWnd, out int processId) => throw new NotImplementedException();
-    public static bool GetGUIThreadInfo(int threadId, ref GUITHREADINFO info) => throw new NotImplementedException();
-    public static bool EnumChildWindows(IntPtr hWndParent, EnumWindowsProc callback, IntPtr lParam) => throw new NotImplementedException();
-    public static bool EnumDesktopWindows(IntPtr hDesktop, EnumWindowsProc callback, IntPtr lParam) => throw new NotImplementedException();
-    public static bool IsWindowVisible(IntPtr hWnd) => throw new NotImplementedException();
-    public static int GetWindowLong(IntPtr hWnd, int index) => throw new NotImplementedException();
-    public static int GetDlgCtrlID(IntPtr hWnd) => throw new NotImplementedException();
-    public static uint MapVirtualKey(int uCode, int uMapType) => throw new NotImplementedException();
-    public static bool PostMessage(IntPtr hWnd, int msg, int wParam, int lParam) => throw new NotImplementedException();
-    public static bool SetCursorPos(int x, int y) => throw new NotImplementedException();
-    public static bool GetCursorPos(out POINT pt) => throw new NotImplementedException();
-    public static uint SendInput(uint nInputs, INPUT[] inputs, int cbSize) => throw new NotImplementedException();
-    public static int GetSystemMetrics(int index) => throw new NotImplementedException();
-    public static void mouse_event(int dwFlags, int dx, int dy, int dwData, int dwExtraInfo) => throw new NotImplementedException();
-    public static void keybd_event(byte bVk, byte bScan, int dwFlags, int dwExtraInfo) => throw new NotImplementedException();
-    public static short VkKeyScan(char ch) => throw new NotImplementedException();
-    public static short GetKeyState(int nVirtKey) => throw new NotImplementedException();
-    public static bool AttachThreadInput(IntPtr idAttach, IntPtr idAttachTo, int fAttach) => throw new NotImplementedException();
-    public static IntPtr GetWindowDC(IntPtr hWnd) => throw new NotImplementedException();
-    public static int ReleaseDC(IntPtr hWnd, IntPtr hDC) => throw new NotImplementedException();
+    private static ModelWindow W(IntPtr h) => DesktopModel.FromHandle(h);
+    private static IntPtr H(ModelWindow w) => w == null ? IntPtr.Zero : w.Handle;
+
+    public static IntPtr WindowFromPhysicalPoint(int x, int y) => H(DesktopModel.WindowAt(new Point(x, y)));
+
+    /// <summary>1 GA_PARENT, 2 GA_ROOT, 3 GA_ROOTOWNER (no owned windows in the model: the root).</summary>
+    public static IntPtr GetAncestor(IntPtr hWnd, int flags)
+    {
+        ModelWindow w = W(hWnd);
+        if (w == null) return IntPtr.Zero;
+        if (flags == 1) return w.Parent != null ? w.Parent.Handle : DesktopModel.DesktopHandle;
+        return H(DesktopModel.Root(w));
+    }
+
+    public static IntPtr GetParent(IntPtr hWnd) => H(W(hWnd)?.Parent);
+    public static IntPtr GetDesktopWindow() => DesktopModel.DesktopHandle;
+
+    public static IntPtr GetForegroundWindow()
+    {
+        if (DesktopModel.Foreground != null && DesktopModel.IsListed(DesktopModel.Foreground))
+            return DesktopModel.Foreground.Handle;
+        return H(DesktopModel.ZOrder().LastOrDefault(DesktopModel.IsVisible));
+    }
+
+    public static bool SetForegroundWindow(IntPtr hWnd)
+    {
+        ModelWindow w = DesktopModel.Root(W(hWnd));
+        if (w == null) return false;
+        lock (DesktopModel.Lock)
+        {
+            DesktopModel.Foreground = w;
+            if (DesktopModel.Root(DesktopModel.FocusWindow) != w)
+                DesktopModel.SetFocus(w, null);
+        }
+        DesktopModel.Log("foreground " + DesktopModel.Describe(w, null));
+        DesktopModel.RaiseChanged();
+        return true;
+    }
+
+    public static bool GetWindowRect(IntPtr hWnd, ref RECT rect)
+    {
+        Rectangle r;
+        if (hWnd == DesktopModel.DesktopHandle) r = new Rectangle(0, 0, GetSystemMetrics(0), GetSystemMetrics(1));
+        else if (W(hWnd) != null) r = W(hWnd).Rect;
+        else return false;
+        rect.left = r.Left; rect.top = r.Top; rect.right = r.Right; rect.bottom = r.Bottom;
+        return true;
+    }
+
+    public static int GetClassName(IntPtr hWnd, StringBuilder className, int maxCount)
+    {
+        string c = hWnd == DesktopModel.DesktopHandle ? "#32769" : W(hWnd)?.Class;
+        if (c == null) return 0;
+        if (c.Length >= maxCount) c = c.Substring(0, maxCount - 1);
+        className.Clear().Append(c);
+        return c.Length;
+    }
+
+    /// <summary>The thread id: a stable one per top-level window; the process id: the process the window's App names
+    /// while it runs, else this process.</summary>
+    public static int GetWindowThreadProcessId(IntPtr hWnd, out int processId)
+    {
+        processId = Process.GetCurrentProcess().Id;
+        ModelWindow root = DesktopModel.Root(W(hWnd));
+        if (root == null) return hWnd == DesktopModel.DesktopHandle ? 0x900 : 0;
+        if (root.App != null)
+        {
+            Process[] ps = Process.GetProcessesByName(root.App);
+            if (ps.Length > 0) processId = ps[0].Id;
+            foreach (Process p in ps) p.Dispose();
+        }
+        return ThreadOf(root);
+    }
+
+    private static int ThreadOf(ModelWindow root) => 0x1000 + 4 * DesktopModel.TopLevel.IndexOf(root);
+
+    public static bool GetGUIThreadInfo(int threadId, ref GUITHREADINFO info)
+    {
+        ModelWindow f = DesktopModel.FocusWindow;
+        info.hwndFocus = f != null && (threadId == 0 || ThreadOf(DesktopModel.Root(f)) == threadId) ? f.Handle : IntPtr.Zero;
+        return true;
+    }
+
+    /// <summary>All descendants, depth first (each window before its children), as Win32 does.</summary>
+    public static bool EnumChildWindows(IntPtr hWndParent, EnumWindowsProc callback, IntPtr lParam)
+    {
+        ModelWindow w = W(hWndParent);
+        if (w == null) return false;
+        Walk(w, callback, lParam);
+        return true;
+    }
+
+    private static bool Walk(ModelWindow w, EnumWindowsProc callback, IntPtr lParam)
+    {
+        foreach (ModelWindow c in w.Children.ToList())
+            if (!callback(c.Handle, lParam) || !Walk(c, callback, lParam)) return false;
+        return true;
+    }
+
+    /// <summary>Top-level windows, top of the z-order first.</summary>
+    public static bool EnumDesktopWindows(IntPtr hDesktop, EnumWindowsProc callback, IntPtr lParam)
+    {
+        var z = DesktopModel.ZOrder();
+        for (int i = z.Count - 1; i >= 0; i--)
+            if (!callback(z[i].Handle, lParam)) break;
+        return true;
+    }
+
+    public static bool IsWindowVisible(IntPtr hWnd) => hWnd == DesktopModel.DesktopHandle || W(hWnd) != null && DesktopModel.IsVisible(W(hWnd));
+
+    public static int GetWindowLong(IntPtr hWnd, int index)
+    {
+        ModelWindow w = W(hWnd);
+        return w == null ? 0 : index == GWL_STYLE ? w.Style : index == GWL_EXSTYLE ? w.ExStyle : 0;
+    }
+
+    public static int GetDlgCtrlID(IntPtr hWnd) => W(hWnd)?.CtrlId ?? 0;
+
+    // ---- US keyboard layout ----
+    private const string Shifted = ")!@#$%^&*(";
+    private const string Oem = ";=,-./`[\\]'", OemShifted = ":+<_>?~{|}\"";
+    private static readonly int[] OemVk = { 0xBA, 0xBB, 0xBC, 0xBD, 0xBE, 0xBF, 0xC0, 0xDB, 0xDC, 0xDD, 0xDE };
+
+    /// <summary>Virtual key in the low byte, shift state (1 Shift) in the high byte, -1 when no key types it.</summary>
+    public static short VkKeyScan(char ch)
+    {
+        if (ch >= 'a' && ch <= 'z') return (short)(ch - 32);
+        if (ch >= 'A' && ch <= 'Z') return (short)(0x100 | ch);
+        if (ch >= '0' && ch <= '9') return (short)ch;
+        if (Shifted.IndexOf(ch) >= 0) return (short)(0x100 | ('0' + Shifted.IndexOf(ch)));
+        if (Oem.IndexOf(ch) >= 0) return (short)OemVk[Oem.IndexOf(ch)];
+        if (OemShifted.IndexOf(ch) >= 0) return (short)(0x100 | OemVk[OemShifted.IndexOf(ch)]);
+        switch (ch)
+        {
+            case ' ': return 0x20;
+            case '\r': case '\n': return 0x0D;
+            case '\t': return 0x09;
+            case '\b': return 0x08;
+            case (char)27: return 0x1B;
+        }
+        return -1;
+    }
+
+    /// <summary>The character a virtual key types with the given shift state, or '\0'.</summary>
+    private static char CharOf(int vk, bool shift)
+    {
+        if (vk >= 0x41 && vk <= 0x5A) return (char)(shift ^ _capsLock ? vk : vk + 32);
+        if (vk >= 0x30 && vk <= 0x39) return shift ? Shifted[vk - 0x30] : (char)vk;
+        int i = Array.IndexOf(OemVk, vk);
+        if (i >= 0) return shift ? OemShifted[i] : Oem[i];
+        if (vk >= 0x60 && vk <= 0x69) return (char)('0' + vk - 0x60);   // numeric keypad
+        switch (vk)
+        {
+            case 0x20: return ' ';
+            case 0x0D: return '\r';
+            case 0x09: return '\t';
+            case 0x08: return '\b';
+        }
+        return '\0';
+    }
+
+    // Set 1 scan codes of the US layout, by virtual key (0: none).
+    private static readonly int[] ScanCodes = BuildScanCodes();
+
+    private static int[] BuildScanCodes()
+    {
+        var t = new int[256];
+        string rows = "1234567890|QWERTYUIOP|ASDFGHJKL|ZXCVBNM";
+        int[] starts = { 0x02, 0x10, 0x1E, 0x2C };
+        string[] r = rows.Split('|');
+        for (int i = 0; i < r.Length; i++)
+            for (int j = 0; j < r[i].Length; j++)
+                t[r[i][j]] = starts[i] + j;
+        int[] vks = { 0x08, 0x09, 0x0D, 0x10, 0x11, 0x12, 0x14, 0x1B, 0x20, 0x25, 0x26, 0x27, 0x28, 0x2E, 0x24, 0x23, 0x5B,
+                      0xBA, 0xBB, 0xBC, 0xBD, 0xBE, 0xBF, 0xC0, 0xDB, 0xDC, 0xDD, 0xDE };
+        int[] scs = { 0x0E, 0x0F, 0x1C, 0x2A, 0x1D, 0x38, 0x3A, 0x01, 0x39, 0x4B, 0x48, 0x4D, 0x50, 0x53, 0x47, 0x4F, 0x5B,
+                      0x27, 0x0D, 0x33, 0x0C, 0x34, 0x35, 0x29, 0x1A, 0x2B, 0x1B, 0x28 };
+        for (int i = 0; i < vks.Length; i++) t[vks[i]] = scs[i];
+        for (int f = 0; f < 10; f++) t[0x70 + f] = 0x3B + f;   // F1..F10
+        return t;
+    }
+
+    /// <summary>uMapType 0: virtual key to scan code; 1: scan code to virtual key; 2: virtual key to its unshifted character.</summary>
+    public static uint MapVirtualKey(int uCode, int uMapType)
+    {
+        switch (uMapType)
+        {
+            case 0: return uCode >= 0 && uCode < 256 ? (uint)ScanCodes[uCode] : 0;
+            case 1: return uCode == 0 ? 0 : (uint)Math.Max(0, Array.IndexOf(ScanCodes, uCode));
+            case 2: { char c = CharOf(uCode, false); return c >= 'a' && c <= 'z' ? (uint)char.ToUpper(c) : c; }
+        }
+        return 0;
+    }
+
+    // ---- input applied to the model ----
+    private static readonly bool[] _keyDown = new bool[256];
+    private static bool _capsLock;
+    private static int _pressedButtons;   // MOUSEEVENTF_*DOWN bits of the buttons held
+
+    /// <summary>High bit: the key is down; bit 0: toggled (Caps Lock on).</summary>
+    public static short GetKeyState(int nVirtKey)
+    {
+        int s = nVirtKey >= 0 && nVirtKey < 256 && _keyDown[nVirtKey] ? 0x8000 : 0;
+        if (nVirtKey == VK_CAPITAL && _capsLock) s |= 1;
+        return (short)s;
+    }
+
+    public static bool AttachThreadInput(IntPtr idAttach, IntPtr idAttachTo, int fAttach) => true;
+
+    public static bool SetCursorPos(int x, int y)
+    {
+        DesktopModel.Cursor = new Point(x, y);
+        DesktopModel.Log($"cursor {x},{y}");
+        return true;
+    }
+
+    public static bool GetCursorPos(out POINT pt)
+    {
+        pt = new POINT(DesktopModel.Cursor.X, DesktopModel.Cursor.Y);
+        return true;
+    }
+
+    public static int GetSystemMetrics(int index)
+    {
+        if (index == 0) return Screen.Width;
+        if (index == 1) return Screen.Height;
+        return 0;
+    }
+
+    private static Size Screen
+    {
+        get
+        {
+            try
+            {
+                if (Environment.GetEnvironmentVariable("DISPLAY") != null)
+                    return System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size;
+            }
+            catch (Exception) { }
+            return new Size(1280, 1024);
+        }
+    }
+
+    public static uint SendInput(uint nInputs, INPUT[] inputs, int cbSize)
+    {
+        for (int i = 0; i < nInputs; i++)
+        {
+            if (inputs[i].type == INPUT_MOUSE)
+                Mouse(inputs[i].mi.dwFlags, inputs[i].mi.dx, inputs[i].mi.dy, "SendInput");
+            else if (inputs[i].type == INPUT_KEYBOARD)
+                Key(inputs[i].ki.wVk & 0xFFFF, inputs[i].ki.wScan & 0xFFFF, inputs[i].ki.dwFlags, "SendInput");
+        }
+        return nInputs;
+    }
+
+    public static void mouse_event(int dwFlags, int dx, int dy, int dwData, int dwExtraInfo) => Mouse(dwFlags, dx, dy, "mouse_event");
+
+    public static void keybd_event(byte bVk, byte bScan, int dwFlags, int dwExtraInfo) => Key(bVk, bScan, dwFlags, "keybd_event");
+
+    private static void Mouse(int flags, int dx, int dy, string via)
+    {
+        Point p = DesktopModel.Cursor;
+        if ((flags & MOUSEEVENTF_MOVE) != 0)
+        {
+            if ((flags & MOUSEEVENTF_ABSOLUTE) != 0)
+                p = new Point((int)(dx * (GetSystemMetrics(0) - 1) / 65535.0 + 0.5), (int)(dy * (GetSystemMetrics(1) - 1) / 65535.0 + 0.5));
+            else
+                p.Offset(dx, dy);
+            DesktopModel.Cursor = p;
+            DesktopModel.Log($"{via} mouse move {p.X},{p.Y}");
+        }
+        string[] names = { "left", "right", "middle" };
+        for (int b = 0; b < 3; b++)
+        {
+            int down = MOUSEEVENTF_LEFTDOWN << (2 * b), up = down << 1;
+            if ((flags & down) != 0)
+            {
+                _pressedButtons |= down;
+                DesktopModel.Log($"{via} mouse {names[b]} down {p.X},{p.Y}");
+            }
+            if ((flags & up) != 0)
+            {
+                DesktopModel.Log($"{via} mouse {names[b]} up {p.X},{p.Y}");
+                if ((_pressedButtons & down) != 0)
+                    Click(DesktopModel.WindowAt(p), p, b == 0);
+                _pressedButtons &= ~down;
+            }
+        }
+    }
+
+    /// <summary>A click at screen point p on window w: focuses the window (and the element under p) and, for the
+    /// left button, presses it.</summary>
+    private static void Click(ModelWindow w, Point p, bool press)
+    {
+        if (w == null) return;
+        ModelElement e = DesktopModel.ElementAt(w, p);
+        DesktopModel.SetFocus(w, e);
+        if (press) DesktopModel.Press(w, e, p);
+        DesktopModel.RaiseChanged();
+    }
+
+    private static void Key(int vk, int scan, int flags, string via)
+    {
+        bool up = (flags & KEYEVENTF_KEYUP) != 0;
+        if ((flags & KEYEVENTF_UNICODE) != 0)
+        {
+            DesktopModel.Log($"{via} unicode '{(char)scan}' {(up ? "up" : "down")}");
+            if (!up) TypeFocused((char)scan);
+            return;
+        }
+        vk &= 0xFF;
+        DesktopModel.Log($"{via} key 0x{vk:X2} {(up ? "up" : "down")}");
+        if (!up && vk == VK_CAPITAL && !_keyDown[vk]) _capsLock = !_capsLock;
+        bool wasDown = _keyDown[vk];
+        _keyDown[vk] = !up;
+        if (up) return;
+        char c = CharOf(vk, _keyDown[VK_SHIFT] || _keyDown[0xA0] || _keyDown[0xA1]);
+        if (c != '\0' && !_keyDown[VK_CONTROL] && !_keyDown[VK_MENU])
+            TypeFocused(c);
+    }
+
+    private static void TypeFocused(char c)
+    {
+        if (DesktopModel.FocusWindow == null) return;
+        DesktopModel.Type(DesktopModel.FocusWindow, DesktopModel.FocusElement, c);
+        DesktopModel.RaiseChanged();
+    }
+
+    /// <summary>Mouse messages (lParam: x | y &lt;&lt; 16, client coordinates of hWnd: DesktopModel.ClientRect), WM_KEYDOWN/UP (wParam: virtual key), WM_CHAR and WM_IME_CHAR (wParam: the character), applied to hWnd.</summary>
+    public static bool PostMessage(IntPtr hWnd, int msg, int wParam, int lParam)
+    {
+        ModelWindow w = W(hWnd);
+        if (w == null) return false;
+        Rectangle client = DesktopModel.ClientRect(w);
+        Point p = new Point(client.X + (short)(lParam & 0xFFFF), client.Y + (short)(lParam >> 16));
+        DesktopModel.Log($"PostMessage 0x{msg:X4} wParam 0x{wParam:X} lParam 0x{lParam:X} to {DesktopModel.Describe(w, null)}");
+        ModelElement focus = DesktopModel.FocusElement != null && DesktopModel.FocusElement.Window == w ? DesktopModel.FocusElement : null;
+        switch (msg)
+        {
+            case WM_LBUTTONUP:
+            case WM_RBUTTONUP:
+            case WM_MBUTTONUP:
+                Click(w, p, msg == WM_LBUTTONUP);
+                break;
+            case WM_KEYDOWN:
+                char c = CharOf(wParam & 0xFF, _keyDown[VK_SHIFT]);
+                if (c != '\0') { DesktopModel.Type(w, focus, c); DesktopModel.RaiseChanged(); }
+                break;
+            case 0x0102:   // WM_CHAR
+            case 0x0286:   // WM_IME_CHAR
+                DesktopModel.Type(w, focus, (char)wParam);
+                DesktopModel.RaiseChanged();
+                break;
+        }
+        return true;
+    }
+
+    public static IntPtr GetWindowDC(IntPtr hWnd) => GDI32.WindowDC(hWnd);
+    public static int ReleaseDC(IntPtr hWnd, IntPtr hDC) => GDI32.DeleteDC(hDC) ? 1 : 0;
 }
