@@ -67,6 +67,8 @@ namespace Backend.Tests
                 "{\"sSimulate\":\"Simulate\",\"sCursorPosition\":\"bottomright\",\"iCursorOffsetX\":-5,\"iCursorOffsetY\":-4,\"sKeyModifiers\":\"Ctrl\"}");
             Assert.Equal(new Point(460 + 180 - 5, 300 + 24 - 4), Cursor());
             Assert.Equal(!before, gift.UiElementGetCheck());
+            gift.MouseAction("left", "click", 0, Message);          // posted to the window that holds it
+            Assert.Equal(before, gift.UiElementGetCheck());
 
             Exception ex = Assert.Throws<Exception>(() => Msaa("Submit", Rectangle.Empty).MouseAction("left", "click", 0, Simulate));
             Assert.Equal("Element operate exception", ex.Message);

@@ -476,6 +476,11 @@ namespace UIRobotCore
         {
             if (optArgs.sSimulate == Common.SimulateModel.Message)
             {
+                // Mouse messages take the point in the window's client coordinates.
+                User32.POINT pt = new User32.POINT { x = cx, y = cy };
+                User32.ScreenToClient(_currentHandle, ref pt);
+                cx = pt.x;
+                cy = pt.y;
                 // x goes in the low word and y in the high word of lParam: (10,20) packs to
                 // 0x0014000A. The move is posted first, so the target sees the pointer over the
                 // point before the button messages.
@@ -657,7 +662,9 @@ namespace UIRobotCore
         {
             if (optArgs.sSimulate == Common.SimulateModel.Message)
             {
-                User32.PostMessage(_currentHandle, User32.WM_MOUSEMOVE, 0, cx + (cy << 16));
+                User32.POINT pt = new User32.POINT { x = cx, y = cy };
+                User32.ScreenToClient(_currentHandle, ref pt);
+                User32.PostMessage(_currentHandle, User32.WM_MOUSEMOVE, 0, pt.x + (pt.y << 16));
             }
             else
             {

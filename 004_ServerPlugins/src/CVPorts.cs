@@ -57,8 +57,14 @@ namespace ServerPlugins
             var r = new User32.RECT();
             User32.GetWindowRect(hWnd, ref r);
             var bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppArgb);
+            IntPtr windowDC = User32.GetWindowDC(hWnd);
             using (var g = Graphics.FromImage(bmp))
-                g.CopyFromScreen(r.left, r.top, 0, 0, bmp.Size);
+            {
+                IntPtr hdc = g.GetHdc();
+                GDI32.BitBlt(hdc, 0, 0, r.Width, r.Height, windowDC, 0, 0, 0x40CC0020 /*SRCCOPY | CAPTUREBLT*/);
+                g.ReleaseHdc(hdc);
+            }
+            User32.ReleaseDC(hWnd, windowDC);
             var found = Detect(bmp);
             if (found.Count == 0)
                 return (int)ErrorCode.NO_ELEMENT;

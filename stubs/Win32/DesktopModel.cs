@@ -238,6 +238,7 @@ public static class DesktopModel
             if (FocusElement != null) FocusElement.Focused = false;
             FocusWindow = w;
             FocusElement = e;
+            _caret = _anchor = -1;
             if (e != null) e.Focused = true;
             if (w != null) Foreground = Root(w);
         }
@@ -274,20 +275,63 @@ public static class DesktopModel
         }
     }
 
-    /// <summary>Types a character into an element's value (role text/editable) or an Edit window's text; backspace removes one.</summary>
+    // Caret and selection anchor in the focused text (-1: caret at the end, no anchor); reset when the focus moves.
+    private static int _caret = -1, _anchor = -1;
+
+    /// <summary>Types a character into an element's value (role text/editable) or an Edit window's text, at the caret
+    /// when it is the focused one (else at the end), replacing the selection; backspace removes one or the selection.</summary>
     public static void Type(ModelWindow w, ModelElement e, char c)
     {
         lock (Lock)
         {
-            bool multiLine = e != null || (w.Style & 4) != 0;   // ES_MULTILINE
-            string text = e != null ? e.Value : w.Text;
-            if (e != null ? (e.Role != "text" && e.Role != "editable") : w.Class != "Edit")
-                return;
-            text = text ?? "";
-            if (c == '\b') text = text.Length > 0 ? text.Substring(0, text.Length - 1) : text;
-            else if (c == '\r' || c == '\n') { if (multiLine) text += "\n"; }
-            else if (c >= ' ' || c == '\t') text += c;
+            string text = Editable(w, e);
+            if (text == null) return;
+            bool focused = w == FocusWindow && e == FocusElement;
+            int caret = focused && _caret >= 0 ? Math.Min(_caret, text.Length) : text.Length;
+            int anchor = focused && _anchor >= 0 ? Math.Min(_anchor, text.Length) : caret;
+            int s0 = Math.Min(caret, anchor), s1 = Math.Max(caret, anchor);
+            string insert = c == '\r' || c == '\n' ? (e != null || (w.Style & 4) != 0 ? "\n" : null)   // ES_MULTILINE
+                : c >= ' ' || c == '\t' ? c.ToString() : null;
+            if (c == '\b' && s0 == s1 && s0 > 0) s0--;
+            if (c != '\b' && insert == null) return;
+            text = text.Remove(s0, s1 - s0).Insert(s0, insert ?? "");
             if (e != null) e.Value = text; else w.Text = text;
+            if (focused)
+            {
+                _caret = s0 + (insert ?? "").Length >= text.Length ? -1 : s0 + (insert ?? "").Length;
+                _anchor = -1;
+            }
+        }
+    }
+
+    /// <summary>The text a window or element takes typing into (Edit window, element of role text/editable), or null.</summary>
+    private static string Editable(ModelWindow w, ModelElement e)
+    {
+        if (e != null ? (e.Role != "text" && e.Role != "editable") : w?.Class != "Edit") return null;
+        return (e != null ? e.Value : w.Text) ?? "";
+    }
+
+    /// <summary>Caret keys in the focused text: Home 0x24, End 0x23, Left 0x25, Right 0x27 (Shift extends the
+    /// selection), Delete 0x2E.</summary>
+    public static void EditKey(int vk, bool shift)
+    {
+        lock (Lock)
+        {
+            string text = Editable(FocusWindow, FocusElement);
+            if (text == null) return;
+            int caret = _caret >= 0 ? Math.Min(_caret, text.Length) : text.Length;
+            if (vk == 0x2E)
+            {
+                if (_anchor < 0 && caret < text.Length) _caret = caret + 1;
+                else if (_anchor < 0) return;
+                Type(FocusWindow, FocusElement, '\b');
+                return;
+            }
+            int to = vk == 0x24 ? 0 : vk == 0x23 ? text.Length : vk == 0x25 ? Math.Max(0, caret - 1) : vk == 0x27 ? Math.Min(text.Length, caret + 1) : -2;
+            if (to == -2) return;
+            if (!shift) _anchor = -1;
+            else if (_anchor < 0) _anchor = caret;
+            _caret = to >= text.Length ? -1 : to;
         }
     }
 

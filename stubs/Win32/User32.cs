@@ -311,24 +311,21 @@ public static class User32
 
     public static int GetSystemMetrics(int index)
     {
-        if (index == 0) return Screen.Width;
-        if (index == 1) return Screen.Height;
+        if (index == 0) return Screen.Value.Width;
+        if (index == 1) return Screen.Value.Height;
         return 0;
     }
 
-    private static Size Screen
+    private static readonly Lazy<Size> Screen = new Lazy<Size>(() =>
     {
-        get
+        try
         {
-            try
-            {
-                if (Environment.GetEnvironmentVariable("DISPLAY") != null)
-                    return System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size;
-            }
-            catch (Exception) { }
-            return new Size(1280, 1024);
+            if (Environment.GetEnvironmentVariable("DISPLAY") != null)
+                return System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size;
         }
-    }
+        catch (Exception) { }
+        return new Size(1280, 1024);
+    });
 
     public static uint SendInput(uint nInputs, INPUT[] inputs, int cbSize)
     {
@@ -393,7 +390,7 @@ public static class User32
         bool up = (flags & KEYEVENTF_KEYUP) != 0;
         if ((flags & KEYEVENTF_UNICODE) != 0)
         {
-            DesktopModel.Log($"{via} unicode '{(char)scan}' {(up ? "up" : "down")}");
+            DesktopModel.Log($"{via} unicode U+{scan:X4} {(up ? "up" : "down")}");
             if (!up) TypeFocused((char)scan);
             return;
         }
@@ -403,6 +400,12 @@ public static class User32
         bool wasDown = _keyDown[vk];
         _keyDown[vk] = !up;
         if (up) return;
+        if (vk >= 0x23 && vk <= 0x2E)
+        {
+            DesktopModel.EditKey(vk, _keyDown[VK_SHIFT] || _keyDown[0xA0] || _keyDown[0xA1]);
+            DesktopModel.RaiseChanged();
+            return;
+        }
         char c = CharOf(vk, _keyDown[VK_SHIFT] || _keyDown[0xA0] || _keyDown[0xA1]);
         if (c != '\0' && !_keyDown[VK_CONTROL] && !_keyDown[VK_MENU])
             TypeFocused(c);
@@ -433,7 +436,9 @@ public static class User32
                 break;
             case WM_KEYDOWN:
                 char c = CharOf(wParam & 0xFF, _keyDown[VK_SHIFT]);
-                if (c != '\0') { DesktopModel.Type(w, focus, c); DesktopModel.RaiseChanged(); }
+                if (c != '\0') DesktopModel.Type(w, focus, c);
+                else if (w == DesktopModel.FocusWindow) DesktopModel.EditKey(wParam & 0xFF, _keyDown[VK_SHIFT]);
+                DesktopModel.RaiseChanged();
                 break;
             case 0x0102:   // WM_CHAR
             case 0x0286:   // WM_IME_CHAR
@@ -441,6 +446,17 @@ public static class User32
                 DesktopModel.RaiseChanged();
                 break;
         }
+        return true;
+    }
+
+    /// <summary>Makes a screen point relative to hWnd's client area (DesktopModel.ClientRect).</summary>
+    public static bool ScreenToClient(IntPtr hWnd, ref POINT pt)
+    {
+        ModelWindow w = W(hWnd);
+        if (w == null) return false;
+        Rectangle client = DesktopModel.ClientRect(w);
+        pt.x -= client.X;
+        pt.y -= client.Y;
         return true;
     }
 
