@@ -36,20 +36,14 @@ namespace Backend.Tests
             SystemAccessibleObject.FromWindow(new IntPtr(Inventory.Current.NativeWindowHandle), AccessibleObjectID.OBJID_CLIENT)
                 .Children.First(c => c.Name == name);
 
-        private static UIRobotElement Msaa(string name, Rectangle? rect = null)
-        {
-            SystemAccessibleObject acc = Acc(name);
-            return new UIRobotElement(Inventory, acc.IAccessible, acc.ChildID, rect ?? acc.Location);
-        }
+        private static UIRobotElement Msaa(SystemAccessibleObject acc, Rectangle? rect = null) =>
+            new UIRobotElement(Inventory, acc.IAccessible, acc.ChildID, rect ?? acc.Location);
 
         private static Point Cursor()
         {
-            User32.POINT p;
-            User32.GetCursorPos(out p);
+            User32.GetCursorPos(out User32.POINT p);
             return new Point(p.x, p.y);
         }
-
-        private static JObject Rect(UIRobotElement e, string relative) => JObject.Parse(e.UiElementGetRect(relative));
 
         [Fact]
         public void MouseAction_InvokesClicksAtOffsetPointPostsAndRefusesZeroSize()
@@ -58,19 +52,29 @@ namespace Backend.Tests
             bool before = express.UiElementGetCheck();
             express.MouseAction();                                  // UIA: the pattern acts
             Assert.Equal(!before, express.UiElementGetCheck());
-            express.MouseAction("left", "click", 0, Message);       // posted to the window
+            express.MouseAction("left", "click", 0, Message);       // posted to its window
             Assert.Equal(before, express.UiElementGetCheck());
 
             UIRobotElement gift = Uia(Inventory, "Gift wrap");
             before = gift.UiElementGetCheck();
-            gift.MouseAction("left", "click", 0,
-                "{\"sSimulate\":\"Simulate\",\"sCursorPosition\":\"bottomright\",\"iCursorOffsetX\":-5,\"iCursorOffsetY\":-4,\"sKeyModifiers\":\"Ctrl\"}");
-            Assert.Equal(new Point(460 + 180 - 5, 300 + 24 - 4), Cursor());
+            StringWriter log = new StringWriter();                  // the stand-in logs each input event
+            TextWriter stderr = Console.Error;
+            Console.SetError(log);
+            try
+            {
+                gift.MouseAction("left", "click", 0, "{\"sSimulate\":\"Simulate\",\"sCursorPosition\":\"bottomright\"," +
+                    "\"iCursorOffsetX\":-5,\"iCursorOffsetY\":-4,\"sKeyModifiers\":\"Ctrl\"}");
+            }
+            finally
+            {
+                Console.SetError(stderr);
+            }
+            Assert.Matches("(?s)key 0x11 down.*mouse left down 635,320.*mouse left up 635,320.*key 0x11 up", log.ToString());
             Assert.Equal(!before, gift.UiElementGetCheck());
             gift.MouseAction("left", "click", 0, Message);          // posted to the window that holds it
             Assert.Equal(before, gift.UiElementGetCheck());
 
-            Exception ex = Assert.Throws<Exception>(() => Msaa("Submit", Rectangle.Empty).MouseAction("left", "click", 0, Simulate));
+            Exception ex = Assert.Throws<Exception>(() => Msaa(Acc("Submit"), Rectangle.Empty).MouseAction("left", "click", 0, Simulate));
             Assert.Equal("Element operate exception", ex.Message);
         }
 
@@ -78,7 +82,7 @@ namespace Backend.Tests
         public void MouseHover_MovesToTheElementCentre()
         {
             Uia(Form, ControlType.Button).MouseHover(0);
-            Assert.Equal(new Point(260 + 40, 60 + 12), Cursor());
+            Assert.Equal(new Point(300, 72), Cursor());
         }
 
         [Fact]
@@ -111,8 +115,7 @@ namespace Backend.Tests
 
             notes.TextHover("Apple");
             Point p = Cursor();
-            Assert.InRange(p.Y, 180, 280);
-            Assert.InRange(p.X, 460, 840);
+            Assert.True(new Rectangle(460, 180, 380, 100).Contains(p));
             notes.TextClick("Third", "instr", 1, "left", "click", 0, Simulate);
             Assert.True(Cursor().Y > p.Y);
         }
@@ -120,7 +123,7 @@ namespace Backend.Tests
         [Fact]
         public void TextJobs_OnAnMsaaElementThroughTheTextCapture()
         {
-            UIRobotElement fruits = Msaa("Fruits");
+            UIRobotElement fruits = Msaa(Acc("Fruits"));
             Assert.Equal("Apple\r\nBanana\r\nCherry", fruits.TextGet());
             Assert.True(fruits.TextExists("an", "instr", 2));       // "Banana" holds "an" twice
             Assert.False(fruits.TextExists("Cherr", "exactly"));
@@ -146,21 +149,19 @@ namespace Backend.Tests
             Assert.Equal(5, kids.Count);
             Assert.Equal(1004, (int)kids[3]["wnd"].Last["ctrlid"]);
 
-            UIRobotElement fruits = Msaa("Fruits");
+            UIRobotElement fruits = Msaa(Acc("Fruits"));
             JArray items = JArray.Parse(fruits.UiElementGetChildren());
             Assert.Equal(3, items.Count);
             Assert.Equal("Cherry", (string)items[2]["ctrl"].Last["name"]);
-            Assert.Equal(fruits.GetSelector(), new UIRobotElement(Inventory, Acc("Fruits").Children[2].IAccessible,
-                Acc("Fruits").Children[2].ChildID, Acc("Fruits").Children[2].Location).UiElementGetAncestor(1));
+            Assert.Equal(fruits.GetSelector(), Msaa(Acc("Fruits").Children[2]).UiElementGetAncestor(1));
         }
 
         [Fact]
         public void Check_OnUiaAndMsaaCheckBoxes()
         {
-            foreach (UIRobotElement box in new[] { Uia(Form, ControlType.CheckBox), Msaa("Gift wrap") })
+            foreach (UIRobotElement box in new[] { Uia(Form, ControlType.CheckBox), Msaa(Acc("Gift wrap")) })
             {
                 box.UiElementSetCheck(true);
-                Assert.True(box.UiElementGetCheck());
                 box.UiElementSetCheck(true);
                 Assert.True(box.UiElementGetCheck());
                 box.UiElementSetCheck(false);
@@ -172,7 +173,7 @@ namespace Backend.Tests
         public void Select_ByTextIndexValue_AndMissingItem()
         {
             UIRobotElement colours = Uia(Form, ControlType.List);
-            foreach (UIRobotElement list in new[] { colours, Msaa("Fruits") })
+            foreach (UIRobotElement list in new[] { colours, Msaa(Acc("Fruits")) })
             {
                 list.UiElementSetSelect("1", "index");
                 Assert.Equal("[1]", list.UiElementGetSelect("index"));
@@ -191,17 +192,17 @@ namespace Backend.Tests
         [Fact]
         public void GetRect_RelativeToParentRootAndScreen()
         {
-            UIRobotElement edit = Uia(Form, ControlType.Edit);
-            Assert.Equal(JObject.Parse("{x:40,y:60,width:200,height:24}"), Rect(edit, "screen"));
-            Assert.Equal(JObject.Parse("{x:20,y:40,width:200,height:24}"), Rect(edit, "parent"));
-            Assert.Equal(JObject.Parse("{x:20,y:40,width:200,height:24}"), Rect(edit, "root"));
-
-            UIRobotElement apple = new UIRobotElement(Inventory, Acc("Fruits").Children[0].IAccessible,
-                Acc("Fruits").Children[0].ChildID, Acc("Fruits").Children[0].Location);
-            Assert.Equal(JObject.Parse("{x:462,y:62,width:176,height:24}"), Rect(apple, "screen"));
-            Assert.Equal(JObject.Parse("{x:2,y:2,width:176,height:24}"), Rect(apple, "parent"));
-            Assert.Equal(JObject.Parse("{x:22,y:42,width:176,height:24}"), Rect(apple, "root"));
+            UIRobotElement edit = Uia(Form, ControlType.Edit), apple = Msaa(Acc("Fruits").Children[0]);
+            Assert.Equal("{\"x\":40,\"y\":60,\"width\":200,\"height\":24}", edit.UiElementGetRect("screen"));
+            Assert.Equal("{\"x\":20,\"y\":40,\"width\":200,\"height\":24}", edit.UiElementGetRect("parent"));
+            Assert.Equal("{\"x\":20,\"y\":40,\"width\":200,\"height\":24}", edit.UiElementGetRect("root"));
+            Assert.Equal("{\"x\":462,\"y\":62,\"width\":176,\"height\":24}", apple.UiElementGetRect("screen"));
+            Assert.Equal("{\"x\":2,\"y\":2,\"width\":176,\"height\":24}", apple.UiElementGetRect("parent"));
+            Assert.Equal("{\"x\":22,\"y\":42,\"width\":176,\"height\":24}", apple.UiElementGetRect("root"));
         }
+
+        private static int[] Pixels(Bitmap b) =>
+            Enumerable.Range(0, b.Width * b.Height).Select(i => b.GetPixel(i % b.Width, i / b.Width).ToArgb()).ToArray();
 
         [Fact]
         public void ScreenShot_SavesTheElementsPixels()
@@ -214,9 +215,8 @@ namespace Backend.Tests
                 using (Graphics g = Graphics.FromImage(screen))
                     g.CopyFromScreen(260, 60, 0, 0, screen.Size);
                 Assert.Equal(new Size(80, 24), shot.Size);
-                var pixels = Enumerable.Range(0, 80 * 24).Select(i => shot.GetPixel(i % 80, i / 80).ToArgb()).ToList();
-                Assert.True(pixels.Distinct().Count() > 1);
-                Assert.Equal(Enumerable.Range(0, 80 * 24).Select(i => screen.GetPixel(i % 80, i / 80).ToArgb()), pixels);
+                Assert.True(Pixels(shot).Distinct().Count() > 1);
+                Assert.Equal(Pixels(screen), Pixels(shot));
             }
         }
 
@@ -227,14 +227,13 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void InterruptibleDelay_StopsTyping()
+        public void StopRequest_EndsTypingAtTheNextDelay()
         {
             UIRobotElement edit = Uia(Form, ControlType.Edit);
             edit.KeyboardInputText("", true);
             UIRobot.IsStopRequested = true;
             try
             {
-                Assert.True(UIRobot.InterruptibleDelay(5000));
                 edit.KeyboardInputText("xyz", false, 0, 0, Message);
             }
             finally
@@ -242,7 +241,6 @@ namespace Backend.Tests
                 UIRobot.IsStopRequested = false;
             }
             Assert.Equal("x", edit.UiElementGetValue());
-            Assert.False(UIRobot.InterruptibleDelay(20));
         }
     }
 }

@@ -132,6 +132,21 @@ namespace WpfGui
                 if (e.Button == MouseButtons.Left)
                     DeputyServer.Instance.OnClick(p.X, p.Y, _press.X, _press.Y);
             }
+
+            // The keys the tips name (F3, F4, F5), and Enter and Esc for their OK and Cancel where they cannot show.
+            protected override void OnKeyDown(KeyEventArgs e)
+            {
+                if (e.KeyCode == Keys.F3)
+                    clearSelected();
+                else if (e.KeyCode == Keys.F4)
+                    showAll();
+                else if (e.KeyCode == Keys.F5)
+                    clearBind();
+                else if (e.KeyCode == Keys.Enter && CVPorts.Status != CV_STATUS.TIPS)
+                    DeputyServer.Instance.OnClick(0, 0, 0, 0);
+                else if (e.KeyCode == Keys.Enter || e.KeyCode == Keys.Escape)
+                    DeputyServer.Instance.QuitDirectly(1, null);
+            }
         }
     }
 }

@@ -187,25 +187,34 @@ namespace WebBrowserPlugin
 
         /// <summary>
         /// Calls function in the tab with the element of elementId (null for "") and args; answers the DevTools
-        /// RemoteObject of its result (by value or as an object id), or null when it throws.
+        /// RemoteObject of its result (by value or as an object id), or null when it throws or the page cannot run it
+        /// (a page between two documents while it loads).
         /// </summary>
         JObject Run(int tabId, string elementId, string function, bool byValue, params JToken[] args)
         {
             JObject answer;
-            if (string.IsNullOrEmpty(elementId))
+            try
             {
-                string call = "(" + function + ")(" + string.Join(", ", new[] { "null" }.Concat(args.Select(a => a.ToString(Formatting.None)))) + ")";
-                answer = Call("Runtime.evaluate", new JObject { ["expression"] = call, ["returnByValue"] = byValue }, Session(tabId));
-            }
-            else
-            {
-                answer = Call("Runtime.callFunctionOn", new JObject
+                if (string.IsNullOrEmpty(elementId))
                 {
-                    ["objectId"] = elementId,
-                    ["functionDeclaration"] = "function() { return (" + function + ").apply(null, [this].concat(Array.prototype.slice.call(arguments))); }",
-                    ["arguments"] = new JArray(args.Select(a => new JObject { ["value"] = a })),
-                    ["returnByValue"] = byValue,
-                }, Session(tabId));
+                    string call = "(" + function + ")(" + string.Join(", ", new[] { "null" }.Concat(args.Select(a => a.ToString(Formatting.None)))) + ")";
+                    answer = Call("Runtime.evaluate", new JObject { ["expression"] = call, ["returnByValue"] = byValue }, Session(tabId));
+                }
+                else
+                {
+                    answer = Call("Runtime.callFunctionOn", new JObject
+                    {
+                        ["objectId"] = elementId,
+                        ["functionDeclaration"] = "function() { return (" + function + ").apply(null, [this].concat(Array.prototype.slice.call(arguments))); }",
+                        ["arguments"] = new JArray(args.Select(a => new JObject { ["value"] = a })),
+                        ["returnByValue"] = byValue,
+                    }, Session(tabId));
+                }
+            }
+            catch (Exception ex)
+            {
+                UdpLog.log(ex.ToString());
+                return null;
             }
             return answer["exceptionDetails"] != null ? null : (JObject)answer["result"];
         }
@@ -239,33 +248,41 @@ namespace WebBrowserPlugin
             return id;
         }
 
-        /// <summary>Sends one DevTools command and waits for its answer; a protocol error throws its message.</summary>
+        /// <summary>
+        /// Sends one DevTools command and waits for its answer; a protocol error throws its message. A page between two
+        /// documents answers "Not attached to an active page" for a moment: the command is sent again for up to 2 s.
+        /// </summary>
         JObject Call(string method, JObject parameters, string sessionId = null)
         {
-            JObject answer;
-            lock (sync)
+            for (int attempt = 0; ; attempt++)
             {
-                WebSocket ws = socket;
-                if (ws == null)
-                    throw new Exception("InternalBrowser connection is closed");
-                int id = ++lastId;
-                var message = new JObject { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new JObject() };
-                if (sessionId != null)
-                    message["sessionId"] = sessionId;
-                ws.Send(message.ToString(Formatting.None));
-                DateTime t0 = DateTime.Now;
-                while (!answers.TryGetValue(id, out answer))
+                JObject answer;
+                lock (sync)
                 {
-                    if (socket != ws)
+                    WebSocket ws = socket;
+                    if (ws == null)
                         throw new Exception("InternalBrowser connection is closed");
-                    if (!Monitor.Wait(sync, Math.Max(0, CommandTimeout - (int)DateTime.Now.Subtract(t0).TotalMilliseconds)))
-                        throw new Exception(method + " timeout");
+                    int id = ++lastId;
+                    var message = new JObject { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new JObject() };
+                    if (sessionId != null)
+                        message["sessionId"] = sessionId;
+                    ws.Send(message.ToString(Formatting.None));
+                    DateTime t0 = DateTime.Now;
+                    while (!answers.TryGetValue(id, out answer))
+                    {
+                        if (socket != ws)
+                            throw new Exception("InternalBrowser connection is closed");
+                        if (!Monitor.Wait(sync, Math.Max(0, CommandTimeout - (int)DateTime.Now.Subtract(t0).TotalMilliseconds)))
+                            throw new Exception(method + " timeout");
+                    }
+                    answers.Remove(id);
                 }
-                answers.Remove(id);
+                if (answer["error"] == null)
+                    return (JObject)answer["result"];
+                if ((string)answer["error"]["message"] != "Not attached to an active page" || attempt == 20)
+                    throw new Exception(method + ": " + answer["error"]["message"]);
+                Thread.Sleep(100);
             }
-            if (answer["error"] != null)
-                throw new Exception(method + ": " + answer["error"]["message"]);
-            return (JObject)answer["result"];
         }
 
         void OnMessage(object sender, MessageEventArgs e)

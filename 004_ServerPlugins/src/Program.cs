@@ -16,6 +16,8 @@ namespace ServerPlugins
             int port = int.Parse(ConfigurationManager.AppSettings["port"]);
             DeputyServer.Start(port);
             Console.WriteLine("Deputy listening on ws://127.0.0.1:{0}/Recorder and /Explorer", port);
+            // The stand-in desktop (stubs/Win32) is drawn under Xvfb from the start.
+            DesktopView.Show();
             Application.Run();
         }
     }

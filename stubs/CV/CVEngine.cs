@@ -22,6 +22,7 @@ public static class CVEngine
     public const int OK = 0, NoElement = 1, NotFound = 2, BadTarget = 3;
 
     private const int MinSide = 10;             // smaller regions are strokes of text, not elements
+    private const int Edge = 2;                 // a region this near the image's edge is the window's own
     private const double MinSizeMatch = 0.8;    // a match has nearly the recorded size
 
     public static string CacheFolder { get; private set; }
@@ -66,6 +67,8 @@ public static class CVEngine
         var boxes = FindBoxes(bgra, width, height);
         var found = boxes.Select(r => new CVElement { Rect = r, Type = Guess(r, boxes.Where(o => o != r && r.Contains(o)).ToList()) })
                          .OrderBy(e => e.Rect.Top).ThenBy(e => e.Rect.Left).ToList();
+        // The box of a check box and the button of a combo box are parts of those, not elements.
+        found.RemoveAll(e => found.Any(o => o != e && (o.Type == "checkbox" || o.Type == "combobox") && o.Rect.Contains(e.Rect)));
         if (cacheFile != null)
             File.WriteAllLines(cacheFile, found.Select(e => $"{e.Type} {e.Rect.X} {e.Rect.Y} {e.Rect.Width} {e.Rect.Height}"));
         return found;
@@ -119,7 +122,7 @@ public static class CVEngine
 
     private static double Ratio(int a, int b) => a <= 0 || b <= 0 ? 0 : (double)Math.Min(a, b) / Math.Max(a, b);
 
-    /// <summary>Bounding rects of the connected one-colour regions that are box-shaped and do not touch the image's edge.</summary>
+    /// <summary>Bounding rects of the connected one-colour regions that are box-shaped and keep off the image's edge.</summary>
     private static List<Rectangle> FindBoxes(byte[] bgra, int width, int height)
     {
         int n = width * height, id = 0;
@@ -152,7 +155,7 @@ public static class CVEngine
                 }
             }
             int w = r - l + 1, h = b - t + 1;
-            if (l == 0 || t == 0 || r == width - 1 || b == height - 1 || w < MinSide || h < MinSide)
+            if (l <= Edge || t <= Edge || r >= width - 1 - Edge || b >= height - 1 - Edge || w < MinSide || h < MinSide)
                 continue;
             // Box-shaped: the region runs along each side of its bounding rect (a frame or a fill).
             if (Covers(label, id, l, t, 1, width, w) && Covers(label, id, l, b, 1, width, w) &&
@@ -184,8 +187,12 @@ public static class CVEngine
     /// <summary>The element type a box's shape suggests, from its size and the boxes inside it.</summary>
     private static string Guess(Rectangle r, List<Rectangle> inner)
     {
-        if (r.Width <= 24 && Math.Abs(r.Width - r.Height) <= 3)
+        if (r.Width <= 24 && Math.Abs(r.Width - r.Height) <= 4)
             return "checkbox";
+        // A one-line box with a small square in it: a check box (square on the left) or a combo box (on the right).
+        var mark = inner.FirstOrDefault(o => o.Width <= 24 && Math.Abs(o.Width - o.Height) <= 4);
+        if (!mark.IsEmpty && r.Height <= 40)
+            return mark.Left - r.Left < r.Right - mark.Right ? "checkbox" : "combobox";
         int columns = Spread(inner.Select(o => o.Left)), rows = Spread(inner.Select(o => o.Top));
         if (columns >= 2 && rows >= 2)
             return "table";
@@ -193,9 +200,6 @@ public static class CVEngine
             return "list";
         if (columns >= 2)
             return "row";
-        var mark = inner.FirstOrDefault(o => o.Width <= 24 && Math.Abs(o.Width - o.Height) <= 3);
-        if (!mark.IsEmpty)
-            return mark.Left - r.Left < r.Right - mark.Right ? "checkbox" : "combobox";
         if (r.Height > 40)
             return "text";
         return r.Width <= 4 * r.Height ? "button" : "edit";
@@ -204,10 +208,10 @@ public static class CVEngine
     /// <summary>How many groups the values form, values within 4 of each other being one group.</summary>
     private static int Spread(IEnumerable<int> values)
     {
-        int groups = 0, last = int.MinValue;
+        int groups = 0, last = 0;
         foreach (int v in values.OrderBy(v => v))
         {
-            if (v - last > 4)
+            if (groups == 0 || v - last > 4)
                 groups++;
             last = v;
         }

@@ -75,7 +75,32 @@ public static class DesktopView
             if (show != f.Visible) f.Visible = show;
             if (show) f.Refresh();
         }
+        // The X input focus follows the model's focus onto its window's form, so that keys sent to the focused
+        // X window (SendKeys) reach the model through the form.
+        ModelWindow root = DesktopModel.Root(DesktopModel.FocusWindow);
+        WindowForm focus = _forms.FirstOrDefault(f => f.W == root && f.Visible);
+        if (focus != null && focus != _xFocus)
+        {
+            _xFocus = focus;
+            Type x11 = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            object display = x11?.GetField("DisplayHandle", flags)?.GetValue(null), xlib = x11?.GetField("XlibLock", flags)?.GetValue(null);
+            if (display is IntPtr d && d != IntPtr.Zero && xlib != null)
+                lock (xlib)
+                {
+                    XSetInputFocus(d, focus.Handle, 1 /*RevertToPointerRoot*/, IntPtr.Zero);
+                    XFlush(d);
+                }
+        }
     }
+
+    private static WindowForm _xFocus;
+
+    [System.Runtime.InteropServices.DllImport("libX11")]
+    private static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
+
+    [System.Runtime.InteropServices.DllImport("libX11")]
+    private static extern int XFlush(IntPtr display);
 
     /// <summary>Repaints on the forms' thread and waits (up to 1 s) for it, so a capture right after a change sees it.</summary>
     private static void OnChanged()
@@ -103,6 +128,22 @@ public static class DesktopView
         }
 
         protected override bool ShowWithoutActivation => true;
+
+        /// <summary>Keys that reach the form (SendKeys, a person typing) go to the model's focused text.</summary>
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            DesktopModel.Log($"form key {e.KeyData} down");
+            DesktopModel.EditKey((int)e.KeyCode, e.Shift);
+            DesktopModel.RaiseChanged();
+        }
+
+        protected override void OnKeyPress(KeyPressEventArgs e)
+        {
+            char c = e.KeyChar;
+            if (DesktopModel.FocusWindow == null || c < ' ' && c != '\b' && c != '\r' && c != '\t') return;
+            DesktopModel.Type(DesktopModel.FocusWindow, DesktopModel.FocusElement, c);
+            DesktopModel.RaiseChanged();
+        }
 
         protected override void OnPaint(PaintEventArgs e)
         {

@@ -237,7 +237,6 @@ public static class User32
         if (vk >= 0x30 && vk <= 0x39) return shift ? Shifted[vk - 0x30] : (char)vk;
         int i = Array.IndexOf(OemVk, vk);
         if (i >= 0) return shift ? OemShifted[i] : Oem[i];
-        if (vk >= 0x60 && vk <= 0x69) return (char)('0' + vk - 0x60);   // numeric keypad
         switch (vk)
         {
             case 0x20: return ' ';
@@ -248,38 +247,23 @@ public static class User32
         return '\0';
     }
 
-    // Set 1 scan codes of the US layout, by virtual key (0: none).
-    private static readonly int[] ScanCodes = BuildScanCodes();
+    // Set 1 scan codes of the US layout: the keys of each row from its first code; then single keys as "vk:scan".
+    private static readonly int[] ScanCodes = new int[256];
 
-    private static int[] BuildScanCodes()
+    static User32()
     {
-        var t = new int[256];
-        string rows = "1234567890|QWERTYUIOP|ASDFGHJKL|ZXCVBNM";
-        int[] starts = { 0x02, 0x10, 0x1E, 0x2C };
-        string[] r = rows.Split('|');
-        for (int i = 0; i < r.Length; i++)
-            for (int j = 0; j < r[i].Length; j++)
-                t[r[i][j]] = starts[i] + j;
-        int[] vks = { 0x08, 0x09, 0x0D, 0x10, 0x11, 0x12, 0x14, 0x1B, 0x20, 0x25, 0x26, 0x27, 0x28, 0x2E, 0x24, 0x23, 0x5B,
-                      0xBA, 0xBB, 0xBC, 0xBD, 0xBE, 0xBF, 0xC0, 0xDB, 0xDC, 0xDD, 0xDE };
-        int[] scs = { 0x0E, 0x0F, 0x1C, 0x2A, 0x1D, 0x38, 0x3A, 0x01, 0x39, 0x4B, 0x48, 0x4D, 0x50, 0x53, 0x47, 0x4F, 0x5B,
-                      0x27, 0x0D, 0x33, 0x0C, 0x34, 0x35, 0x29, 0x1A, 0x2B, 0x1B, 0x28 };
-        for (int i = 0; i < vks.Length; i++) t[vks[i]] = scs[i];
-        for (int f = 0; f < 10; f++) t[0x70 + f] = 0x3B + f;   // F1..F10
-        return t;
+        string[] rows = { "1234567890", "QWERTYUIOP", "ASDFGHJKL", "ZXCVBNM" };
+        int[] first = { 0x02, 0x10, 0x1E, 0x2C };
+        for (int i = 0; i < rows.Length; i++)
+            for (int j = 0; j < rows[i].Length; j++)
+                ScanCodes[rows[i][j]] = first[i] + j;
+        foreach (string pair in ("08:0E 09:0F 0D:1C 10:2A 11:1D 12:38 14:3A 1B:01 20:39 25:4B 26:48 27:4D 28:50 2E:53 24:47 23:4F " +
+                                 "5B:5B BA:27 BB:0D BC:33 BD:0C BE:34 BF:35 C0:29 DB:1A DC:2B DD:1B DE:28").Split(' '))
+            ScanCodes[Convert.ToInt32(pair.Substring(0, 2), 16)] = Convert.ToInt32(pair.Substring(3), 16);
     }
 
-    /// <summary>uMapType 0: virtual key to scan code; 1: scan code to virtual key; 2: virtual key to its unshifted character.</summary>
-    public static uint MapVirtualKey(int uCode, int uMapType)
-    {
-        switch (uMapType)
-        {
-            case 0: return uCode >= 0 && uCode < 256 ? (uint)ScanCodes[uCode] : 0;
-            case 1: return uCode == 0 ? 0 : (uint)Math.Max(0, Array.IndexOf(ScanCodes, uCode));
-            case 2: { char c = CharOf(uCode, false); return c >= 'a' && c <= 'z' ? (uint)char.ToUpper(c) : c; }
-        }
-        return 0;
-    }
+    /// <summary>uMapType 0 (the only one called): virtual key to scan code.</summary>
+    public static uint MapVirtualKey(int uCode, int uMapType) => uMapType == 0 && uCode >= 0 && uCode < 256 ? (uint)ScanCodes[uCode] : 0;
 
     // ---- input applied to the model ----
     private static readonly bool[] _keyDown = new bool[256];
