@@ -47,7 +47,7 @@ namespace ServerPlugins
 
         /// <summary>
         /// Detects the elements of the window that target names, on its pixels on the screen. uiConfig
-        /// names the engine's configuration (the stand-in has one) and post is left to the engine.
+        /// and post are the engine's settings, of which the stand-in has none.
         /// </summary>
         public static int GetCvUiElements_(string uiConfig, JObject target, JObject post)
         {
@@ -70,6 +70,7 @@ namespace ServerPlugins
                 return (int)ErrorCode.NO_ELEMENT;
             WindowPath = target["wnd"];
             WindowRect = new Rectangle(r.left, r.top, r.Width, r.Height);
+            Capture?.Dispose();
             Capture = bmp;
             Elements = found;
             return (int)ErrorCode.SUCCESS;
