@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using ServerPlugins;
 using WpfGui;
@@ -149,18 +150,18 @@ public class CVTests
             // A large image never seen before keeps the engine detecting for a while.
             string big = Path.Combine(Path.GetTempPath(), "cv-test-" + Guid.NewGuid() + ".png");
             var random = new Random();
-            using (var b = new Bitmap(2400, 2400))
+            using (var b = new Bitmap(3000, 3000))
             {
                 using (Graphics g = Graphics.FromImage(b))
                 {
                     g.Clear(Color.White);
                     for (int i = 0; i < 400; i++)
-                        g.FillRectangle(Brushes.SteelBlue, random.Next(2300), random.Next(2300), 10 + random.Next(90), 10 + random.Next(90));
+                        g.FillRectangle(Brushes.SteelBlue, random.Next(2900), random.Next(2900), 10 + random.Next(90), 10 + random.Next(90));
                 }
                 b.Save(big, ImageFormat.Png);
             }
             c.Send(Request("CVDetect", 46, "default", PickSelector(), new JObject(), big));
-            DeputyTests.WaitFor(() => CVPorts.Detecting);
+            Assert.True(SpinWait.SpinUntil(() => CVPorts.Detecting, 15000));
             c.Send(Request("CVRecordObject", 47, "default", Inventory, new JObject()));
             var answers = new[] { c.Receive(), c.Receive() };
             Assert.Equal("cv,DeputyBusy", (string)answers.Single(x => (int)x["ReqId"] == 47)["ErrorString"]);
