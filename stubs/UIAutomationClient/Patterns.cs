@@ -239,37 +239,12 @@ namespace System.Windows.Automation.Text
                 int s = Math.Max(_start, lineStart), e = Math.Min(_end, lineEnd);
                 if (s < e)
                 {
-                    Rectangle r = PieceRect(_pattern.Element.Element.Rect, i, lines[i], s - lineStart, e - lineStart);
+                    Rectangle r = DesktopView.TextRect(_pattern.Element.Element.Rect, i, lines[i], s - lineStart, e - lineStart);
                     rects.Add(new Rect(r.X, r.Y, r.Width, r.Height));
                 }
                 lineStart = lineEnd + 1;
             }
             return rects.ToArray();
-        }
-
-        // Laid out as the desktop draws a text element (DesktopView): from 4,4 inside its rect, a line per
-        // '\n', in DejaVu Sans 12 px measured typographically.
-        private static readonly Font TextFont = new Font("DejaVu Sans", 12f, FontStyle.Regular, GraphicsUnit.Pixel);
-        private static readonly Graphics Measure = Graphics.FromImage(new Bitmap(1, 1));
-        private static readonly StringFormat Format = MakeFormat();
-
-        private static StringFormat MakeFormat()
-        {
-            var f = (StringFormat)StringFormat.GenericTypographic.Clone();
-            f.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.NoWrap;
-            return f;
-        }
-
-        private static float Width(string s)
-        {
-            lock (Measure) return s.Length == 0 ? 0 : Measure.MeasureString(s, TextFont, PointF.Empty, Format).Width;
-        }
-
-        private static Rectangle PieceRect(Rectangle box, int line, string text, int from, int to)
-        {
-            int lineHeight = (int)Math.Ceiling(TextFont.GetHeight());
-            float x0 = Width(text.Substring(0, from)), x1 = Width(text.Substring(0, to));
-            return new Rectangle(box.X + 4 + (int)x0, box.Y + 4 + line * lineHeight, (int)Math.Ceiling(x1 - x0), lineHeight);
         }
     }
 }

@@ -312,6 +312,13 @@ public static class DesktopView
         lock (Measure) return s.Length == 0 ? 0 : Measure.MeasureString(s, TextFont, PointF.Empty, Format).Width;
     }
 
+    /// <summary>Screen rect of text[from..to) on line `line` of a text element drawn in box (from 4,4 inside it).</summary>
+    public static Rectangle TextRect(Rectangle box, int line, string text, int from, int to)
+    {
+        float x0 = Width(text.Substring(0, from)), x1 = Width(text.Substring(0, to));
+        return new Rectangle(box.X + 4 + (int)x0, box.Y + 4 + line * LineHeight, (int)Math.Ceiling(x1 - x0), LineHeight);
+    }
+
     /// <summary>The words of a piece's text, line by line, each with its screen rect.</summary>
     internal static List<List<(string text, Rectangle rect)>> Words(Piece p)
     {

@@ -192,7 +192,7 @@ internal class AccNode : IAccessible
         return n.W == null ? "Desktop" : n.W.Title;
     }
 
-    public void set_accName(object childId, string newName) => throw new NotImplementedException();
+    public void set_accName(object childId, string newName) => throw new NotSupportedException();
 
     public string get_accValue(object childId)
     {
@@ -215,7 +215,7 @@ internal class AccNode : IAccessible
             if (n.E != null) n.E.Value = newValue;
             else if (n.W?.Class == "Edit") n.W.Text = newValue;
             else if (n.W?.Class == "ComboBox") n.W.SelectedIndex = n.W.Items.IndexOf(newValue);
-            else throw new NotImplementedException();
+            else throw new NotSupportedException();
         }
         DesktopModel.Log("set value \"" + newValue + "\" of " + DesktopModel.Describe(n.Win, n.E));
         DesktopModel.RaiseChanged();
