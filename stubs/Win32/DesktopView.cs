@@ -73,7 +73,10 @@ public static class DesktopView
             bool show = DesktopModel.IsVisible(f.W) && DesktopModel.IsListed(f.W);
             if (show && f.Bounds != f.W.Rect) f.Bounds = f.W.Rect;
             if (show != f.Visible) f.Visible = show;
-            if (show) f.Refresh();
+            // Painted straight away rather than invalidated: under Mono another thread's message pump (SendKeys,
+            // DoEvents) may be adding to the forms' invalid areas at the same time.
+            if (show)
+                using (Graphics g = f.CreateGraphics()) f.Draw(g);
         }
         // The X input focus follows the model's focus onto its window's form, so that keys sent to the focused
         // X window (SendKeys) reach the model through the form.
@@ -145,9 +148,10 @@ public static class DesktopView
             DesktopModel.RaiseChanged();
         }
 
-        protected override void OnPaint(PaintEventArgs e)
+        protected override void OnPaint(PaintEventArgs e) => Draw(e.Graphics);
+
+        public void Draw(Graphics g)
         {
-            Graphics g = e.Graphics;
             g.TranslateTransform(-W.Rect.X, -W.Rect.Y);
             foreach (Piece p in Scene(W))
             {
