@@ -106,7 +106,10 @@ public class CVTests
     [Fact]
     public void CVInitEnvGivesTheEngineItsCacheFolder()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "cv-cache-" + Guid.NewGuid());
+        // In the output folder, so one run's cache is all it holds and runs of other builds do not meet it.
+        string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cv-cache");
+        if (Directory.Exists(folder))
+            Directory.Delete(folder, true);
         using (var c = new DeputyTests.Client("Recorder"))
         {
             Assert.Equal(new JObject { ["ReqId"] = 40, ["Method"] = "CVInitEnv", ["Status"] = 0 }, c.Ask(Request("CVInitEnv", 40, folder)));
@@ -135,6 +138,8 @@ public class CVTests
             JObject miss = c.Ask(Request("CVDetect", 43, "default", selector, new JObject(), orderForm));
             Assert.Equal(1, (int)miss["Status"]);
             Assert.Equal("cv,TargetNotFound", (string)miss["ErrorString"]);
+            File.Delete(window);
+            File.Delete(orderForm);
         }
     }
 
@@ -166,6 +171,7 @@ public class CVTests
             var answers = new[] { c.Receive(), c.Receive() };
             Assert.Equal("cv,DeputyBusy", (string)answers.Single(x => (int)x["ReqId"] == 47)["ErrorString"]);
             Assert.Equal(0, Deputy.RecordStatus);
+            File.Delete(big);
         }
     }
 

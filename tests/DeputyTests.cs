@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using ServerPlugins;
 using WebSocketSharp;
@@ -17,16 +18,31 @@ using Xunit;
 [Collection("Deputy")]
 public class DeputyTests
 {
+    static int _port;
     internal static readonly DeputyServer Deputy = StartDeputy();
 
+    /// <summary>The deputy in this process, its message loop on a background STA thread as Program runs it.</summary>
     static DeputyServer StartDeputy()
     {
         Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        int port = _port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return DeputyServer.StartInBackground(port);
+
+        // The thread reads only locals: a static of this class would wait for this initializer to end.
+        DeputyServer deputy = null;
+        var started = new ManualResetEvent(false);
+        var thread = new Thread(() =>
+        {
+            deputy = DeputyServer.Start(port);
+            started.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        started.WaitOne();
+        return deputy;
     }
 
     internal sealed class Client : IDisposable
@@ -36,7 +52,7 @@ public class DeputyTests
 
         public Client(string service)
         {
-            _ws = new WebSocket($"ws://127.0.0.1:{Deputy.Port}/{service}");
+            _ws = new WebSocket($"ws://127.0.0.1:{_port}/{service}");
             _ws.OnMessage += (s, e) => _answers.Add(JObject.Parse(e.Data));
             _ws.Connect();
         }
@@ -151,7 +167,7 @@ public class DeputyTests
     [Fact]
     public void StepRecordImageSavesThePixelsOfTheElement()
     {
-        string path = Path.Combine(Path.GetTempPath(), "deputy-test", "ok.png");
+        string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "captures", "ok.png");
         File.Delete(path);
         using (var c = new Client("Recorder"))
         {

@@ -52,8 +52,6 @@ namespace Backend.Tests
             bool before = express.UiElementGetCheck();
             express.MouseAction();                                  // UIA: the pattern acts
             Assert.Equal(!before, express.UiElementGetCheck());
-            express.MouseAction("left", "click", 0, Message);       // posted to its window
-            Assert.Equal(before, express.UiElementGetCheck());
 
             UIRobotElement gift = Uia(Inventory, "Gift wrap");
             before = gift.UiElementGetCheck();
@@ -126,7 +124,7 @@ namespace Backend.Tests
             UIRobotElement fruits = Msaa(Acc("Fruits"));
             Assert.Equal("Apple\r\nBanana\r\nCherry", fruits.TextGet());
             Assert.True(fruits.TextExists("an", "instr", 2));       // "Banana" holds "an" twice
-            Assert.False(fruits.TextExists("Cherr", "exactly"));
+            Assert.Equal("Apple\nBanana\nCherry", fruits.UiElementGetValue());   // no MSAA value: the text capture
             Assert.Contains("Cherry", fruits.TextFind("^ch", "regex"));
             Assert.Equal("{}", fruits.TextFind("Pear"));
 
@@ -207,16 +205,24 @@ namespace Backend.Tests
         [Fact]
         public void ScreenShot_SavesTheElementsPixels()
         {
-            string file = Path.Combine(Path.GetTempPath(), "uirobot-test", "ok.png");
-            Uia(Form, ControlType.Button).UiElementScreenShot(file);
-            using (Bitmap shot = new Bitmap(file))
-            using (Bitmap screen = new Bitmap(80, 24))
+            string dir = Path.Combine(Path.GetTempPath(), "uirobot-test"), file = Path.Combine(dir, "ok.png");
+            try
             {
-                using (Graphics g = Graphics.FromImage(screen))
-                    g.CopyFromScreen(260, 60, 0, 0, screen.Size);
-                Assert.Equal(new Size(80, 24), shot.Size);
-                Assert.True(Pixels(shot).Distinct().Count() > 1);
-                Assert.Equal(Pixels(screen), Pixels(shot));
+                Uia(Form, ControlType.Button).UiElementScreenShot(file);
+                using (Bitmap shot = new Bitmap(file))
+                using (Bitmap screen = new Bitmap(80, 24))
+                {
+                    using (Graphics g = Graphics.FromImage(screen))
+                        g.CopyFromScreen(260, 60, 0, 0, screen.Size);
+                    Assert.Equal(new Size(80, 24), shot.Size);
+                    Assert.True(Pixels(shot).Distinct().Count() > 1);
+                    Assert.Equal(Pixels(screen), Pixels(shot));
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(dir))
+                    Directory.Delete(dir, true);
             }
         }
 

@@ -29,7 +29,7 @@ public class WindowDescription
             aaname = acc?.Name ?? "";
 
         if (full)
-            index = DesktopUtils.FindChildren(User32.GetParent(hWnd), cls, string.IsNullOrEmpty(title) ? null : title).IndexOf(hWnd);
+            index = DesktopUtils.FindChildren(User32.GetParent(hWnd), cls, title).IndexOf(hWnd);
     }
 }
 

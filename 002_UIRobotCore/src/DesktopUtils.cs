@@ -15,9 +15,7 @@ using UIRobotCore;
 /// </summary>
 public static class DesktopUtils
 {
-    private const int ROLE_SYSTEM_LIST = 33;
     private const int ROLE_SYSTEM_LISTITEM = 34;
-    private const int ROLE_SYSTEM_COMBOBOX = 46;
     private const int SELFLAG_TAKEFOCUS = 0x1;
     private const int SELFLAG_TAKESELECTION = 0x2;
     private const int SELFLAG_ADDSELECTION = 0x8;
@@ -34,7 +32,7 @@ public static class DesktopUtils
         "CLOCK", "SPLITBUTTON", "IPADDRESS", "OUTLINEBUTTON",
     };
 
-    /// <summary>Direct child windows of a class ("*": any) and title (null: any); the desktop (or zero) gives the top-level windows.</summary>
+    /// <summary>Direct child windows of a class ("*": any) and title; the desktop (or zero) gives the top-level windows.</summary>
     public static List<IntPtr> FindChildren(IntPtr hWndParent, string className = "*", string title = null)
     {
         List<IntPtr> found = new List<IntPtr>();
@@ -81,7 +79,7 @@ public static class DesktopUtils
             if (sb.ToString() != className)
                 return false;
         }
-        return title == null || AutomationElement.FromHandle(hWnd).Current.Name == title;
+        return Like(AutomationElement.FromHandle(hWnd).Current.Name, title);
     }
 
     /// <summary>True when no other of the windows has that MSAA name.</summary>
@@ -114,7 +112,7 @@ public static class DesktopUtils
             SystemAccessibleObject parent = cur.Parent;
             ControlDescription desc = new ControlDescription { role = cur.Role, autoId = "", name = cur.Name };
             if (parent != null)
-                desc.index = IndexAmong(parent, cur, desc.role, desc.autoId, desc.name, null);
+                desc.index = IndexAmong(parent, cur, desc.role, desc.name, null);
             list.Add(desc);
             if (parent == null || parent.Window != hWnd)
                 break;
@@ -190,7 +188,7 @@ public static class DesktopUtils
     public static void AAElementFindByIdWapper(IntPtr hWnd, IAccessible parent, object role, string autoId, string name, string text, int index,
         out IAccessible acc, out object child, out int accX, out int accY, out int accWidth, out int accHeight)
     {
-        SystemAccessibleObject found = Matches(Container(hWnd, parent), role, autoId, name, text).ElementAtOrDefault(index);
+        SystemAccessibleObject found = Matches(Container(hWnd, parent), role, name, text).ElementAtOrDefault(index);
         Output(found, out acc, out child, out accX, out accY, out accWidth, out accHeight);
     }
 
@@ -204,14 +202,14 @@ public static class DesktopUtils
         name = obj.Name;
         text = obj.Value;
         SystemAccessibleObject container = parent != null ? new SystemAccessibleObject(parent, 0) : obj.Parent;
-        index = container == null ? 0 : IndexAmong(container, obj, role, autoId, name, null);
+        index = container == null ? 0 : IndexAmong(container, obj, role, name, null);
     }
 
     /// <summary>Index of the object among parent's (null: hWnd's client object) children that match, or -1.</summary>
     public static void AAElementGetIndexWapper(IntPtr hWnd, IAccessible parent, IAccessible acc, int childId,
         object role, string autoId, string name, string text, out int index)
     {
-        index = IndexAmong(Container(hWnd, parent), new SystemAccessibleObject(acc, childId), role, autoId, name, text);
+        index = IndexAmong(Container(hWnd, parent), new SystemAccessibleObject(acc, childId), role, name, text);
     }
 
     /// <summary>Names of the list items of a list or combo box, or of the list that holds an item, as a JSON array.</summary>
@@ -246,8 +244,11 @@ public static class DesktopUtils
     public static void AAElementGetText2Wapper(IntPtr hWnd, IAccessible acc, int childId, out string text)
     {
         System.Drawing.Rectangle r = new SystemAccessibleObject(acc, childId).Location;
-        List<StringWithLocation[]> lines = GetWordObject.Instance.GetRectStringLocationRemote(hWnd, r.X, r.Y, r.Width, r.Height);
-        text = string.Join("\n", lines.Select(l => string.Concat(l.Select(p => p.str))));
+        User32.RECT wr = new User32.RECT();
+        User32.GetWindowRect(hWnd, ref wr);
+        List<StringWithLocation[]> lines = GetWordObject.Instance.GetRectStringLocationRemote(hWnd, r.X - wr.left, r.Y - wr.top, r.Width, r.Height);
+        // The capture's pieces are the words of a line.
+        text = string.Join("\n", lines.Select(l => string.Join(" ", l.Select(p => p.str))));
     }
 
     private static bool Like(string value, string wanted) => string.IsNullOrEmpty(wanted) || value == wanted;
@@ -258,20 +259,20 @@ public static class DesktopUtils
     }
 
     // The automation id is not compared: plain MSAA has none.
-    private static IEnumerable<SystemAccessibleObject> Matches(SystemAccessibleObject container, object role, string autoId, string name, string text)
+    private static IEnumerable<SystemAccessibleObject> Matches(SystemAccessibleObject container, object role, string name, string text)
     {
         string roleName = Role2String(role);
         return container.Children.Where(c => (role == null || Role2String(c.Role) == roleName) && Like(c.Name, name) && Like(c.Value, text));
     }
 
-    private static int IndexAmong(SystemAccessibleObject container, SystemAccessibleObject obj, object role, string autoId, string name, string text)
+    private static int IndexAmong(SystemAccessibleObject container, SystemAccessibleObject obj, object role, string name, string text)
     {
-        return Matches(container, role, autoId, name, text).ToList().FindIndex(c => c.QuickEquals(obj));
+        return Matches(container, role, name, text).ToList().FindIndex(c => c.QuickEquals(obj));
     }
 
     private static List<SystemAccessibleObject> ListItems(SystemAccessibleObject obj)
     {
-        if (obj.RoleIndex != ROLE_SYSTEM_LIST && obj.RoleIndex != ROLE_SYSTEM_COMBOBOX)
+        if (obj.RoleIndex != (int)Common.ControlType.List && obj.RoleIndex != (int)Common.ControlType.ComboBox)
             obj = obj.Parent;
         List<SystemAccessibleObject> items = new List<SystemAccessibleObject>();
         CollectItems(obj, items);

@@ -1,8 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime.InteropServices.ComTypes;
+using System.Linq;
 using Accessibility;
 
 public enum AccessibleObjectID : uint
@@ -87,38 +86,19 @@ public class SystemAccessibleObject : IDisposable
             object[] children = new object[_iacc.accChildCount];
             int obtained;
             Oleacc.AccessibleChildren(_iacc, 0, children.Length, children, out obtained);
-            List<SystemAccessibleObject> result = new List<SystemAccessibleObject>();
-            for (int i = 0; i < obtained; i++)
-                result.Add(Wrap(children[i]));
-            return result.ToArray();
+            return children.Take(obtained).Select(Wrap).ToArray();
         }
     }
 
-    /// <summary>accSelection: nothing, one child id, one object, or an enumeration of them.</summary>
+    /// <summary>accSelection as the oleacc stand-in gives it: nothing, one child (an id or an object), or an array of them.</summary>
     public SystemAccessibleObject[] SelectedObjects
     {
         get
         {
             object sel = _iacc.accSelection;
-            List<SystemAccessibleObject> result = new List<SystemAccessibleObject>();
-            if (sel is IEnumVARIANT)
-            {
-                IEnumVARIANT e = (IEnumVARIANT)sel;
-                object[] one = new object[1];
-                e.Reset();
-                while (e.Next(1, one, IntPtr.Zero) == 0)
-                    result.Add(Wrap(one[0]));
-            }
-            else if (sel is IEnumerable && !(sel is string))
-            {
-                foreach (object o in (IEnumerable)sel)
-                    result.Add(Wrap(o));
-            }
-            else if (sel != null)
-            {
-                result.Add(Wrap(sel));
-            }
-            return result.ToArray();
+            if (sel == null)
+                return new SystemAccessibleObject[0];
+            return (sel as object[] ?? new[] { sel }).Select(Wrap).ToArray();
         }
     }
 
@@ -165,8 +145,7 @@ public class SystemAccessibleObject : IDisposable
         return RoleIndex == obj.RoleIndex && Name == obj.Name && Location == obj.Location;
     }
 
-    public override bool Equals(object obj) => QuickEquals(obj as SystemAccessibleObject);
-
+    /// <summary>Equal for objects that QuickEquals matches, as DesktopObject's hash needs.</summary>
     public override int GetHashCode() => RoleIndex ^ Location.GetHashCode();
 
     public void DoDefaultAction()

@@ -82,6 +82,9 @@ namespace ServerPlugins
             return nodes.Where(n => n.Name == tagName && attrMap.Properties().All(p => n.GetAttributeValue(p.Name, null) == (string)p.Value));
         }
 
+        /// <summary>The node's rank among the nodes that the step matches; -1 when it does not match it.</summary>
+        internal static int IndexAmong(IEnumerable<HtmlNode> nodes, JToken step, HtmlNode node) => Find(nodes, step).ToList().IndexOf(node);
+
         /// <summary>The index-th element of the page that the "html" part's tagName and attrMap match.</summary>
         private HtmlNode FindElement(JToken html) => Find(_document.DocumentNode.Descendants(), html).ElementAtOrDefault((int)(html["index"] ?? 0));
 
@@ -102,7 +105,7 @@ namespace ServerPlugins
                 JObject html = new JObject();
                 html["tagName"] = _element.Name;
                 html["attrMap"] = AttrMap(_element);
-                html["index"] = Find(_document.DocumentNode.Descendants(), html).TakeWhile(n => n != _element).Count();
+                html["index"] = IndexAmong(_document.DocumentNode.Descendants(), html, _element);
                 html["url"] = IEDocument.Url(_currentHandle);
                 html["frames"] = new JArray();
                 html["css"] = string.Join(" > ", _element.AncestorsAndSelf().Where(n => n.NodeType == HtmlNodeType.Element).Reverse()
@@ -218,7 +221,7 @@ namespace ServerPlugins
         /// <summary>Writes into the "html" part the index that names this element among the elements its tagName and attrMap match; null when they don't match it.</summary>
         public override JObject RebuildSelector(JObject jSelector)
         {
-            int index = Find(_document.DocumentNode.Descendants(), jSelector["html"]).ToList().IndexOf(_element);
+            int index = IndexAmong(_document.DocumentNode.Descendants(), jSelector["html"], _element);
             if (index < 0)
                 return null;
             jSelector["html"]["index"] = index;

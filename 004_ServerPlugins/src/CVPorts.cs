@@ -65,9 +65,16 @@ namespace ServerPlugins
                 g.ReleaseHdc(hdc);
             }
             User32.ReleaseDC(hWnd, windowDC);
-            var found = Detect(bmp);
+            var data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            var pixels = new byte[data.Stride * bmp.Height];
+            Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+            bmp.UnlockBits(data);
+            var found = Detect(pixels, data.Stride / 4, bmp.Height, false);
             if (found.Count == 0)
+            {
+                bmp.Dispose();
                 return (int)ErrorCode.NO_ELEMENT;
+            }
             WindowPath = target["wnd"];
             WindowRect = new Rectangle(r.left, r.top, r.Width, r.Height);
             Capture?.Dispose();
@@ -87,21 +94,13 @@ namespace ServerPlugins
             if (cv == null)
                 return (int)ErrorCode.TARGET_INVALID;
             var anchor = cv["anchor"] as JObject;
-            Interlocked.Increment(ref _detecting);
-            try
-            {
-                var found = CVEngine.Detect(imgData, width, height, parentNeedUpdate);
-                Rectangle rect;
-                int ret = CVEngine.Locate(found, (string)cv["type"], ToRect(cv["rect"]),
-                    (string)anchor?["type"], anchor == null ? Rectangle.Empty : ToRect(anchor["rect"]), out rect, out match);
-                if (ret == CVEngine.OK)
-                    postObj.Merge(ToJson(rect));
-                return ret;
-            }
-            finally
-            {
-                Interlocked.Decrement(ref _detecting);
-            }
+            var found = Detect(imgData, width, height, parentNeedUpdate);
+            Rectangle rect;
+            int ret = CVEngine.Locate(found, (string)cv["type"], ToRect(cv["rect"]),
+                (string)anchor?["type"], anchor == null ? Rectangle.Empty : ToRect(anchor["rect"]), out rect, out match);
+            if (ret == CVEngine.OK)
+                postObj.Merge(ToJson(rect));
+            return ret;
         }
 
         public static string QueryErrorString(int code) =>
@@ -112,16 +111,13 @@ namespace ServerPlugins
 
         private static Rectangle ToRect(JToken t) => new Rectangle((int)t["x"], (int)t["y"], (int)t["width"], (int)t["height"]);
 
-        private static List<CVElement> Detect(Bitmap bmp)
+        // The engine's detection; Detecting is true while one runs.
+        private static List<CVElement> Detect(byte[] bgra, int width, int height, bool refresh)
         {
-            var data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-            var pixels = new byte[data.Stride * bmp.Height];
-            Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
-            bmp.UnlockBits(data);
             Interlocked.Increment(ref _detecting);
             try
             {
-                return CVEngine.Detect(pixels, data.Stride / 4, bmp.Height, false);
+                return CVEngine.Detect(bgra, width, height, refresh);
             }
             finally
             {

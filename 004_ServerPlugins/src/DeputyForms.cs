@@ -144,7 +144,5 @@ namespace ServerPlugins
             foreach (Form side in _sides)
                 side?.Hide();
         }
-
-        public bool Visible => _sides[0] != null && _sides[0].Visible;
     }
 }

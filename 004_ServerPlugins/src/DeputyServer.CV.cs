@@ -29,12 +29,6 @@ namespace ServerPlugins
         /// <summary>CVTips' OK (OnClick(0, 0, 0, 0)) in CV mode: fills the pending answer with the CV selector.</summary>
         internal void BuildCVRecord(RecordMessage msg)
         {
-            if (CVGUI.Selected < 0)
-            {
-                msg.result["Status"] = 1;
-                msg.result["ErrorString"] = "cv,NothingSelected";
-                return;
-            }
             JObject cv = CVPart(CVGUI.Selected);
             if (CVGUI.Bound >= 0)
                 cv["anchor"] = CVPart(CVGUI.Bound);
@@ -44,7 +38,6 @@ namespace ServerPlugins
                 ["cv"] = cv,
                 ["cv_engine_version"] = CVPorts.EngineVersion,
             };
-            msg.result["Status"] = 0;
         }
 
         /// <summary>The CV pick ends (answered or quit): hides CVGUI and CVTips.</summary>

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json;
@@ -34,8 +33,6 @@ namespace ServerPlugins
 
         public static DeputyServer Instance => _instance;
 
-        internal int Port { get; private set; }
-
         /// <summary>The screen's scale in percent (96 dpi is 100).</summary>
         public int CurrentDPIScale
         {
@@ -61,7 +58,7 @@ namespace ServerPlugins
         /// </summary>
         internal static DeputyServer Start(int port)
         {
-            var deputy = new DeputyServer { Port = port };
+            var deputy = new DeputyServer();
             deputy._loop = new Control();
             IntPtr handle = deputy._loop.Handle;   // BeginInvoke needs the handle, made on this thread
             deputy._mask = new RecordMask(deputy);
@@ -73,29 +70,6 @@ namespace ServerPlugins
             deputy._server.AddWebSocketService<WSExplorer>("/Explorer");
             deputy._server.Start();
             return deputy;
-        }
-
-        /// <summary>For tests: the same deputy in this process, its loop on a background STA thread.</summary>
-        internal static DeputyServer StartInBackground(int port)
-        {
-            lock (typeof(DeputyServer))
-            {
-                if (_instance != null)
-                    return _instance;
-
-                var started = new ManualResetEvent(false);
-                var thread = new Thread(() =>
-                {
-                    Start(port);
-                    started.Set();
-                    Application.Run();
-                });
-                thread.IsBackground = true;
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.Start();
-                started.WaitOne();
-                return _instance;
-            }
         }
 
         /// <summary>
@@ -254,9 +228,7 @@ namespace ServerPlugins
         private static RecordObject RecordObjectAt(int x, int y, int sx, int sy)
         {
             IntPtr hWnd = User32.WindowFromPhysicalPoint(x, y);
-            StringBuilder wclass = new StringBuilder(256);
-            User32.GetClassName(hWnd, wclass, 256);
-            if (wclass.ToString() == "Internet Explorer_Server")
+            if (PluginManager.WindowClass(hWnd) == "Internet Explorer_Server")
                 return new BrowserIEObject(x, y, sx, sy);
 
             int moduleIndex = PluginManager.MatchPluginModule(hWnd);
@@ -303,16 +275,7 @@ namespace ServerPlugins
         private void Finish(RecordMessage msg)
         {
             if (_threadType == 2)
-            {
-                try
-                {
-                    EndCVMode();
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine(e);
-                }
-            }
+                EndCVMode();
 
             List<OutputHandler> handlers;
             lock (_lock)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using HtmlAgilityPack;
 using Newtonsoft.Json.Linq;
 
@@ -19,9 +18,7 @@ namespace ServerPlugins
         private static BrowserIEObject PageElement(JObject selector)
         {
             IntPtr hWnd = MatchWindow(selector);
-            StringBuilder wclass = new StringBuilder(256);
-            User32.GetClassName(hWnd, wclass, 256);
-            if (hWnd == IntPtr.Zero || wclass.ToString() != "Internet Explorer_Server")
+            if (WindowClass(hWnd) != "Internet Explorer_Server")
                 throw new Exception("scrap,NotIEPage");
             return new BrowserIEObject(hWnd, selector);
         }
@@ -38,7 +35,7 @@ namespace ServerPlugins
         }
 
         private static int IndexAmongSiblings(HtmlNode node, JObject step) =>
-            BrowserIEObject.Find(BrowserIEObject.ChildElements(node.ParentNode), step).TakeWhile(n => n != node).Count();
+            BrowserIEObject.IndexAmong(BrowserIEObject.ChildElements(node.ParentNode), step, node);
 
         private static List<HtmlNode> PathFromRoot(HtmlNode node) => node.AncestorsAndSelf().Where(n => n.NodeType == HtmlNodeType.Element).Reverse().ToList();
 
@@ -59,7 +56,7 @@ namespace ServerPlugins
                 int k = 0;
                 while (k < p1.Count && k < p2.Count && p1[k] == p2[k])
                     k++;
-                if (k == 0 || k == p1.Count || k == p2.Count || p1.Count != p2.Count)
+                if (k == 0 || k == p1.Count || p1.Count != p2.Count || p1[k].Name != p2[k].Name)
                     throw new Exception("scrap,NoPattern");
 
                 JArray path = new JArray();
@@ -71,8 +68,6 @@ namespace ServerPlugins
                         throw new Exception("scrap,NoPattern");
                     path.Add(step);
                 }
-                if (p1[k].Name != p2[k].Name)
-                    throw new Exception("scrap,NoPattern");
 
                 msg.result["Root"] = RootSelector(s1, p1[k - 1]);
                 msg.result["Column"] = new JObject

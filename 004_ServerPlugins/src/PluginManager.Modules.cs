@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using com.talvenor.recorder.core;
 
 namespace ServerPlugins
@@ -34,9 +33,8 @@ namespace ServerPlugins
         /// <summary>Index in Modules of the module that serves the window, or -1.</summary>
         public static int MatchPluginModule(IntPtr hWnd)
         {
-            StringBuilder wclass = new StringBuilder(256);
-            User32.GetClassName(hWnd, wclass, 256);
-            return Modules.FindIndex(m => m.WindowClasses.Contains(wclass.ToString()));
+            string wclass = WindowClass(hWnd);
+            return Modules.FindIndex(m => m.WindowClasses.Contains(wclass));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Text;
 using Newtonsoft.Json.Linq;
 
 namespace ServerPlugins
@@ -25,17 +26,20 @@ namespace ServerPlugins
             foreach (JObject node in wndArr)
             {
                 var candidates = DesktopUtils.FindChildren(parent, (string)node["cls"] ?? "*", (string)node["title"]);
-                if (node["idx"] != null)
-                {
-                    int idx = (int)node["idx"];
-                    candidates = idx >= 0 && idx < candidates.Count ? candidates.GetRange(idx, 1) : candidates.GetRange(0, 0);
-                }
-
-                parent = candidates.Find(h => WindowMatches(h, node));
-                if (parent == IntPtr.Zero)
+                int idx = (int)(node["idx"] ?? 0);
+                if (idx >= candidates.Count || !WindowMatches(candidates[idx], node))
                     return IntPtr.Zero;
+                parent = candidates[idx];
             }
             return parent;
+        }
+
+        /// <summary>The window's class name; "" for no window.</summary>
+        internal static string WindowClass(IntPtr hWnd)
+        {
+            StringBuilder wclass = new StringBuilder(256);
+            User32.GetClassName(hWnd, wclass, 256);
+            return wclass.ToString();
         }
 
         private static bool WindowMatches(IntPtr hWnd, JObject node)
