@@ -32,6 +32,7 @@ namespace Examples
             string site = Serve();
             string one = site + "one.html", two = site + "two.html";
             string spec = "[{\"html\":{\"tagName\":\"p\",\"attrMap\":{\"class\":\"big\"},\"index\":1}},{\"html\":{\"tagName\":\"p\",\"attrMap\":{\"id\":\"none\"},\"index\":0}}]";
+            string second = "[{\"html\":{\"tagName\":\"div\",\"attrMap\":{\"id\":\"second\"},\"index\":0}}]";
             string dir = Path.Combine(Path.GetTempPath(), "browser-example");
             Directory.CreateDirectory(dir);
 
@@ -44,11 +45,11 @@ namespace Examples
             Show("GetTitle", () => InternalBrowserControl.GetTitle(null));
             Show("GetHTML", () => InternalBrowserControl.GetHTML(null));
             Show("GoURL two.html, no wait", () => InternalBrowserControl.GoURL(two, false, null, 10000, null));
-            Show("WaitPage", () => InternalBrowserControl.WaitPage(null, 10000, null));
+            Show("WaitPage", () => InternalBrowserControl.WaitPage(second, 10000, null));
             Show("GetTitle", () => InternalBrowserControl.GetTitle(null));
             Show("GoBack", () => { InternalBrowserControl.GoBack(null); return InternalBrowserControl.WaitPage("[{\"html\":{\"tagName\":\"p\",\"attrMap\":{},\"index\":0}}]", 10000, null); });
             Show("GetTitle", () => InternalBrowserControl.GetTitle(null));
-            Show("GoForward", () => { InternalBrowserControl.GoForward(null); return InternalBrowserControl.WaitPage("[{\"html\":{\"tagName\":\"div\",\"attrMap\":{\"id\":\"second\"},\"index\":0}}]", 10000, null); });
+            Show("GoForward", () => { InternalBrowserControl.GoForward(null); return InternalBrowserControl.WaitPage(second, 10000, null); });
             Show("GetTitle", () => InternalBrowserControl.GetTitle(null));
             Show("Refresh", () => { InternalBrowserControl.Refresh(null); return "done"; });
             Show("Stop", () => { InternalBrowserControl.Stop(null); return "done"; });
@@ -73,7 +74,7 @@ namespace Examples
             // A second tab, opened as a user would (DevTools' /json/new on the port the browser is started with).
             string devTools = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("ELTAREN_BROWSER_PORT") ?? "9222") + "/";
             Show("Open a second tab", () => JObject.Parse(new WebClient().UploadString(devTools + "json/new?" + two, "PUT", ""))["url"]);
-            Show("WaitPage", () => InternalBrowserControl.WaitPage("[{\"html\":{\"tagName\":\"div\",\"attrMap\":{\"id\":\"second\"},\"index\":0}}]", 10000, null));
+            Show("WaitPage", () => InternalBrowserControl.WaitPage(second, 10000, null));
             Show("GetTitle", () => InternalBrowserControl.GetTitle(null));
             Show("SwitchTab by title Page One", () => InternalBrowserControl.SwitchTab("title", "Page One", null));
             Show("GetTitle", () => InternalBrowserControl.GetTitle(null));

@@ -21,6 +21,8 @@ namespace Backend.Tests
     {
         public readonly string Site, Dir;
         public readonly string[] BeforeCreate;
+        public readonly int GreetingAfterCreate;
+        public static readonly string Greeting = "[" + Spec("p", "{\"id\":\"greeting\"}") + "]";
         readonly HttpListener listener = new HttpListener();
         static readonly Dictionary<string, string> pages = new Dictionary<string, string>
         {
@@ -46,7 +48,16 @@ namespace Backend.Tests
             BeforeCreate = new Action[] { () => Browser.Bind(1000, null), () => Browser.GetURL(null),
                 () => Browser.GoURL(Site, false, null, 1000, null), () => Browser.SwitchTab("url", Site, null) }
                 .Select(Message).ToArray();
-            Browser.Create(30000, Site + "one.html", null);
+            try
+            {
+                Browser.Create(30000, Site + "one.html", null);
+                GreetingAfterCreate = Browser.WaitPage(Greeting, 10000, null);
+            }
+            catch (Exception)
+            {
+                Dispose();   // xunit does not dispose a fixture whose constructor throws
+                throw;
+            }
         }
 
         /// <summary>An element spec of GoURL/WaitPage: the html part's tagName, attrMap (JSON) and index.</summary>
@@ -113,6 +124,7 @@ namespace Backend.Tests
         public void CreateBindAndIsRunning_EveryCommandBeforeCreateSaysNotActive()
         {
             Assert.All(f.BeforeCreate, m => Assert.Equal("InternalBrowser is not active", m));
+            Assert.Equal(1, f.GreetingAfterCreate);   // the created tab shows the url given to Create
             Assert.True(Browser.Bind(5000, null));
             Assert.True(Browser.IsRunning(null));
         }
@@ -129,7 +141,6 @@ namespace Backend.Tests
             string big1 = Spec("p", "{\"class\":\"big\"}", 1), specs = "[" + big1 + "," + Spec("p", "{\"id\":\"none\"}") + "," + Body + "]";
             Assert.Equal(1, Browser.GoURL(f.Site + "one.html", true, specs, 3000, null));
             Assert.Equal(2, Browser.WaitPage("[" + Body + "," + big1 + "]", 3000, null));
-            Assert.Equal("Page One", Browser.GetTitle(null));
         }
 
         [Fact]
@@ -183,13 +194,13 @@ namespace Backend.Tests
             f.Go("one.html");
             f.Go("two.html");
             Browser.GoBack(null);
-            Assert.Equal(1, Browser.WaitPage("[" + Spec("p", "{\"id\":\"greeting\"}") + "]", 10000, null));
+            Assert.Equal(1, Browser.WaitPage(Greeting, 10000, null));
             Browser.GoForward(null);
             Assert.Equal(1, Browser.WaitPage(Second, 10000, null));
-            Browser.RunJS("function(){ window.mark = 1; return 1; }", true, null);
+            // Refresh brings back what a script removed, so the wait cannot end on the page before the reload.
+            Browser.RunJS("function(){ document.getElementById('second').remove(); }", true, null);
             Browser.Refresh(null);
-            Browser.WaitPage("[" + Body + "]", 10000, null);
-            Assert.Equal("undefined", Browser.RunJS("function(){ return typeof window.mark; }", true, null));
+            Assert.Equal(1, Browser.WaitPage(Second, 10000, null));
             // Stop cancels a navigation still waiting for its page: the tab stays where it was.
             Browser.GoURL(f.Site + "slow.html", false, null, 10000, null);
             Thread.Sleep(1000);

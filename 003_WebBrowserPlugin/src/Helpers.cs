@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -29,18 +28,14 @@ namespace WebBrowserPlugin
         /// <summary>Adds to windows (made when null) the top-level windows of class className owned by a process named processName.</summary>
         public static void FindProcessWindow(string processName, string className, ref List<IntPtr> windows)
         {
-            List<IntPtr> found = windows ?? new List<IntPtr>();
+            windows = windows ?? new List<IntPtr>();
             HashSet<int> ids = new HashSet<int>(Process.GetProcessesByName(processName).Select(p => p.Id));
-            User32.EnumDesktopWindows(IntPtr.Zero, (hWnd, lParam) =>
+            foreach (IntPtr hWnd in DesktopUtils.FindChildren(IntPtr.Zero, className))
             {
                 User32.GetWindowThreadProcessId(hWnd, out int processId);
-                StringBuilder cls = new StringBuilder(256);
-                User32.GetClassName(hWnd, cls, cls.Capacity);
-                if (ids.Contains(processId) && cls.ToString() == className)
-                    found.Add(hWnd);
-                return true;
-            }, IntPtr.Zero);
-            windows = found;
+                if (ids.Contains(processId))
+                    windows.Add(hWnd);
+            }
         }
 
         public static void SetForegroundWindow(IntPtr hWnd) => User32.SetForegroundWindow(hWnd);
@@ -57,13 +52,7 @@ namespace WebBrowserPlugin
                 {
                     using (Graphics g = Graphics.FromImage(bmp))
                         g.CopyFromScreen(x1, y1, 0, 0, bmp.Size);
-                    switch (Path.GetExtension(path).ToLowerInvariant())
-                    {
-                        case ".jpg": case ".jpeg": bmp.Save(path, ImageFormat.Jpeg); break;
-                        case ".bmp": bmp.Save(path, ImageFormat.Bmp); break;
-                        case ".gif": bmp.Save(path, ImageFormat.Gif); break;
-                        default: bmp.Save(path, ImageFormat.Png); break;
-                    }
+                    bmp.Save(path, Common.GuessImageFormat(path));
                 }
                 return 0;
             }
@@ -89,7 +78,6 @@ namespace WebBrowserPlugin
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-                request.Proxy = null;
                 using (WebResponse response = request.GetResponse())
                 using (Stream input = response.GetResponseStream())
                 using (FileStream output = File.Create(file))
