@@ -22,6 +22,7 @@ namespace Backend.Tests
         public readonly string Site, Dir;
         public readonly string[] BeforeCreate;
         public readonly int GreetingAfterCreate;
+        public readonly ManualResetEventSlim SlowRequested = new ManualResetEventSlim();
         public static readonly string Greeting = "[" + Spec("p", "{\"id\":\"greeting\"}") + "]";
         readonly HttpListener listener = new HttpListener();
         static readonly Dictionary<string, string> pages = new Dictionary<string, string>
@@ -86,7 +87,10 @@ namespace Backend.Tests
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
                     if (c.Request.Url.AbsolutePath == "/slow.html")
+                    {
+                        SlowRequested.Set();
                         Thread.Sleep(4000);
+                    }
                     pages.TryGetValue(c.Request.Url.AbsolutePath, out string body);
                     byte[] bytes = Encoding.UTF8.GetBytes(body ?? "not found");
                     c.Response.StatusCode = body == null ? 404 : 200;
@@ -177,7 +181,11 @@ namespace Backend.Tests
                 // Under Xvfb without a window manager a minimize request is not carried out; Show gives back a normal, visible window.
                 Browser.Hide(null);
                 Browser.Show(null);
-                Assert.Equal("visible", Browser.RunJS("function(){ return document.visibilityState; }", true, null));
+                // The page learns of its window's state a moment after the window changes.
+                object state = null;
+                for (int i = 0; i < 30 && !"visible".Equals(state); i++, Thread.Sleep(100))
+                    state = Browser.RunJS("function(){ return document.visibilityState; }", true, null);
+                Assert.Equal("visible", state);
                 Browser.SetSize(600, 400, false, null);
                 Thread.Sleep(500);
                 Assert.Equal("600x400", Browser.RunJS("function(){ return outerWidth + 'x' + outerHeight; }", true, null));
@@ -202,8 +210,9 @@ namespace Backend.Tests
             Browser.Refresh(null);
             Assert.Equal(1, Browser.WaitPage(Second, 10000, null));
             // Stop cancels a navigation still waiting for its page: the tab stays where it was.
+            f.SlowRequested.Reset();
             Browser.GoURL(f.Site + "slow.html", false, null, 10000, null);
-            Thread.Sleep(1000);
+            Assert.True(f.SlowRequested.Wait(10000));
             Browser.Stop(null);
             Thread.Sleep(4000);
             Assert.Equal(f.Site + "two.html", Browser.GetURL(null));
