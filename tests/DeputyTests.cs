@@ -25,6 +25,8 @@ public class DeputyTests
     static DeputyServer StartDeputy()
     {
         Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+        // The stand-in desktop's forms are made before the deputy makes its own: Mono's text drawing is not thread-safe.
+        DesktopView.WaitShown();
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = _port = ((IPEndPoint)listener.LocalEndpoint).Port;

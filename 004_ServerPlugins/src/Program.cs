@@ -14,10 +14,11 @@ namespace ServerPlugins
         static void Main(string[] args)
         {
             int port = int.Parse(ConfigurationManager.AppSettings["port"]);
+            // The stand-in desktop (stubs/Win32) is drawn under Xvfb from the start, before the deputy makes its own
+            // windows: Mono's text drawing is not thread-safe.
+            DesktopView.WaitShown();
             DeputyServer.Start(port);
             Console.WriteLine("Deputy listening on ws://127.0.0.1:{0}/Recorder and /Explorer", port);
-            // The stand-in desktop (stubs/Win32) is drawn under Xvfb from the start.
-            DesktopView.Show();
             Application.Run();
         }
     }

@@ -121,7 +121,7 @@ namespace System.Windows.Automation
         {
             object patternObject;
             if (!TryGetCurrentPattern(pattern, out patternObject))
-                throw new InvalidOperationException("Unsupported pattern " + pattern.ProgrammaticName);
+                throw new InvalidOperationException("Unsupported pattern " + pattern.Id);
             return patternObject;
         }
 

@@ -5,19 +5,15 @@ namespace System.Windows.Automation
 {
     public abstract class Condition
     {
-        public static readonly Condition TrueCondition = new BoolCondition(true);
+        public static readonly Condition TrueCondition = new AlwaysTrue();
 
         internal Condition() { }
 
         internal abstract bool Matches(AutomationElement element);
 
-        private sealed class BoolCondition : Condition
+        private sealed class AlwaysTrue : Condition
         {
-            private readonly bool _value;
-
-            internal BoolCondition(bool value) { _value = value; }
-
-            internal override bool Matches(AutomationElement element) => _value;
+            internal override bool Matches(AutomationElement element) => true;
         }
     }
 

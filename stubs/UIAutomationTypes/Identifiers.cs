@@ -4,60 +4,58 @@ namespace System.Windows.Automation
 {
     public class AutomationIdentifier
     {
-        internal AutomationIdentifier(int id, string programmaticName)
+        internal AutomationIdentifier(int id)
         {
             Id = id;
-            ProgrammaticName = programmaticName;
         }
 
         public int Id { get; }
-        public string ProgrammaticName { get; }
     }
 
     public class AutomationProperty : AutomationIdentifier
     {
-        internal AutomationProperty(int id, string programmaticName) : base(id, programmaticName) { }
+        internal AutomationProperty(int id) : base(id) { }
     }
 
     public class AutomationPattern : AutomationIdentifier
     {
-        internal AutomationPattern(int id, string programmaticName) : base(id, programmaticName) { }
+        internal AutomationPattern(int id) : base(id) { }
     }
 
     public static class AutomationElementIdentifiers
     {
-        public static readonly AutomationProperty BoundingRectangleProperty = new AutomationProperty(30001, "AutomationElementIdentifiers.BoundingRectangleProperty");
-        public static readonly AutomationProperty ControlTypeProperty = new AutomationProperty(30003, "AutomationElementIdentifiers.ControlTypeProperty");
+        public static readonly AutomationProperty BoundingRectangleProperty = new AutomationProperty(30001);
+        public static readonly AutomationProperty ControlTypeProperty = new AutomationProperty(30003);
     }
 
     public static class InvokePatternIdentifiers
     {
-        public static readonly AutomationPattern Pattern = new AutomationPattern(10000, "InvokePatternIdentifiers.Pattern");
+        public static readonly AutomationPattern Pattern = new AutomationPattern(10000);
     }
 
     public static class ValuePatternIdentifiers
     {
-        public static readonly AutomationPattern Pattern = new AutomationPattern(10002, "ValuePatternIdentifiers.Pattern");
+        public static readonly AutomationPattern Pattern = new AutomationPattern(10002);
     }
 
     public static class ExpandCollapsePatternIdentifiers
     {
-        public static readonly AutomationPattern Pattern = new AutomationPattern(10005, "ExpandCollapsePatternIdentifiers.Pattern");
+        public static readonly AutomationPattern Pattern = new AutomationPattern(10005);
     }
 
     public static class SelectionItemPatternIdentifiers
     {
-        public static readonly AutomationPattern Pattern = new AutomationPattern(10010, "SelectionItemPatternIdentifiers.Pattern");
+        public static readonly AutomationPattern Pattern = new AutomationPattern(10010);
     }
 
     public static class TextPatternIdentifiers
     {
-        public static readonly AutomationPattern Pattern = new AutomationPattern(10014, "TextPatternIdentifiers.Pattern");
+        public static readonly AutomationPattern Pattern = new AutomationPattern(10014);
     }
 
     public static class TogglePatternIdentifiers
     {
-        public static readonly AutomationPattern Pattern = new AutomationPattern(10015, "TogglePatternIdentifiers.Pattern");
+        public static readonly AutomationPattern Pattern = new AutomationPattern(10015);
     }
 
     public enum TreeScope

@@ -19,7 +19,6 @@ public class ModelElement
     public ModelWindow Window;
     public ModelElement Parent;
     public List<ModelElement> Children = new List<ModelElement>();
-    public JObject Source;       // the element's own JSON, for keys only a stand-in reads
 }
 
 public class ModelWindow
@@ -32,7 +31,7 @@ public class ModelWindow
     public int ExStyle;
     public int CtrlId;
     public bool Visible = true;
-    public string App;           // process name; null: the process the stand-in runs in
+    public string App;           // process name (listed only while it runs); null: the process the stand-in runs in
     public ModelWindow Parent;   // null for a top-level window
     public List<ModelWindow> Children = new List<ModelWindow>();
     public List<ModelElement> Elements = new List<ModelElement>();
@@ -40,7 +39,6 @@ public class ModelWindow
     public List<string> Items = new List<string>();   // items of a list box or combo box
     public int SelectedIndex = -1;
     public bool Checked;
-    public string OnlyWhileProcess;   // listed only while a process of that name runs
     public JObject Source;       // the window's own JSON, for keys only a stand-in reads ("page", "plugin", ...)
 }
 
@@ -82,7 +80,6 @@ public static class DesktopModel
             Text = (string)j["text"],
             SelectedIndex = (int)(j["selected"] ?? -1),
             Checked = (bool)(j["checked"] ?? false),
-            OnlyWhileProcess = (string)j["whileProcess"],
             Parent = parent,
             Source = j,
         };
@@ -113,7 +110,6 @@ public static class DesktopModel
             Rect = ParseRect(j["rect"]),
             Window = w,
             Parent = parent,
-            Source = j,
         };
         if (j["children"] != null)
             foreach (JObject c in (JArray)j["children"])
@@ -121,14 +117,7 @@ public static class DesktopModel
         return e;
     }
 
-    public static ModelWindow FromHandle(IntPtr hWnd)
-    {
-        lock (Lock)
-        {
-            ModelWindow w;
-            return Windows.TryGetValue(hWnd, out w) ? w : null;
-        }
-    }
+    public static ModelWindow FromHandle(IntPtr hWnd) => Windows.TryGetValue(hWnd, out ModelWindow w) ? w : null;
 
     public static void RaiseChanged() => Changed?.Invoke();
 
@@ -142,14 +131,16 @@ public static class DesktopModel
 
     public static void Log(string line) => Console.Error.WriteLine("[desktop] " + line);
 
-    /// <summary>Whether a top-level window is listed now (OnlyWhileProcess: only while a process of that name runs).</summary>
-    public static bool IsListed(ModelWindow w)
+    /// <summary>Whether a top-level window is listed now: a window of a named App only while that process runs.</summary>
+    public static bool IsListed(ModelWindow w) => w.App == null || AppProcessId(w) != 0;
+
+    /// <summary>The id of a running process named w.App, or 0.</summary>
+    public static int AppProcessId(ModelWindow w)
     {
-        if (w.OnlyWhileProcess == null)
-            return true;
-        Process[] ps = Process.GetProcessesByName(w.OnlyWhileProcess);
+        Process[] ps = Process.GetProcessesByName(w.App);
+        int id = ps.Length > 0 ? ps[0].Id : 0;
         foreach (Process p in ps) p.Dispose();
-        return ps.Length > 0;
+        return id;
     }
 
     /// <summary>Listed top-level windows, bottom first: listing order, the foreground window last (on top).</summary>
@@ -188,7 +179,7 @@ public static class DesktopModel
     private static ModelWindow ChildAt(ModelWindow w, Point p)
     {
         foreach (ModelWindow c in w.Children)
-            if (c.Visible && (c.Style & 0x10000000) != 0 && c.Rect.Contains(p))
+            if (IsVisible(c) && c.Rect.Contains(p))
                 return ChildAt(c, p);
         return w;
     }
@@ -249,6 +240,7 @@ public static class DesktopModel
     /// a check box toggles, a list item is selected, a button is pressed.</summary>
     public static void Press(ModelWindow w, ModelElement e, Point? p)
     {
+        int item;
         lock (Lock)
         {
             if (e != null)
@@ -257,8 +249,8 @@ public static class DesktopModel
                 else if (e.Role == "listitem") Select(e, true);
             }
             else if (IsCheckBox(w)) w.Checked = !w.Checked;
-            else if ((w.Class == "ListBox" || w.Class == "ComboBox") && p.HasValue && ItemAt(w, p.Value) >= 0)
-                w.SelectedIndex = ItemAt(w, p.Value);
+            else if ((w.Class == "ListBox" || w.Class == "ComboBox") && p.HasValue && (item = ItemAt(w, p.Value)) >= 0)
+                w.SelectedIndex = item;
         }
         Log("press " + Describe(w, e));
     }

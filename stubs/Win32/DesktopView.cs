@@ -47,8 +47,9 @@ public static class DesktopView
     {
         try
         {
-            foreach (ModelWindow w in DesktopModel.TopLevel.Where(w => w.App == null))
-                _forms.Add(new WindowForm(w));
+            lock (Measure)   // a Form measures text as it is made
+                foreach (ModelWindow w in DesktopModel.TopLevel.Where(w => w.App == null))
+                    _forms.Add(new WindowForm(w));
             DesktopModel.Changed += OnChanged;
             Sync();
             Application.DoEvents();
@@ -163,6 +164,7 @@ public static class DesktopView
                     using (var pen = new Pen(Color.Black, 2)) g.DrawLines(pen, new[] { new Point(p.Box.X + 3, p.Box.Y + 7), new Point(p.Box.X + 6, p.Box.Y + 10), new Point(p.Box.X + 11, p.Box.Y + 3) });
                 if (p.Text != null)
                     using (var b = new SolidBrush(p.Ink))
+                    lock (Measure)
                         foreach (var line in Words(p))
                             foreach (var word in line)
                                 g.DrawString(word.text, TextFont, b, word.rect.X, word.rect.Y, Format);
@@ -184,7 +186,7 @@ public static class DesktopView
     internal static List<Piece> Scene(ModelWindow top)
     {
         var s = new List<Piece>();
-        Color fill = Palette[Math.Max(0, DesktopModel.TopLevel.IndexOf(top)) % Palette.Length];
+        Color fill = Palette[DesktopModel.TopLevel.IndexOf(top) % Palette.Length];
         lock (DesktopModel.Lock)
         {
             Rectangle r = top.Rect;
@@ -205,6 +207,18 @@ public static class DesktopView
         s.Add(new Piece { Box = r, Fill = fill, Frame = true, Text = text, TextAt = TextIn(r, dx) });
     }
 
+    /// <summary>A text area: its lines drawn from 4,4 inside the box, as TextRect lays them out.</summary>
+    private static void AddText(List<Piece> s, Rectangle r, Color fill, string text)
+    {
+        s.Add(new Piece { Box = r, Fill = fill, Frame = true, Text = text, TextAt = new Point(r.X + 4, r.Y + 4) });
+    }
+
+    private static void AddCombo(List<Piece> s, Rectangle r, Color fill, string text)
+    {
+        AddBox(s, r, fill, text, 4);
+        s.Add(new Piece { Box = new Rectangle(r.Right - 20, r.Y, 20, r.Height), Fill = ControlPaint.Dark(fill), Frame = true });
+    }
+
     private static void AddCheck(List<Piece> s, Rectangle r, Color fill, bool on, string text)
     {
         s.Add(new Piece { Box = r, Fill = fill, Frame = true });
@@ -215,12 +229,12 @@ public static class DesktopView
 
     private static void AddWindow(List<Piece> s, ModelWindow w, Color fill)
     {
-        if (!w.Visible || (w.Style & 0x10000000) == 0) return;
+        if (!DesktopModel.IsVisible(w)) return;
         Rectangle r = w.Rect;
         switch (w.Class)
         {
             case "Edit":
-                if ((w.Style & 4) != 0) s.Add(new Piece { Box = r, Fill = fill, Frame = true, Text = w.Text, TextAt = new Point(r.X + 4, r.Y + 4) });
+                if ((w.Style & 4) != 0) AddText(s, r, fill, w.Text);   // ES_MULTILINE
                 else AddBox(s, r, fill, w.Text, 4);
                 break;
             case "Button":
@@ -228,8 +242,7 @@ public static class DesktopView
                 else AddBox(s, r, fill, w.Title, 10);
                 break;
             case "ComboBox":
-                AddBox(s, r, fill, w.SelectedIndex >= 0 && w.SelectedIndex < w.Items.Count ? w.Items[w.SelectedIndex] : "", 4);
-                s.Add(new Piece { Box = new Rectangle(r.Right - 20, r.Y, 20, r.Height), Fill = ControlPaint.Dark(fill), Frame = true });
+                AddCombo(s, r, fill, w.SelectedIndex >= 0 && w.SelectedIndex < w.Items.Count ? w.Items[w.SelectedIndex] : "");
                 break;
             case "ListBox":
                 s.Add(new Piece { Box = r, Fill = fill, Frame = true });
@@ -272,7 +285,7 @@ public static class DesktopView
                 break;
             case "text":
             case "editable":
-                s.Add(new Piece { Box = r, Fill = fill, Frame = true, Text = e.Value, TextAt = new Point(r.X + 4, r.Y + 4) });
+                AddText(s, r, fill, e.Value);
                 break;
             case "checkbox":
                 AddCheck(s, r, fill, e.Checked, e.Name);
@@ -293,15 +306,17 @@ public static class DesktopView
         Rectangle r = DesktopModel.ParseRect(j["rect"]);
         string role = (string)j["role"], name = (string)j["name"], value = (string)j["value"];
         if (role == "label") s.Add(new Piece { Box = r, Text = name, TextAt = TextIn(r, 0) });
-        else if (role == "text" || role == "combobox") AddBox(s, r, fill, value, 4);
+        else if (role == "text") AddBox(s, r, fill, value, 4);
+        else if (role == "combobox") AddCombo(s, r, fill, value);
         else if (role != "frame") AddBox(s, r, fill, role == "panel" ? null : name, role == "pushbutton" ? 10 : 6);
-        if (role == "combobox") s.Add(new Piece { Box = new Rectangle(r.Right - 20, r.Y, 20, r.Height), Fill = ControlPaint.Dark(fill), Frame = true });
         if (j["children"] is JArray children)
             foreach (JObject c in children) AddPluginElement(s, c, fill);
     }
 
     // ---- text layout: one word at a time, so the pieces' rects are where their pixels are ----
     internal static readonly StringFormat Format = MakeFormat();
+    // Also the lock of the stand-in's text work (measuring, drawing, making forms) on any thread: libgdiplus's text
+    // (pango) is not thread-safe, and a capture's text layout on a test thread may meet the forms' thread.
     private static readonly Graphics Measure = Graphics.FromImage(new Bitmap(1, 1));
 
     private static StringFormat MakeFormat()

@@ -12,44 +12,33 @@ public static class GDI32
     private class DC
     {
         public Point Origin;     // screen point of the DC's (0,0) for a window DC
-        public IntPtr Bitmap;    // selected bitmap of a memory DC (Zero: a window DC)
-        public IntPtr Own;       // the memory DC's own 1x1 bitmap, freed with it
+        public IntPtr Bitmap;    // selected bitmap of a memory DC (Zero: a window DC, or none selected yet)
     }
 
     private static readonly Dictionary<IntPtr, DC> _dcs = new Dictionary<IntPtr, DC>();
     private static readonly Dictionary<IntPtr, Bitmap> _bitmaps = new Dictionary<IntPtr, Bitmap>();
     private static int _next = 0x7000010;
 
-    private static IntPtr NewHandle() => new IntPtr(_next += 0x10);
-
-    internal static IntPtr WindowDC(IntPtr hWnd)
+    private static IntPtr NewDC(Point origin)
     {
-        ModelWindow w = DesktopModel.FromHandle(hWnd);
         lock (_dcs)
         {
-            IntPtr h = NewHandle();
-            _dcs[h] = new DC { Origin = w == null ? Point.Empty : w.Rect.Location };
+            IntPtr h = new IntPtr(_next += 0x10);
+            _dcs[h] = new DC { Origin = origin };
             return h;
         }
     }
 
-    public static IntPtr CreateCompatibleDC(IntPtr hdc)
-    {
-        IntPtr bmp = CreateCompatibleBitmap(hdc, 1, 1);   // the DC's own 1x1 bitmap, as in GDI
-        lock (_dcs)
-        {
-            IntPtr h = NewHandle();
-            _dcs[h] = new DC { Bitmap = bmp, Own = bmp };
-            return h;
-        }
-    }
+    internal static IntPtr WindowDC(IntPtr hWnd) => NewDC(DesktopModel.FromHandle(hWnd)?.Rect.Location ?? Point.Empty);
+
+    public static IntPtr CreateCompatibleDC(IntPtr hdc) => NewDC(Point.Empty);
 
     private static readonly FieldInfo NativeImage = typeof(Image).GetField("nativeObject", BindingFlags.NonPublic | BindingFlags.Instance);
 
     public static IntPtr CreateCompatibleBitmap(IntPtr hdc, int width, int height)
     {
         Bitmap b = new Bitmap(width, height);
-        IntPtr h = NativeImage != null ? (IntPtr)NativeImage.GetValue(b) : b.GetHbitmap();
+        IntPtr h = (IntPtr)NativeImage.GetValue(b);
         lock (_dcs) _bitmaps[h] = b;
         return h;
     }
@@ -94,14 +83,7 @@ public static class GDI32
 
     public static bool DeleteDC(IntPtr hdc)
     {
-        DC dc;
-        lock (_dcs)
-        {
-            if (!_dcs.TryGetValue(hdc, out dc)) return false;
-            _dcs.Remove(hdc);
-        }
-        if (dc.Own != IntPtr.Zero) DeleteObject(dc.Own);
-        return true;
+        lock (_dcs) return _dcs.Remove(hdc);
     }
 
     public static bool DeleteObject(IntPtr hObject)

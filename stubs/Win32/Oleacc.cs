@@ -13,17 +13,16 @@ public static class Oleacc
     public const uint OBJID_WINDOW = 0;
     public const uint OBJID_CLIENT = 0xFFFFFFFC;
 
-    private static readonly Dictionary<object, AccNode>[] _cache = { new Dictionary<object, AccNode>(), new Dictionary<object, AccNode>(), new Dictionary<object, AccNode>() };
-    private static readonly object DesktopKey = new object();
+    private static readonly Dictionary<(AccNode.Kinds, object), AccNode> _cache = new Dictionary<(AccNode.Kinds, object), AccNode>();
 
     internal static AccNode Node(AccNode.Kinds kind, ModelWindow w, ModelElement e)
     {
-        object key = (object)e ?? (object)w ?? DesktopKey;
+        var key = (kind, (object)e ?? w);   // (kind, null): the desktop
         lock (_cache)
         {
             AccNode n;
-            if (!_cache[(int)kind].TryGetValue(key, out n))
-                _cache[(int)kind][key] = n = new AccNode(kind, w, e);
+            if (!_cache.TryGetValue(key, out n))
+                _cache[key] = n = new AccNode(kind, w, e);
             return n;
         }
     }
@@ -45,17 +44,10 @@ public static class Oleacc
         childId = 0;
         if (w == null) return 1;   // S_FALSE
         acc = Node(AccNode.Kinds.Window, w, null);
-        for (int depth = 0; depth < 64; depth++)
-        {
-            object hit = acc.accHitTest(x, y);
-            if (hit is IAccessible && hit != acc)
-                acc = (IAccessible)hit;
-            else
-            {
-                if (hit is int) childId = hit;
-                break;
-            }
-        }
+        object hit;
+        while ((hit = acc.accHitTest(x, y)) is IAccessible child)
+            acc = child;
+        if (hit is int) childId = hit;
         return 0;
     }
 
@@ -63,15 +55,13 @@ public static class Oleacc
     {
         AccNode n = acc as AccNode;
         if (n == null) return IntPtr.Zero;
-        ModelWindow w = n.E != null ? n.E.Window : n.W;
-        return w == null ? DesktopModel.DesktopHandle : w.Handle;
+        return n.W == null ? DesktopModel.DesktopHandle : n.W.Handle;
     }
 
     /// <summary>Children from index start: IAccessible objects for full children, child ids (int) for simple ones.</summary>
     public static int AccessibleChildren(IAccessible acc, int start, int count, object[] children, out int obtained)
     {
-        AccNode n = acc as AccNode;
-        List<object> kids = n != null ? n.Kids() : Enumerable.Range(1, acc.accChildCount).Select(i => acc.get_accChild(i) ?? (object)i).ToList();
+        List<object> kids = ((AccNode)acc).Kids();
         obtained = 0;
         for (int i = start; i < kids.Count && obtained < count; i++)
             children[obtained++] = kids[i];
@@ -79,7 +69,8 @@ public static class Oleacc
     }
 }
 
-/// <summary>One MSAA object: the window object or client object of a window (W; null: the desktop), or a model element (E).</summary>
+/// <summary>One MSAA object: the window object or client object of a window (W; null: the desktop), or a model element
+/// (E, in its window W).</summary>
 internal class AccNode : IAccessible
 {
     public enum Kinds { Window, Client, Element }
@@ -107,7 +98,6 @@ internal class AccNode : IAccessible
         E = e;
     }
 
-    private ModelWindow Win => E != null ? E.Window : W;
     private bool HasItems => Kind == Kinds.Client && W != null && (W.Class == "ListBox" || W.Class == "ComboBox");
 
     /// <summary>The full children (AccNode) and simple children (child ids) of this object.</summary>
@@ -206,26 +196,13 @@ internal class AccNode : IAccessible
         return null;
     }
 
-    public void set_accValue(object childId, string newValue)
-    {
-        int item;
-        AccNode n = Resolve(childId, out item);
-        lock (DesktopModel.Lock)
-        {
-            if (n.E != null) n.E.Value = newValue;
-            else if (n.W?.Class == "Edit") n.W.Text = newValue;
-            else if (n.W?.Class == "ComboBox") n.W.SelectedIndex = n.W.Items.IndexOf(newValue);
-            else throw new NotSupportedException();
-        }
-        DesktopModel.Log("set value \"" + newValue + "\" of " + DesktopModel.Describe(n.Win, n.E));
-        DesktopModel.RaiseChanged();
-    }
+    public void set_accValue(object childId, string newValue) => throw new NotSupportedException();
 
     public object get_accState(object childId)
     {
         int item;
         AccNode n = Resolve(childId, out item);
-        ModelWindow w = n.Win;
+        ModelWindow w = n.W;
         int s = 0;
         if (item >= 0)
         {
@@ -319,7 +296,7 @@ internal class AccNode : IAccessible
         if (item >= 0)
             Select(item, SELFLAG_TAKESELECTION);
         else if (n.get_accDefaultAction(0) != null)
-            DesktopModel.Press(n.Win, n.E, null);
+            DesktopModel.Press(n.W, n.E, null);
         else
             return;
         DesktopModel.RaiseChanged();
@@ -333,15 +310,15 @@ internal class AccNode : IAccessible
             Select(item, flagsSelect);
         else
         {
-            if ((flagsSelect & SELFLAG_TAKEFOCUS) != 0) DesktopModel.SetFocus(n.Win, n.E);
+            if ((flagsSelect & SELFLAG_TAKEFOCUS) != 0) DesktopModel.SetFocus(n.W, n.E);
             if (n.E != null)
             {
                 if ((flagsSelect & SELFLAG_TAKESELECTION) != 0) DesktopModel.Select(n.E, true);
                 if ((flagsSelect & (SELFLAG_ADDSELECTION | SELFLAG_EXTENDSELECTION)) != 0) DesktopModel.Select(n.E, false);
                 if ((flagsSelect & SELFLAG_REMOVESELECTION) != 0) n.E.Selected = false;
             }
+            DesktopModel.Log($"select 0x{flagsSelect:X} {DesktopModel.Describe(n.W, n.E)}");
         }
-        DesktopModel.Log($"select 0x{flagsSelect:X} {DesktopModel.Describe(n.Win, n.E)}" + (item >= 0 ? " item " + item : ""));
         DesktopModel.RaiseChanged();
     }
 
@@ -354,7 +331,7 @@ internal class AccNode : IAccessible
             if ((flags & SELFLAG_REMOVESELECTION) != 0 && W.SelectedIndex == item) W.SelectedIndex = -1;
         }
         if ((flags & SELFLAG_TAKEFOCUS) != 0) DesktopModel.SetFocus(W, null);
-        DesktopModel.Log($"select item {item} of {DesktopModel.Describe(W, null)}");
+        DesktopModel.Log($"select 0x{flags:X} item {item} of {DesktopModel.Describe(W, null)}");
     }
 
     /// <summary>Nothing (null), the one selected child, or an array of them.</summary>
@@ -369,35 +346,10 @@ internal class AccNode : IAccessible
         }
     }
 
-    /// <summary>The focused object inside this one (0: this one itself), or null.</summary>
-    public object accFocus
-    {
-        get
-        {
-            ModelWindow fw = DesktopModel.FocusWindow;
-            ModelElement fe = DesktopModel.FocusElement;
-            if (fw == null) return null;
-            if (E != null)
-            {
-                if (fe == E) return 0;
-                for (ModelElement a = fe?.Parent; a != null; a = a.Parent)
-                    if (a == E) return Oleacc.Node(Kinds.Element, null, fe);
-                return null;
-            }
-            if (fw == W && fe == null) return HasItems && W.SelectedIndex >= 0 ? (object)(W.SelectedIndex + 1) : 0;
-            if (fe != null && fe.Window == W) return Kind == Kinds.Window ? Oleacc.Node(Kinds.Client, W, null) : Oleacc.Node(Kinds.Element, null, fe);
-            for (ModelWindow a = fw.Parent; a != null; a = a.Parent)
-                if (a == W) return Oleacc.Node(Kinds.Window, fw, null);
-            return W == null ? Oleacc.Node(Kinds.Window, DesktopModel.Root(fw), null) : null;
-        }
-    }
+    // Members no caller uses: nothing to tell.
+    public object accFocus => null;
 
-    public string get_accDescription(object childId)
-    {
-        int item;
-        AccNode n = Resolve(childId, out item);
-        return item < 0 ? (string)n.E?.Source?["description"] : null;
-    }
+    public string get_accDescription(object childId) => null;
 
     public string get_accHelp(object childId) => null;
 
@@ -407,13 +359,7 @@ internal class AccNode : IAccessible
         return -1;
     }
 
-    /// <summary>Alt plus the letter after '&amp;' in the name (the mnemonic), or null.</summary>
-    public string get_accKeyboardShortcut(object childId)
-    {
-        string name = get_accName(childId) ?? "";
-        int i = name.IndexOf('&');
-        return i >= 0 && i + 1 < name.Length ? "Alt+" + char.ToUpper(name[i + 1]) : null;
-    }
+    public string get_accKeyboardShortcut(object childId) => null;
 
     public object accNavigate(int navDir, object childId) => null;
 }

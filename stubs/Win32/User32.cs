@@ -104,12 +104,8 @@ public static class User32
     public static IntPtr GetParent(IntPtr hWnd) => H(W(hWnd)?.Parent);
     public static IntPtr GetDesktopWindow() => DesktopModel.DesktopHandle;
 
-    public static IntPtr GetForegroundWindow()
-    {
-        if (DesktopModel.Foreground != null && DesktopModel.IsListed(DesktopModel.Foreground))
-            return DesktopModel.Foreground.Handle;
-        return H(DesktopModel.ZOrder().LastOrDefault(DesktopModel.IsVisible));
-    }
+    /// <summary>The top of the z-order (ZOrder puts the foreground window there).</summary>
+    public static IntPtr GetForegroundWindow() => H(DesktopModel.ZOrder().LastOrDefault(DesktopModel.IsVisible));
 
     public static bool SetForegroundWindow(IntPtr hWnd)
     {
@@ -146,18 +142,13 @@ public static class User32
     }
 
     /// <summary>The thread id: a stable one per top-level window; the process id: the process the window's App names
-    /// while it runs, else this process.</summary>
+    /// (0 while none runs), else this process.</summary>
     public static int GetWindowThreadProcessId(IntPtr hWnd, out int processId)
     {
         processId = Process.GetCurrentProcess().Id;
         ModelWindow root = DesktopModel.Root(W(hWnd));
         if (root == null) return hWnd == DesktopModel.DesktopHandle ? 0x900 : 0;
-        if (root.App != null)
-        {
-            Process[] ps = Process.GetProcessesByName(root.App);
-            if (ps.Length > 0) processId = ps[0].Id;
-            foreach (Process p in ps) p.Dispose();
-        }
+        if (root.App != null) processId = DesktopModel.AppProcessId(root);
         return ThreadOf(root);
     }
 
@@ -269,6 +260,7 @@ public static class User32
     private static readonly bool[] _keyDown = new bool[256];
     private static bool _capsLock;
     private static int _pressedButtons;   // MOUSEEVENTF_*DOWN bits of the buttons held
+    private static bool ShiftDown => _keyDown[VK_SHIFT] || _keyDown[0xA0] || _keyDown[0xA1];   // either Shift
 
     /// <summary>High bit: the key is down; bit 0: toggled (Caps Lock on).</summary>
     public static short GetKeyState(int nVirtKey)
@@ -301,15 +293,7 @@ public static class User32
     }
 
     private static readonly Lazy<Size> Screen = new Lazy<Size>(() =>
-    {
-        try
-        {
-            if (Environment.GetEnvironmentVariable("DISPLAY") != null)
-                return System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size;
-        }
-        catch (Exception) { }
-        return new Size(1280, 1024);
-    });
+        Environment.GetEnvironmentVariable("DISPLAY") != null ? System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size : new Size(1280, 1024));
 
     public static uint SendInput(uint nInputs, INPUT[] inputs, int cbSize)
     {
@@ -386,11 +370,11 @@ public static class User32
         if (up) return;
         if (vk >= 0x23 && vk <= 0x2E)
         {
-            DesktopModel.EditKey(vk, _keyDown[VK_SHIFT] || _keyDown[0xA0] || _keyDown[0xA1]);
+            DesktopModel.EditKey(vk, ShiftDown);
             DesktopModel.RaiseChanged();
             return;
         }
-        char c = CharOf(vk, _keyDown[VK_SHIFT] || _keyDown[0xA0] || _keyDown[0xA1]);
+        char c = CharOf(vk, ShiftDown);
         if (c != '\0' && !_keyDown[VK_CONTROL] && !_keyDown[VK_MENU])
             TypeFocused(c);
     }
@@ -419,9 +403,9 @@ public static class User32
                 Click(w, p, msg == WM_LBUTTONUP);
                 break;
             case WM_KEYDOWN:
-                char c = CharOf(wParam & 0xFF, _keyDown[VK_SHIFT]);
+                char c = CharOf(wParam & 0xFF, ShiftDown);
                 if (c != '\0') DesktopModel.Type(w, focus, c);
-                else if (w == DesktopModel.FocusWindow) DesktopModel.EditKey(wParam & 0xFF, _keyDown[VK_SHIFT]);
+                else if (w == DesktopModel.FocusWindow) DesktopModel.EditKey(wParam & 0xFF, ShiftDown);
                 DesktopModel.RaiseChanged();
                 break;
             case 0x0102:   // WM_CHAR
