@@ -68,16 +68,6 @@ public class CVTests
         return path;
     }
 
-    static int Pixel(int x, int y)
-    {
-        using (var b = new Bitmap(1, 1))
-        {
-            using (Graphics g = Graphics.FromImage(b))
-                g.CopyFromScreen(x, y, 0, 0, b.Size);
-            return b.GetPixel(0, 0).ToArgb();
-        }
-    }
-
     [Fact]
     public void CVPickAnswersTheWindowTheElementAndItsAnchor()
     {
@@ -185,17 +175,17 @@ public class CVTests
             BeginPick(c);
             // F4 shows every detected box: the Notes area's frame is drawn.
             CVGUI.showAll();
-            DeputyTests.WaitFor(() => Pixel(460, 180) == Color.Lime.ToArgb());
+            DeputyTests.WaitFor(() => PluginTests.ScreenPixel(460, 180) == Color.Lime.ToArgb());
             Deputy.OnClick(510, 354, 510, 354);
             Deputy.OnClick(470, 312, 470, 312);
-            DeputyTests.WaitFor(() => Pixel(460, 340) == Color.Red.ToArgb() && Pixel(460, 300) == Color.Blue.ToArgb());
+            DeputyTests.WaitFor(() => PluginTests.ScreenPixel(460, 340) == Color.Red.ToArgb() && PluginTests.ScreenPixel(460, 300) == Color.Blue.ToArgb());
             // F5 unbinds the anchor, F3 clears the selection.
             CVGUI.clearBind();
             Assert.Equal(CV_STATUS.SELECTED, CVPorts.Status);
-            DeputyTests.WaitFor(() => Pixel(460, 300) == Color.Lime.ToArgb());
+            DeputyTests.WaitFor(() => PluginTests.ScreenPixel(460, 300) == Color.Lime.ToArgb());
             CVGUI.clearSelected();
             Assert.Equal(CV_STATUS.TIPS, CVPorts.Status);
-            DeputyTests.WaitFor(() => Pixel(460, 340) == Color.Lime.ToArgb());
+            DeputyTests.WaitFor(() => PluginTests.ScreenPixel(460, 340) == Color.Lime.ToArgb());
             // OK with nothing selected quits the pick.
             Ok();
             Assert.Equal(1, (int)c.Receive()["Status"]);
