@@ -191,6 +191,16 @@ public class CVTests
             Assert.Equal(1, (int)c.Receive()["Status"]);
             Assert.Equal(CV_STATUS.NONE, CVPorts.Status);
 
+            // F3 drops the anchor with the selection: the next pick has none.
+            BeginPick(c);
+            Deputy.OnClick(510, 354, 510, 354);
+            Deputy.OnClick(470, 312, 470, 312);
+            CVGUI.clearSelected();
+            Deputy.OnClick(470, 312, 470, 312);
+            Ok();
+            JObject a = c.Receive();
+            Assert.Equal(new JObject { ["type"] = "checkbox", ["rect"] = Rect(20, 280, 180, 24) }, a["Selector"]["cv"]);
+
             // Cancel drops the selection and quits.
             BeginPick(c);
             Deputy.OnClick(510, 354, 510, 354);

@@ -217,6 +217,23 @@ public class DeputyTests
         }
     }
 
+    [Fact]
+    public void RecordWhoseClientLeftIsFollowedByANormalRecord()
+    {
+        using (var gone = new Client("Recorder"))
+        {
+            gone.Send(new JObject { ["Method"] = "StepRecordText", ["ReqId"] = 12 });
+            WaitFor(() => Deputy.RecordStatus == 2);
+        }
+        Deputy.OnClick(50, 70, 50, 70);
+        using (var c = new Client("Recorder"))
+        {
+            JObject a = c.Record(new JObject { ["Method"] = "StepRecordText", ["ReqId"] = 13 }, 50, 70, 50, 70);
+            Assert.Equal(0, (int)a["Status"]);
+            Assert.Equal("Hello", (string)a["Content"]);
+        }
+    }
+
     static JObject Node(Client c, string method, int nodeId, JObject selector = null)
     {
         var m = new JObject { ["Method"] = method, ["ReqId"] = 20, ["NodeId"] = nodeId };

@@ -102,6 +102,15 @@ public class IETests
 
             JObject rows = Scrap(c, "ExtractDataByPattern", new JObject { ["Root"] = a["Root"], ["ExtractTable"] = 1 });
             Assert.Equal(JArray.Parse("[['Apple','5'],['Banana','12']]"), rows["Rows"]);
+
+            // A pattern from two cells: the header row, which holds no td, is no row.
+            JObject apple = (JObject)cell.DeepClone();
+            apple["html"]["index"] = 0;
+            JObject name = (JObject)Scrap(c, "FindExtractPattern", new JObject { ["Sample1"] = apple, ["Sample2"] = cell })["Column"];
+            JObject qty = (JObject)name.DeepClone();
+            qty["path"][0]["index"] = 1;
+            rows = Scrap(c, "ExtractDataByPattern", new JObject { ["Root"] = a["Root"], ["ExtractTable"] = 0, ["Columns"] = new JArray(name, qty) });
+            Assert.Equal(JArray.Parse("[['Apple','5'],['Banana','12']]"), rows["Rows"]);
         }
     }
 

@@ -30,7 +30,7 @@ namespace WpfGui
 
         public static void clearSelected()
         {
-            Selected = -1;
+            Selected = Bound = -1;
             Redraw();
         }
 

@@ -127,14 +127,17 @@ namespace ServerPlugins
                     foreach (HtmlNode item in BrowserIEObject.Find(BrowserIEObject.ChildElements(rootElement), columns[0]["item"]))
                     {
                         JArray values = new JArray();
+                        bool found = false;   // an item in which no column finds its element is no row
                         foreach (JToken column in columns)
                         {
                             HtmlNode node = item;
                             foreach (JToken step in column["path"])
                                 node = node == null ? null : BrowserIEObject.Find(BrowserIEObject.ChildElements(node), step).ElementAtOrDefault((int)step["index"]);
+                            found |= node != null;
                             values.Add(node == null ? "" : BrowserIEObject.TextOf(node));
                         }
-                        rows.Add(values);
+                        if (found)
+                            rows.Add(values);
                     }
                 }
                 msg.result["Rows"] = rows;

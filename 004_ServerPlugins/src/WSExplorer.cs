@@ -547,7 +547,7 @@ namespace ServerPlugins
             }
             catch (Exception)
             {
-                Sessions.CloseSession(ID);
+                Context.WebSocket.Close();
                 return false;
             }
             return true;

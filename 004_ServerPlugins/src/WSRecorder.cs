@@ -458,7 +458,7 @@ namespace ServerPlugins
             }
             catch (Exception)
             {
-                Sessions.CloseSession(ID);
+                Context.WebSocket.Close();
                 return false;
             }
             return true;
