@@ -132,6 +132,10 @@ namespace Backend.Tests
             Assert.InRange(Cursor().Y, 114, 138);
             fruits.TextClick("Apple", "instr", 1, "left", "click", 0, Simulate);
             Assert.InRange(Cursor().Y, 62, 86);
+
+            // A drawn string is one piece, the spaces between its words kept.
+            Assert.Contains("Notes", Msaa(Acc("Notes")).TextFind("with Apple"));
+            Assert.Equal("Gift wrap", Msaa(Acc("Gift wrap")).TextGet());
         }
 
         [Fact]

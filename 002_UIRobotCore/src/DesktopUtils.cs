@@ -247,8 +247,8 @@ public static class DesktopUtils
         User32.RECT wr = new User32.RECT();
         User32.GetWindowRect(hWnd, ref wr);
         List<StringWithLocation[]> lines = GetWordObject.Instance.GetRectStringLocationRemote(hWnd, r.X - wr.left, r.Y - wr.top, r.Width, r.Height);
-        // The capture's pieces are the words of a line.
-        text = string.Join("\n", lines.Select(l => string.Join(" ", l.Select(p => p.str))));
+        // The capture's pieces are the strings drawn on a line, apart as the cells of a row.
+        text = string.Join("\n", lines.Select(l => string.Join("\t", l.Select(p => p.str))));
     }
 
     private static bool Like(string value, string wanted) => string.IsNullOrEmpty(wanted) || value == wanted;

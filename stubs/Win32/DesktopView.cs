@@ -366,21 +366,25 @@ public static class DesktopView
 /// <summary>The text a window draws (stand-in for reading it off the window, as GetWordObject does).</summary>
 public static class DesktopText
 {
-    /// <summary>The words the model draws for window hWnd inside screenRect (a word counts when its centre is inside
-    /// both), line by line from the top, each line left to right, each word with its screen rect.</summary>
+    /// <summary>The strings the model draws for window hWnd inside screenRect, line by line from the top, each line left
+    /// to right: one piece per drawn line of a text, of its words whose centres are inside both, with the spaces between
+    /// them and the screen rect spanning them.</summary>
     public static List<(string text, Rectangle rect)[]> LinesInRect(IntPtr hWnd, Rectangle screenRect)
     {
         ModelWindow w = DesktopModel.FromHandle(hWnd);
         if (w == null) return new List<(string, Rectangle)[]>();
-        var words = new List<(string text, Rectangle rect)>();
+        var pieces = new List<(string text, Rectangle rect)>();
         foreach (DesktopView.Piece p in DesktopView.Scene(DesktopModel.Root(w)).Where(p => p.Text != null))
             foreach (var line in DesktopView.Words(p))
-                foreach (var word in line)
+            {
+                var inside = line.Where(word =>
                 {
                     Point c = new Point(word.rect.X + word.rect.Width / 2, word.rect.Y + word.rect.Height / 2);
-                    if (screenRect.Contains(c) && w.Rect.Contains(c))
-                        words.Add(word);
-                }
-        return words.GroupBy(x => x.rect.Y).OrderBy(g => g.Key).Select(g => g.OrderBy(x => x.rect.X).ToArray()).ToList();
+                    return screenRect.Contains(c) && w.Rect.Contains(c);
+                }).ToList();
+                if (inside.Count > 0)
+                    pieces.Add((string.Join(" ", inside.Select(x => x.text)), inside.Select(x => x.rect).Aggregate(Rectangle.Union)));
+            }
+        return pieces.GroupBy(x => x.rect.Y).OrderBy(g => g.Key).Select(g => g.OrderBy(x => x.rect.X).ToArray()).ToList();
     }
 }
