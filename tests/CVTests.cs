@@ -25,6 +25,9 @@ public class CVTests
 
     static void BeginPick(DeputyTests.Client c)
     {
+        // The last pick's overlay stays on the screen until the window beneath it is painted again.
+        int[] marks = { Color.Red.ToArgb(), Color.Blue.ToArgb(), Color.Lime.ToArgb() };
+        DeputyTests.WaitFor(() => !marks.Contains(PluginTests.ScreenPixel(460, 340)) && !marks.Contains(PluginTests.ScreenPixel(460, 300)));
         c.Send(Request("CVRecordObject", 41, "default", Inventory, new JObject()));
         DeputyTests.WaitFor(() => Deputy.RecordStatus == 2);
         Assert.Equal(CV_STATUS.TIPS, CVPorts.Status);

@@ -75,9 +75,15 @@ public static class DesktopView
             if (show && f.Bounds != f.W.Rect) f.Bounds = f.W.Rect;
             if (show != f.Visible) f.Visible = show;
             // Painted straight away rather than invalidated: under Mono another thread's message pump (SendKeys,
-            // DoEvents) may be adding to the forms' invalid areas at the same time.
+            // DoEvents) may be adding to the forms' invalid areas at the same time. Drawn off screen first, so that a
+            // screen copy never meets a half-drawn window.
             if (show)
-                using (Graphics g = f.CreateGraphics()) f.Draw(g);
+                using (Graphics g = f.CreateGraphics())
+                using (BufferedGraphics b = BufferedGraphicsManager.Current.Allocate(g, f.ClientRectangle))
+                {
+                    f.Draw(b.Graphics);
+                    b.Render();
+                }
         }
         // The X input focus follows the model's focus onto its window's form, so that keys sent to the focused
         // X window (SendKeys) reach the model through the form.
