@@ -6,11 +6,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using ServerPlugins;
 using WebSocketSharp;
+using WebSocketSharp.Server;
 using Xunit;
 
 // The deputy's jobs through its WebSocket services, on the stand-in desktop (stubs/Win32/desktop.json).
@@ -50,10 +52,12 @@ public class DeputyTests
     internal sealed class Client : IDisposable
     {
         private readonly WebSocket _ws;
+        private readonly string _service;
         private readonly BlockingCollection<JObject> _answers = new BlockingCollection<JObject>();
 
         public Client(string service)
         {
+            _service = service;
             _ws = new WebSocket($"ws://127.0.0.1:{_port}/{service}");
             _ws.OnMessage += (s, e) => _answers.Add(JObject.Parse(e.Data));
             _ws.Connect();
@@ -82,7 +86,16 @@ public class DeputyTests
             return Receive();
         }
 
-        public void Dispose() => _ws.Close();
+        // The server ends a session some time after the close handshake, and an Explorer session that ends clears
+        // the nodes of every session: the next test waits for that.
+        public void Dispose()
+        {
+            _ws.Close();
+            if (_service != "Explorer")
+                return;
+            var server = (WebSocketServer)typeof(DeputyServer).GetField("_server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Deputy);
+            WaitFor(() => server.WebSocketServices["/Explorer"].Sessions.Count == 0);
+        }
     }
 
     internal static void WaitFor(Func<bool> condition)
