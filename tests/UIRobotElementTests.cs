@@ -150,6 +150,9 @@ namespace Backend.Tests
             JArray kids = JArray.Parse(new UIRobotElement(Form).UiElementGetChildren());
             Assert.Equal(5, kids.Count);
             Assert.Equal(1004, (int)kids[3]["wnd"].Last["ctrlid"]);
+            // A child's entry is written as the child's own selector writes it, its name encoded.
+            Assert.Contains(JObject.Parse(Uia(Inventory, "Gift wrap").GetSelector()),
+                JArray.Parse(new UIRobotElement(Inventory).UiElementGetChildren()), JToken.EqualityComparer);
 
             UIRobotElement fruits = Msaa(Acc("Fruits"));
             JArray items = JArray.Parse(fruits.UiElementGetChildren());

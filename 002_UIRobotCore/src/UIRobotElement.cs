@@ -1189,7 +1189,8 @@ namespace UIRobotCore
         /// Estimates where a substring sits inside a line rectangle. The text before it, the match
         /// and the text after it are measured with the default font, and the rectangle width is
         /// split in those proportions. Widths 30, 20 and 50 on a line at left 200 and 400 wide give
-        /// left 200 + 400 * 0.3 = 320 and width 80. Any failure returns a zero rectangle at (0,0).
+        /// left 200 + 400 * 0.3 = 320 and width 80. Any failure returns Rect.Empty, which callers
+        /// take as no match.
         /// </summary>
         protected Rect CalcStringLocation(Rect rect, string sAll, int pos, int len)
         {
@@ -1199,8 +1200,9 @@ namespace UIRobotCore
                 // Font size in points comes from the line height: 75% of the height in pixels,
                 // times 72/96. A 20-pixel line gives 11.25, which rounds to 11.
                 double fixedFontSize = (rect.Height * 0.75 / 96.0 * 72.0);
-                Font f = new System.Drawing.Font(SystemFonts.DefaultFont.Name, (int)(fixedFontSize + 0.5));
-                using (Graphics graph = Graphics.FromImage(new Bitmap((int)rect.Width, (int)rect.Height)))
+                using (Font f = new System.Drawing.Font(SystemFonts.DefaultFont.Name, (int)(fixedFontSize + 0.5)))
+                using (Bitmap scratch = new Bitmap((int)rect.Width, (int)rect.Height))
+                using (Graphics graph = Graphics.FromImage(scratch))
                 {
                     System.Drawing.Size sh = TextRenderer.MeasureText(graph, sAll.Substring(0, pos), f, (new System.Drawing.Size(0, 0)), TextFormatFlags.NoPadding);
                     System.Drawing.Size sm = TextRenderer.MeasureText(graph, sAll.Substring(pos, len), f, (new System.Drawing.Size(0, 0)), TextFormatFlags.NoPadding);
@@ -1215,6 +1217,7 @@ namespace UIRobotCore
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                return Rect.Empty;
             }
             return new Rect(left, top, width, height);
         }
@@ -1701,11 +1704,11 @@ namespace UIRobotCore
                             // shares it, so it can tell siblings apart.
                             if (!string.IsNullOrEmpty(wdesc.aaname) && DesktopUtils.IsUniqueAAName(sibWnds, wdesc.aaname))
                             {
-                                aWindowJson["aaname"] = wdesc.aaname;
+                                aWindowJson["aaname"] = Common.Encode(wdesc.aaname);
                             }
                             if (!string.IsNullOrEmpty(wdesc.ctrlname))
                             {
-                                aWindowJson["ctrlname"] = wdesc.ctrlname;
+                                aWindowJson["ctrlname"] = Common.Encode(wdesc.ctrlname);
                             }
                             if (wdesc.ctrlid > 0)
                             {
@@ -1727,13 +1730,13 @@ namespace UIRobotCore
                             aCtrlJson["cid"] = ctrlDesc.cid;
                             if (!string.IsNullOrEmpty(ctrlDesc.name))
                             {
-                                aCtrlJson["name"] = ctrlDesc.name;
+                                aCtrlJson["name"] = Common.Encode(ctrlDesc.name);
                             }
                             // An automation id is taken as distinguishing, so idx is computed only
                             // when there is none.
                             if (!string.IsNullOrEmpty(ctrlDesc.autoId))
                             {
-                                aCtrlJson["aid"] = ctrlDesc.autoId;
+                                aCtrlJson["aid"] = Common.Encode(ctrlDesc.autoId);
                             }
                             else
                             {
@@ -2395,7 +2398,7 @@ namespace UIRobotCore
                     // effect from this process. It is detached straight away, and the 100 ms wait
                     // gives the window time to come forward.
                     User32.AttachThreadInput((IntPtr)ct, (IntPtr)th, 1);
-                    User32.SetForegroundWindow(_currentHandle);//detach at once, maybe not ready
+                    User32.SetForegroundWindow(_mainWindowHandle);//detach at once, maybe not ready
                     User32.AttachThreadInput((IntPtr)ct, (IntPtr)th, 0);
                     UIRobot.InterruptibleDelay(100);//wait ready
                 }
@@ -2445,8 +2448,10 @@ namespace UIRobotCore
                 // else.
                 g.ReleaseHdc();
                 desktop.ReleaseHdc();
+                desktop.Dispose();
             }
             MyShotImage.Save(Path.Combine(abPath, vName), Common.GuessImageFormat(vName));
+            MyShotImage.Dispose();
         }
 
         /// <summary>
@@ -2487,6 +2492,7 @@ namespace UIRobotCore
             User32.ReleaseDC(_mainWindowHandle, dclWndDc);
 
             bitmap.Save(Path.Combine(abPath, vName), Common.GuessImageFormat(vName));
+            bitmap.Dispose();
         }
 
         public object GetProperty(AutomationProperty property)
