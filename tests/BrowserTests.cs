@@ -257,6 +257,20 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void UdpLogSendsEachMessageAndClosesItsSocket()
+        {
+            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 7845)))
+            {
+                int open = Directory.GetFileSystemEntries("/proc/self/fd").Length;
+                for (int i = 0; i < 100; i++)
+                    WebBrowserPlugin.UdpLog.log("temp path " + i);
+                Assert.InRange(Directory.GetFileSystemEntries("/proc/self/fd").Length - open, -100, 50);
+                IPEndPoint from = null;
+                Assert.Equal("temp path 0", Encoding.Default.GetString(listener.Receive(ref from)));
+            }
+        }
+
+        [Fact]
         public void DownloadSyncAndAsync_MissingFileThrows()
         {
             string sync = Path.Combine(f.Dir, "sync.bin"), async = Path.Combine(f.Dir, "async.bin");

@@ -133,6 +133,7 @@ namespace WebBrowserPlugin
                 {
                     p.StartInfo.FileName = dir;
                     p.Start();
+                    p.Dispose();
                     System.Threading.Thread.Sleep(600);
                     bStart = true;
                 }
