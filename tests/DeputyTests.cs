@@ -86,15 +86,20 @@ public class DeputyTests
             return Receive();
         }
 
-        // The server ends a session some time after the close handshake, and an Explorer session that ends clears
-        // the nodes of every session: the next test waits for that.
+        // The server ends a session some time after the close handshake, and the last Explorer session that ends
+        // clears the nodes: the next test waits for that.
         public void Dispose()
         {
-            _ws.Close();
             if (_service != "Explorer")
+            {
+                _ws.Close();
                 return;
+            }
             var server = (WebSocketServer)typeof(DeputyServer).GetField("_server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Deputy);
-            WaitFor(() => server.WebSocketServices["/Explorer"].Sessions.Count == 0);
+            WebSocketSessionManager sessions = server.WebSocketServices["/Explorer"].Sessions;
+            int open = sessions.Count;
+            _ws.Close();
+            WaitFor(() => sessions.Count < open);
         }
     }
 
@@ -222,6 +227,8 @@ public class DeputyTests
             WaitFor(() => Deputy.RecordStatus == 2);
             JObject busy = c.Ask(new JObject { ["Method"] = "StepRecordText", ["ReqId"] = 10 });
             Assert.Equal(new JObject { ["ReqId"] = 65535, ["Method"] = "unknow", ["Status"] = 1, ["Action"] = "error" }, busy);
+            using (var explorer = new Client("Explorer"))
+                Assert.Equal(busy, explorer.Ask(new JObject { ["Method"] = "Pick", ["ReqId"] = 13 }));
             c.Send(new JObject { ["Method"] = "Stop", ["ReqId"] = 11 });
             JObject a = c.Receive();
             Assert.Equal(9, (int)a["ReqId"]);
@@ -269,6 +276,9 @@ public class DeputyTests
             JObject kids = Node(c, "NodeGetChildren", form);
             Assert.Equal(5, kids["Children"].Count());
             int edit = Child(kids, "Edit"), ok = Child(kids, "OK");
+            // Another client that comes and goes leaves this one's nodes as they are.
+            using (var other = new Client("Explorer"))
+                Node(other, "NodeGetChildren", 0);
 
             var ancestors = (JArray)Node(c, "NodeGetAncestors", edit)["Ancestors"];
             Assert.Equal(new[] { edit, form }, ancestors.Select(n => (int)n["NodeId"]));

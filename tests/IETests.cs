@@ -130,6 +130,10 @@ public class IETests
                 Assert.Equal(1, (int)a["Status"]);
                 Assert.Equal("scrap,NotIEPage", (string)a["ErrorString"]);
             }
+            // A request without its arguments is answered too, as failed.
+            JObject missing = c.Ask(new JObject { ["Method"] = "GetHtmlTableInfo", ["ReqId"] = 52 });
+            Assert.Equal(52, (int)missing["ReqId"]);
+            Assert.Equal(1, (int)missing["Status"]);
         }
     }
 }

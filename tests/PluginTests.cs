@@ -50,6 +50,9 @@ public class PluginTests
             Assert.Equal("SunAwtFrame", (string)selector["wnd"][0]["cls"]);
             Assert.Equal(JArray.Parse("[{'role':'frame','name':'Java App'},{'role':'panel','name':'Form'},{'role':'pushbutton','name':'Save'}]"), selector["java"]);
             Assert.Equal(save, (int)Node(c, "NodeFromSelector", 0, selector)["NodeId"]);
+            JObject absent = Node(c, "NodeFromSelector", 0, JObject.Parse("{'wnd':[{'cls':'SunAwtFrame','title':'Java App'}],'java':[{'role':'frame','name':'Nothing'}]}"));
+            Assert.Equal(1, (int)absent["Status"]);
+            Assert.False(string.IsNullOrEmpty((string)absent["ErrorString"]));
             Assert.Equal(0, (int)Node(c, "NodeValidateSelector", save, selector)["Status"]);
             Assert.Equal(1, (int)Node(c, "NodeValidateSelector", cancel, selector)["Status"]);
 

@@ -165,7 +165,8 @@ namespace ServerPlugins
                 int pid;
                 User32.GetWindowThreadProcessId(_mainWindowHandle, out pid);
                 StringBuilder path = new StringBuilder();
-                GetProcessFilePath(Process.GetProcessById(pid).Handle, path);
+                using (Process process = Process.GetProcessById(pid))
+                    GetProcessFilePath(process.Handle, path);
                 return path.ToString();
             }
         }

@@ -222,8 +222,9 @@ namespace ServerPlugins
                     try
                     {
                         //判断MSAA 拿到的和窗口 Rect 一样的话就不继续用MSAA 拿
-                        if (SystemAccessibleObject.FromWindow(_currentHandle, AccessibleObjectID.OBJID_CLIENT).QuickEquals(_accObject))
-                            _accObject = null;
+                        using (SystemAccessibleObject client = SystemAccessibleObject.FromWindow(_currentHandle, AccessibleObjectID.OBJID_CLIENT))
+                            if (client.QuickEquals(_accObject))
+                                _accObject = null;
 
                     }
                     catch (Exception)
@@ -743,7 +744,8 @@ namespace ServerPlugins
                     User32.GetWindowThreadProcessId(_mainWindowHandle, out pid);
 
                     StringBuilder path = new StringBuilder();
-                    GetProcessFilePath(Process.GetProcessById(pid).Handle, path);
+                    using (Process process = Process.GetProcessById(pid))
+                        GetProcessFilePath(process.Handle, path);
 
                     strpath = path.ToString();
                 }
@@ -1224,10 +1226,11 @@ namespace ServerPlugins
                 if (index < 0)
                 {
                     hWnds.AddRange(DesktopUtils.FindDescendants(topHwnd, _class, title));
+                    index = hWnds.IndexOf(_currentHandle);
                 }
 
-                // Only a position among direct children is written, and idx 0 is written here,
-                // unlike in Selector.
+                // A window that is no direct child is ranked after the direct children, among the
+                // descendants. idx 0 is written here, unlike in Selector.
                 if (index >= 0)
                 {
                     ((JObject)((JArray)jSelector["wnd"])[wndArr.Count - 1])["idx"] = index;

@@ -139,7 +139,8 @@ namespace ServerPlugins
 				User32.GetWindowThreadProcessId(_mainWindowHandle,out iPID);
 				jwindow["cls"]=rootWindow.Current.ClassName;
 				jwindow["title"]=rootWindow.Current.Name;
-				jwindow["app"]=System.Diagnostics.Process.GetProcessById( iPID ).ProcessName;
+				using (System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(iPID))
+					jwindow["app"]=process.ProcessName;
 				jTagObject.Add(jwindow);
 				JObject jSelector=new JObject();
 				jSelector["wnd"]=jTagObject;
@@ -158,9 +159,9 @@ namespace ServerPlugins
                         string jsonItems = _module.GetElementItems(_currentHandle, _elementIdInfo);
                         if (jsonItems != null && jsonItems.Length > 0)
                         {
-                            // The module's JSON is expected to hold the list under "items". Any
-                            // parse or cast failure falls through to an empty array.
-                            return (JArray)JObject.Parse(jsonItems)["items"];
+                            // The module's JSON is expected to hold the list under "items". A
+                            // missing list, or any parse or cast failure, gives an empty array.
+                            return (JArray)JObject.Parse(jsonItems)["items"] ?? new JArray();
                         }
                     }
                 }
@@ -291,7 +292,8 @@ namespace ServerPlugins
 				User32.GetWindowThreadProcessId(_mainWindowHandle,out iPID);
 
 				System.Text.StringBuilder path = new System.Text.StringBuilder();
-				GetProcessFilePath(System.Diagnostics.Process.GetProcessById(iPID).Handle, path);
+				using (System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(iPID))
+					GetProcessFilePath(process.Handle, path);
 
 				return path.ToString();
 			}
@@ -299,9 +301,7 @@ namespace ServerPlugins
 		public override Rect WindowRegion
 		{ get 
 			{ 
-				// This uses the rectangle captured at construction by the point constructor. The
-				// other constructors never fill _topRect, so it stays all zeros for objects built
-				// from a handle.
+				// This uses the top-level window's rectangle captured at construction.
 				return new Rect(_topRect.left,_topRect.top,_topRect.right-_topRect.left,_topRect.bottom-_topRect.top); 
 			} 
 		}
@@ -320,6 +320,7 @@ namespace ServerPlugins
 			_regionRect= System.Windows.Rect.Empty;			
 			_currentHandle=hWnd;
 			_mainWindowHandle=User32.GetAncestor(_currentHandle,3);
+			User32.GetWindowRect(_mainWindowHandle, ref _topRect);
             if (string.IsNullOrEmpty(custId))
             {
                 // When no id is given, the object stands for the window's root element.
@@ -353,6 +354,7 @@ namespace ServerPlugins
 			_regionRect= System.Windows.Rect.Empty;			
 			_currentHandle=hWnd;
 			_mainWindowHandle=User32.GetAncestor(_currentHandle,3);
+			User32.GetWindowRect(_mainWindowHandle, ref _topRect);
             // The selector is passed to the module as serialized JSON text; an empty result means
             // nothing matched and construction fails.
             _elementIdInfo = _module.ElementCacheIdFromSelector(hWnd, JsonConvert.SerializeObject(jSelector));
@@ -399,9 +401,9 @@ namespace ServerPlugins
 
 		public override int GetHashCode() 
 		{ 
-			// The hash mixes the handle with the id string. Two ids that IsSameElement treats as
-			// equal but that differ as text can hash differently.
-			return _currentHandle.ToInt32() ^ (_elementIdInfo ?? "").GetHashCode(); 
+			// The hash is the handle alone: two ids that IsSameElement treats as equal can differ
+			// as text.
+			return _currentHandle.ToInt32(); 
 		}
 
 		public override string NodeName

@@ -107,6 +107,10 @@ namespace ServerPlugins
                 {
                     // a process that ended or that this one may not open
                 }
+                finally
+                {
+                    p.Dispose();
+                }
             }
         }
 

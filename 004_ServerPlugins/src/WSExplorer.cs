@@ -369,9 +369,9 @@ namespace ServerPlugins
                         }
                         result["Status"] = 0;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        
+                        result["ErrorString"] = ex.Message;
                     }
                 }
 
@@ -509,6 +509,12 @@ namespace ServerPlugins
             catch (Exception e2)
             {
                 Console.WriteLine(e2.Message);
+                var result = new JObject();
+                result["ReqId"] = ushort.MaxValue;
+                result["Method"] = "unknow";
+                result["Status"] = 1;
+                result["Action"] = "error";
+                SendUTF8String(JsonConvert.SerializeObject(result));
             }
 
 
@@ -521,7 +527,8 @@ namespace ServerPlugins
             Console.WriteLine("close");
             lock (_lock)
             {
-                if (_cache.Count > 1)
+                // The nodes are shared by every client, so they go when the last one has left.
+                if (_cache.Count > 1 && Sessions.Count == 0)
                     _cache.RemoveRange(1, _cache.Count - 1);
             }
         }
@@ -532,7 +539,8 @@ namespace ServerPlugins
             Console.WriteLine("error");
             lock (_lock)
             {
-                if (_cache.Count > 1)
+                // The nodes are shared by every client, so they go when the last one has left.
+                if (_cache.Count > 1 && Sessions.Count == 0)
                     _cache.RemoveRange(1, _cache.Count - 1);
             }
         }

@@ -87,6 +87,12 @@ namespace ServerPlugins
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                var result = new JObject();
+                result["ReqId"] = ((JObject)state)["ReqId"] ?? 0;
+                result["Method"] = ((JObject)state)["Method"];
+                result["Status"] = 1;
+                result["ErrorString"] = e.Message;
+                SendUTF8String(JsonConvert.SerializeObject(result));
             }
         }
 
@@ -246,6 +252,7 @@ namespace ServerPlugins
                     {
                         if (data != null)
                             bmp.UnlockBits(data);
+                        bmp.Dispose();
                     }
                 }
 
