@@ -34,7 +34,7 @@ public static class Common
         BottomRight,
     }
 
-    public enum SimulateModel
+    public enum SimulateMode
     {
         UIA,
         Simulate,
@@ -48,7 +48,7 @@ public static class Common
         regex,
     }
 
-    public enum SelectionModel
+    public enum SelectionMode
     {
         text,
         value,

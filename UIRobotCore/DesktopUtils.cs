@@ -178,14 +178,14 @@ public static class DesktopUtils
     }
 
     /// <summary>The MSAA object at a screen point.</summary>
-    public static void AAElementFromPointWapper(IntPtr hWnd, int x, int y, int flags,
+    public static void AAElementFromPointWrapper(IntPtr hWnd, int x, int y, int flags,
         out IAccessible acc, out object child, out int accX, out int accY, out int accWidth, out int accHeight)
     {
         Output(SystemAccessibleObject.FromPoint(x, y), out acc, out child, out accX, out accY, out accWidth, out accHeight);
     }
 
     /// <summary>The index-th child of parent (null: hWnd's client object) with that role, automation id, name and text.</summary>
-    public static void AAElementFindByIdWapper(IntPtr hWnd, IAccessible parent, object role, string autoId, string name, string text, int index,
+    public static void AAElementFindByIdWrapper(IntPtr hWnd, IAccessible parent, object role, string autoId, string name, string text, int index,
         out IAccessible acc, out object child, out int accX, out int accY, out int accWidth, out int accHeight)
     {
         SystemAccessibleObject found = Matches(Container(hWnd, parent), role, name, text).ElementAtOrDefault(index);
@@ -193,7 +193,7 @@ public static class DesktopUtils
     }
 
     /// <summary>Role, automation id (none in plain MSAA), name and value of an object, and its index among its parent's like children.</summary>
-    public static void AAElementGetIdWapper(IntPtr hWnd, IAccessible parent, IAccessible acc, int childId, int flags,
+    public static void AAElementGetIdWrapper(IntPtr hWnd, IAccessible parent, IAccessible acc, int childId, int flags,
         out object role, out string autoId, out string name, out string text, out int index)
     {
         SystemAccessibleObject obj = new SystemAccessibleObject(acc, childId);
@@ -206,31 +206,31 @@ public static class DesktopUtils
     }
 
     /// <summary>Index of the object among parent's (null: hWnd's client object) children that match, or -1.</summary>
-    public static void AAElementGetIndexWapper(IntPtr hWnd, IAccessible parent, IAccessible acc, int childId,
+    public static void AAElementGetIndexWrapper(IntPtr hWnd, IAccessible parent, IAccessible acc, int childId,
         object role, string autoId, string name, string text, out int index)
     {
         index = IndexAmong(Container(hWnd, parent), new SystemAccessibleObject(acc, childId), role, name, text);
     }
 
     /// <summary>Names of the list items of a list or combo box, or of the list that holds an item, as a JSON array.</summary>
-    public static void AAElementGetAllItemsWapper(IntPtr hWnd, IAccessible acc, int childId, out string json)
+    public static void AAElementGetAllItemsWrapper(IntPtr hWnd, IAccessible acc, int childId, out string json)
     {
         json = JsonConvert.SerializeObject(ListItems(new SystemAccessibleObject(acc, childId)).Select(i => i.Name));
     }
 
     /// <summary>
-    /// Selects list items by mode (Common.SelectionModel: text, value or index); items is one entry or
+    /// Selects list items by mode (Common.SelectionMode: text, value or index); items is one entry or
     /// a JSON array of them. The first match takes the selection, the others are added to it.
     /// </summary>
-    public static void AAElementSelectItemsWapper(IntPtr hWnd, IAccessible acc, int childId, string items, int mode)
+    public static void AAElementSelectItemsWrapper(IntPtr hWnd, IAccessible acc, int childId, string items, int mode)
     {
         List<string> wanted = items.StartsWith("[") ? JArray.Parse(items).Select(t => (string)t).ToList() : new List<string> { items };
         List<SystemAccessibleObject> all = ListItems(new SystemAccessibleObject(acc, childId));
         int flags = SELFLAG_TAKESELECTION | SELFLAG_TAKEFOCUS;
         for (int i = 0; i < all.Count; i++)
         {
-            string key = mode == (int)Common.SelectionModel.index ? i.ToString()
-                : mode == (int)Common.SelectionModel.value ? all[i].Value : all[i].Name;
+            string key = mode == (int)Common.SelectionMode.index ? i.ToString()
+                : mode == (int)Common.SelectionMode.value ? all[i].Value : all[i].Name;
             if (!wanted.Contains(key))
                 continue;
             all[i].IAccessible.accSelect(flags, all[i].ChildID);
@@ -241,7 +241,7 @@ public static class DesktopUtils
     }
 
     /// <summary>The text the window draws inside the object's rect, line by line.</summary>
-    public static void AAElementGetText2Wapper(IntPtr hWnd, IAccessible acc, int childId, out string text)
+    public static void AAElementGetText2Wrapper(IntPtr hWnd, IAccessible acc, int childId, out string text)
     {
         System.Drawing.Rectangle r = new SystemAccessibleObject(acc, childId).Location;
         User32.RECT wr = new User32.RECT();

@@ -12,7 +12,7 @@ namespace UIRobotCore
         public Common.MouseCursorPosition sCursorPosition = Common.MouseCursorPosition.Center;
         public int iCursorOffsetX;
         public int iCursorOffsetY;
-        public Common.SimulateModel sSimulate = Common.SimulateModel.UIA;
+        public Common.SimulateMode sSimulate = Common.SimulateMode.UIA;
         public string sKeyModifiers;
         public int iDelayBefore;
         public int iDelayAfter;

@@ -474,7 +474,7 @@ namespace UIRobotCore
 
         public void MouseSimulateOrMessage(int cx, int cy, Common.MouseButtonType iButton, Common.MouseActionType iType, OptionalArgs optArgs)
         {
-            if (optArgs.sSimulate == Common.SimulateModel.Message)
+            if (optArgs.sSimulate == Common.SimulateMode.Message)
             {
                 // Mouse messages take the point in the window's client coordinates.
                 User32.POINT pt = new User32.POINT { x = cx, y = cy };
@@ -624,7 +624,7 @@ namespace UIRobotCore
                     SetForeground();
                 }
 
-                if (iButton == Common.MouseButtonType.left && optArgs.sSimulate == Common.SimulateModel.UIA)
+                if (iButton == Common.MouseButtonType.left && optArgs.sSimulate == Common.SimulateMode.UIA)
                 {
                     ManualResetEvent ocu = new ManualResetEvent(false);
                     ThreadPool.QueueUserWorkItem(new WaitCallback(MouseInvoke), ocu);
@@ -660,7 +660,7 @@ namespace UIRobotCore
 
         protected void HoverSimulateOrMessage(int cx, int cy, OptionalArgs optArgs)
         {
-            if (optArgs.sSimulate == Common.SimulateModel.Message)
+            if (optArgs.sSimulate == Common.SimulateMode.Message)
             {
                 User32.POINT pt = new User32.POINT { x = cx, y = cy };
                 User32.ScreenToClient(_currentHandle, ref pt);
@@ -741,7 +741,7 @@ namespace UIRobotCore
             // It is detached again at the end of the method.
             User32.AttachThreadInput((IntPtr)Kernel32.GetCurrentThreadId(), (IntPtr)dwThreadID, 1);
 
-            if (optArgs.sSimulate == Common.SimulateModel.UIA)
+            if (optArgs.sSimulate == Common.SimulateMode.UIA)
             {
                 foreach (char ch in charArray)
                 {
@@ -854,7 +854,7 @@ namespace UIRobotCore
             int pID;
             int dwThreadID = User32.GetWindowThreadProcessId(_currentHandle, out pID);
             User32.AttachThreadInput((IntPtr)Kernel32.GetCurrentThreadId(), (IntPtr)dwThreadID, 1);
-            if (optArgs.sSimulate == Common.SimulateModel.UIA)
+            if (optArgs.sSimulate == Common.SimulateMode.UIA)
             {
                 if (keyDownList.Count > 0)
                 {
@@ -944,7 +944,7 @@ namespace UIRobotCore
             // The ValuePattern route is tried only for UIA elements in UIA mode. It sets the text
             // directly and returns without any keystrokes. Without clearing, the new text is
             // appended to the current value.
-            if (_accObject == null && optArgs.sSimulate == Common.SimulateModel.UIA)
+            if (_accObject == null && optArgs.sSimulate == Common.SimulateMode.UIA)
             {
                 try
                 {
@@ -1875,8 +1875,8 @@ namespace UIRobotCore
 
         public virtual string UiElementGetSelect(string sMode = "text", string option = null)
         {
-            Common.SelectionModel iType;
-            Enum.TryParse<Common.SelectionModel>(sMode, out iType);
+            Common.SelectionMode iType;
+            Enum.TryParse<Common.SelectionMode>(sMode, out iType);
 
             OptionalArgs optArgs = new OptionalArgs(option);
             UIRobot.InterruptibleDelay(optArgs.iDelayBefore);
@@ -1920,7 +1920,7 @@ namespace UIRobotCore
                         {
                             if ((patternObj as SelectionItemPattern).Current.IsSelected)
                             {
-                                if (iType == Common.SelectionModel.index)
+                                if (iType == Common.SelectionMode.index)
                                 {
                                     selects.Add(i);
                                 }
@@ -1950,7 +1950,7 @@ namespace UIRobotCore
                     if (teObj != null)
                     {
                         SystemAccessibleObject[] selobjs = teObj.SelectedObjects;
-                        if (iType == Common.SelectionModel.index)
+                        if (iType == Common.SelectionMode.index)
                         {
                             List<string> selnames = new List<string>();
                             foreach (SystemAccessibleObject so in selobjs)
@@ -1969,7 +1969,7 @@ namespace UIRobotCore
                                 ++i;
                             }
                         }
-                        else if (iType == Common.SelectionModel.value)
+                        else if (iType == Common.SelectionMode.value)
                         {
                             foreach (SystemAccessibleObject so in selobjs)
                             {
@@ -2005,8 +2005,8 @@ namespace UIRobotCore
         /// </summary>
         public virtual void UiElementSetSelect(string arrItem, string sMode = "text", string option = null)
         {
-            Common.SelectionModel iType;
-            Enum.TryParse<Common.SelectionModel>(sMode, out iType);
+            Common.SelectionMode iType;
+            Enum.TryParse<Common.SelectionMode>(sMode, out iType);
 
             OptionalArgs optArgs = new OptionalArgs(option);
             UIRobot.InterruptibleDelay(optArgs.iDelayBefore);
@@ -2050,7 +2050,7 @@ namespace UIRobotCore
                         items = _uiaElement.FindAll(TreeScope.Subtree, pc);
                     }
 
-                    if (iType == Common.SelectionModel.index)
+                    if (iType == Common.SelectionMode.index)
                     {
                         List<int> lst = new List<int>();
                         if (!arrItem.StartsWith("["))
@@ -2102,7 +2102,7 @@ namespace UIRobotCore
                 {
                     // Selection for accessible objects is done by DesktopUtils, using the mode's
                     // numeric value.
-                    DesktopUtils.AAElementSelectItemsWapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, arrItem, (int)iType);
+                    DesktopUtils.AAElementSelectItemsWrapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, arrItem, (int)iType);
                     bResult = true;
                 }
             }
@@ -2160,7 +2160,7 @@ namespace UIRobotCore
                 {
                     // value whitch updated when focus exchanged. empty before.
                     string sTxt;
-                    DesktopUtils.AAElementGetText2Wapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out sTxt);
+                    DesktopUtils.AAElementGetText2Wrapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out sTxt);
                     if (!string.IsNullOrEmpty(sTxt))
                     {
                         sVal = sTxt;

@@ -158,7 +158,7 @@ namespace ServerPlugins
             int accx, accy, accwidth, accheigth;
             // MSAA hit test within _currentHandle; it yields the object, its child id and its
             // screen rectangle.
-            DesktopUtils.AAElementFromPointWapper(_currentHandle, ptScreen.x, ptScreen.y, 3, out pacc, out child,
+            DesktopUtils.AAElementFromPointWrapper(_currentHandle, ptScreen.x, ptScreen.y, 3, out pacc, out child,
                 out accx, out accy, out accwidth, out accheigth);
 
             _accLocation = new System.Drawing.Rectangle(accx, accy, accwidth, accheigth);
@@ -473,7 +473,7 @@ namespace ServerPlugins
                     if (_accObject != null)
                     {
                         string strJson;
-                        DesktopUtils.AAElementGetAllItemsWapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out strJson);
+                        DesktopUtils.AAElementGetAllItemsWrapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out strJson);
                         // Strings of two characters or fewer, such as "[]", are skipped instead of
                         // parsed.
                         if (!string.IsNullOrEmpty(strJson) && strJson.Length > 2)//此处为了精简JArray.Parse()
@@ -858,7 +858,7 @@ namespace ServerPlugins
                     object child = null;
 
                     int accx, accy, accwidth, accheigth;
-                    DesktopUtils.AAElementFindByIdWapper(_currentHandle, prevChild, role, autoId, name, text, index,
+                    DesktopUtils.AAElementFindByIdWrapper(_currentHandle, prevChild, role, autoId, name, text, index,
                         out acc, out child, out accx, out accy, out accwidth, out accheigth);
 
                     if (acc != null)
@@ -1127,7 +1127,7 @@ namespace ServerPlugins
                 object role;
                 string autoId, name, text;
                 int index = 0;
-                DesktopUtils.AAElementGetIdWapper(_currentHandle, null, _accObject.IAccessible, _accObject.ChildID, 0,
+                DesktopUtils.AAElementGetIdWrapper(_currentHandle, null, _accObject.IAccessible, _accObject.ChildID, 0,
                     out role, out autoId, out name, out text, out index);
 
                 jAttrObject.Add("role", DesktopUtils.Role2String(role));
@@ -1260,7 +1260,7 @@ namespace ServerPlugins
                         object child = null;
 
                         int accx, accy, accwidth, accheigth;
-                        DesktopUtils.AAElementFindByIdWapper(topHwnd, prevChild, role, autoId, name, text, index,
+                        DesktopUtils.AAElementFindByIdWrapper(topHwnd, prevChild, role, autoId, name, text, index,
                             out acc, out child, out accx, out accy, out accwidth, out accheigth);
 
                         if (acc != null)
@@ -1283,7 +1283,7 @@ namespace ServerPlugins
 
                 int lastIndex = -1;
                 // A negative index means this object does not match the last node.
-                DesktopUtils.AAElementGetIndexWapper(topHwnd, prevChild, _accObject.IAccessible, _accObject.ChildID,
+                DesktopUtils.AAElementGetIndexWrapper(topHwnd, prevChild, _accObject.IAccessible, _accObject.ChildID,
                     lastRole, lastAutoId, lastName, lastText, out lastIndex);
 
                 if (lastIndex >= 0)
@@ -1330,7 +1330,7 @@ namespace ServerPlugins
                         object child = null;
 
                         int accx, accy, accwidth, accheigth;
-                        DesktopUtils.AAElementFindByIdWapper(hwnd, prevChild, role, autoId, name, text, index,
+                        DesktopUtils.AAElementFindByIdWrapper(hwnd, prevChild, role, autoId, name, text, index,
                             out acc, out child, out accx, out accy, out accwidth, out accheigth);
 
                         if (acc != null)
