@@ -280,7 +280,7 @@ namespace UIRobotCore
         }
 
         /// <summary>
-        /// Caculate the position for UI control operation.
+        /// Calculate the position for UI control operation.
         /// </summary>
         /// <param name="baseRect"></param>
         /// <param name="optArgs"></param>
@@ -424,7 +424,6 @@ namespace UIRobotCore
         {
             if (sKeyModifiers != null && sKeyModifiers != "none" && sKeyModifiers != "[]")
             {
-                string keys = sKeyModifiers;
                 if (sKeyModifiers.IndexOf("Alt") != -1)
                 {
                     User32.INPUT[] altDown = new User32.INPUT[2];
@@ -436,7 +435,7 @@ namespace UIRobotCore
                     keyDownList.Add(altDown[0]);
                     keyUpList.Add(altDown[1]);
                 }
-                if (keys.IndexOf("Ctrl") != -1)
+                if (sKeyModifiers.IndexOf("Ctrl") != -1)
                 {
                     User32.INPUT[] ctrlDown = new User32.INPUT[2];
                     ctrlDown[0].type = ctrlDown[1].type = User32.INPUT_KEYBOARD;
@@ -447,7 +446,7 @@ namespace UIRobotCore
                     keyDownList.Add(ctrlDown[0]);
                     keyUpList.Add(ctrlDown[1]);
                 }
-                if (keys.IndexOf("Shift") != -1)
+                if (sKeyModifiers.IndexOf("Shift") != -1)
                 {
                     User32.INPUT[] shiftDown = new User32.INPUT[2];
                     shiftDown[0].type = shiftDown[1].type = User32.INPUT_KEYBOARD;
@@ -458,7 +457,7 @@ namespace UIRobotCore
                     keyDownList.Add(shiftDown[0]);
                     keyUpList.Add(shiftDown[1]);
                 }
-                if (keys.IndexOf("Win") != -1)
+                if (sKeyModifiers.IndexOf("Win") != -1)
                 {
                     User32.INPUT[] winDown = new User32.INPUT[2];
                     winDown[0].type = winDown[1].type = User32.INPUT_KEYBOARD;
@@ -626,15 +625,15 @@ namespace UIRobotCore
 
                 if (iButton == Common.MouseButtonType.left && optArgs.sSimulate == Common.SimulateMode.UIA)
                 {
-                    ManualResetEvent ocu = new ManualResetEvent(false);
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(MouseInvoke), ocu);
+                    ManualResetEvent invokeFailed = new ManualResetEvent(false);
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(MouseInvoke), invokeFailed);
                     // The event is set only from MouseInvoke's catch blocks. A timeout here
                     // therefore means no pattern call failed within 500 ms, and the click counts
                     // as done. A signal means the pattern route failed, and the coordinate click
                     // below runs instead. Because the invoke runs on a pool thread, an Invoke that
                     // blocks longer than 500 ms does not hold up the caller, and a failure raised
                     // after the wait no longer triggers the coordinate click.
-                    if(ocu.WaitOne(500, false) == false)//try invoke, false means not exception
+                    if(invokeFailed.WaitOne(500, false) == false)//try invoke, false means not exception
                     {
                         UIRobot.InterruptibleDelay(optArgs.iDelayAfter);
                         return;
@@ -694,7 +693,6 @@ namespace UIRobotCore
                     SetForeground();
                 }
 
-                System.Drawing.Point oldPositon = System.Windows.Forms.Control.MousePosition;
                 HoverSimulateOrMessage((int)cliPnt.X, (int)cliPnt.Y, optArgs);
 
                 UIRobot.InterruptibleDelay(optArgs.iDelayAfter);
@@ -1165,9 +1163,9 @@ namespace UIRobotCore
             // GetRectStringLocation takes coordinates relative to the window at _currentHandle, so
             // the screen position is shifted by that window's origin. Width and height stay as
             // they are.
-            Rect baseISrect = AutomationElement.FromHandle(_currentHandle).Current.BoundingRectangle;
-            left -= (int)baseISrect.X;
-            top -= (int)baseISrect.Y;
+            Rect windowRect = AutomationElement.FromHandle(_currentHandle).Current.BoundingRectangle;
+            left -= (int)windowRect.X;
+            top -= (int)windowRect.Y;
 
             List<StringWithLocation[]> contents = GetRectStringLocation(_currentHandle, left, top, width, height);
             // TextRectExactly keeps its own occurrence count, independent of iOccCur above.
@@ -1335,9 +1333,9 @@ namespace UIRobotCore
                 height = aclLoc.Height;
             }
 
-            Rect baseISrect = AutomationElement.FromHandle(_currentHandle).Current.BoundingRectangle;
-            left -= (int)baseISrect.X;
-            top -= (int)baseISrect.Y;
+            Rect windowRect = AutomationElement.FromHandle(_currentHandle).Current.BoundingRectangle;
+            left -= (int)windowRect.X;
+            top -= (int)windowRect.Y;
 
             List<StringWithLocation[]> contents = GetRectStringLocation(_currentHandle, left, top, width, height);
             Rect bInRect = TextRectExactly(contents, sText, iRule, iOccurrence);
@@ -1398,9 +1396,9 @@ namespace UIRobotCore
                 height = aclLoc.Height;
             }
 
-            Rect baseISrect = AutomationElement.FromHandle(_currentHandle).Current.BoundingRectangle;
-            left -= (int)baseISrect.X;
-            top -= (int)baseISrect.Y;
+            Rect windowRect = AutomationElement.FromHandle(_currentHandle).Current.BoundingRectangle;
+            left -= (int)windowRect.X;
+            top -= (int)windowRect.Y;
 
             List<StringWithLocation[]> contents = GetRectStringLocation(_currentHandle, left, top, width, height);
             Rect bInRect = TextRectExactly(contents, sText, iRule, iOccurrence);
@@ -1447,7 +1445,6 @@ namespace UIRobotCore
         public virtual string TextGet(int iTimeOut = Common.DEFAULT_TIMEOUT, string option = null)
         {
             OptionalArgs optArgs = new OptionalArgs(option);
-            JArray objs = new JArray();
             UIRobot.InterruptibleDelay(optArgs.iDelayBefore);
             string[] arrText = GetElementTextArray(_uiaElement, _accObject);
             UIRobot.InterruptibleDelay(optArgs.iDelayAfter);
@@ -1545,8 +1542,6 @@ namespace UIRobotCore
                     ++iOccCur;
                     if (iOccCur == iOccDest)
                         break;
-
-                    Group gp = mc.Groups[1];
                 }
             }
             return new Range(pos, len);
@@ -1602,9 +1597,9 @@ namespace UIRobotCore
                 }
             }
 
-            Rect baseISrect = AutomationElement.FromHandle(_currentHandle).Current.BoundingRectangle;
-            left -= (int)baseISrect.X;
-            top -= (int)baseISrect.Y;
+            Rect windowRect = AutomationElement.FromHandle(_currentHandle).Current.BoundingRectangle;
+            left -= (int)windowRect.X;
+            top -= (int)windowRect.Y;
 
             List<string> rt = new List<string>();
 
@@ -1862,8 +1857,8 @@ namespace UIRobotCore
             }
             else
             {
-                int supportState = _accObject.State;
-                if (bCheck != ((supportState & 0x00000010) == 0x00000010))
+                int accState = _accObject.State;
+                if (bCheck != ((accState & 0x00000010) == 0x00000010))
                 {
                     // Accessible objects are toggled with a default MouseAction, and only when the
                     // checked bit differs from bCheck.
@@ -1886,7 +1881,6 @@ namespace UIRobotCore
             // positions among all children of that list, so non-item children also take a number.
             if (_accObject == null)
             {
-                PropertyCondition pc = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.ListItem);
                 AutomationElementCollection collection = null;
                 if (_uiaElement.Current.ControlType == ControlType.List)
                 {
@@ -1941,15 +1935,15 @@ namespace UIRobotCore
                 try
                 {
                     JArray selects = new JArray();
-                    SystemAccessibleObject teObj = _accObject;
-                    if (teObj.RoleIndex != (int)Common.ControlType.List && teObj.RoleIndex != (int)Common.ControlType.ComboBox)
+                    SystemAccessibleObject listObj = _accObject;
+                    if (listObj.RoleIndex != (int)Common.ControlType.List && listObj.RoleIndex != (int)Common.ControlType.ComboBox)
                     {
                         // An item climbs to its parent to read the selection.
-                        teObj = _accObject.Parent;//item → list
+                        listObj = _accObject.Parent;//item → list
                     }
-                    if (teObj != null)
+                    if (listObj != null)
                     {
-                        SystemAccessibleObject[] selobjs = teObj.SelectedObjects;
+                        SystemAccessibleObject[] selobjs = listObj.SelectedObjects;
                         if (iType == Common.SelectionMode.index)
                         {
                             List<string> selnames = new List<string>();
@@ -1960,7 +1954,7 @@ namespace UIRobotCore
                             int i = 0;
                             // Index mode matches by name, so every child sharing a selected item's
                             // name is reported.
-                            foreach (SystemAccessibleObject so in teObj.Children)
+                            foreach (SystemAccessibleObject so in listObj.Children)
                             {
                                 if (selnames.Contains(so.Name))
                                 {
@@ -2312,35 +2306,35 @@ namespace UIRobotCore
         {
             OptionalArgs optArgs = new OptionalArgs(option);
             UIRobot.InterruptibleDelay(optArgs.iDelayBefore);
-            AutomationElement anee = _uiaElement;
-            SystemAccessibleObject aoe = _accObject;
+            AutomationElement ancestor = _uiaElement;
+            SystemAccessibleObject accAncestor = _accObject;
 
             if (_accObject != null)
             {
                 // AA
                 try
                 {
-                    SystemAccessibleObject ao;
+                    SystemAccessibleObject accParent;
                     // The decrement happens before each step, so the level on which the accessible
                     // climb breaks off counts as used. Climbing 1 of 3 levels leaves 1 level, not
                     // 2, for UIA. After a full accessible climb the counter is -1 and the UIA
                     // element stays unchanged.
-                    while (aoe != null && upLevels-- > 0)
+                    while (accAncestor != null && upLevels-- > 0)
                     {
-                        ao = null;
+                        accParent = null;
                         try
                         {
-                            ao = aoe.Parent;
+                            accParent = accAncestor.Parent;
                         }
                         catch (Exception)
                         {
                             break;
                         }
-                        if (ao == null || ((IntPtr)aoe.Window != ao.Window) || ao.RoleIndex == (int)Common.ControlType.Window)
+                        if (accParent == null || accAncestor.Window != accParent.Window || accParent.RoleIndex == (int)Common.ControlType.Window)
                         {
                             break;
                         }
-                        aoe = ao;
+                        accAncestor = accParent;
                     }
 
                 }
@@ -2353,7 +2347,7 @@ namespace UIRobotCore
             // UIA ancestor alone.
             if (upLevels > 0)
             {
-                aoe = null;
+                accAncestor = null;
             }
 
             try
@@ -2361,23 +2355,23 @@ namespace UIRobotCore
                 TreeWalker tw = TreeWalker.ContentViewWalker;
                 while (upLevels-- > 0)
                 {
-                    if (anee == AutomationElement.RootElement)
+                    if (ancestor == AutomationElement.RootElement)
                     {
                         break;
                     }
-                    AutomationElement aee = tw.GetParent(anee);
-                    if (aee == null)
+                    AutomationElement parent = tw.GetParent(ancestor);
+                    if (parent == null)
                     {
                         break;
                     }
-                    anee = aee;
+                    ancestor = parent;
                 }
             }
             catch (Exception)
             {
             }
             UIRobot.InterruptibleDelay(optArgs.iDelayAfter);
-            return makeUIASelector(anee, aoe);
+            return makeUIASelector(ancestor, accAncestor);
         }
 
         /// <summary>
@@ -2419,21 +2413,21 @@ namespace UIRobotCore
         {
             SetForeground();
 
-            string abPath = Path.GetDirectoryName(sFile);
-            if (abPath != null && abPath.Length > 0 && !Directory.Exists(abPath))
+            string dirPath = Path.GetDirectoryName(sFile);
+            if (dirPath != null && dirPath.Length > 0 && !Directory.Exists(dirPath))
             {
-                Directory.CreateDirectory(abPath);
+                Directory.CreateDirectory(dirPath);
             }
-            string vName = Path.GetFileName(sFile);
-            if (vName == null || vName.Length == 0)
+            string fileName = Path.GetFileName(sFile);
+            if (fileName == null || fileName.Length == 0)
             {
-                vName = "0.png";
+                fileName = "0.png";
             }
 
             // New a Bitmap and .... image for screenshot. 
-            Bitmap MyShotImage = new Bitmap((int)boundingRect.Width, (int)boundingRect.Height);
+            Bitmap shotImage = new Bitmap((int)boundingRect.Width, (int)boundingRect.Height);
 
-            using (Graphics g = Graphics.FromImage(MyShotImage))
+            using (Graphics g = Graphics.FromImage(shotImage))
             {
                 g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                 // The desktop DC covers the screen, and CAPTUREBLT also copies layered windows.
@@ -2450,8 +2444,8 @@ namespace UIRobotCore
                 desktop.ReleaseHdc();
                 desktop.Dispose();
             }
-            MyShotImage.Save(Path.Combine(abPath, vName), Common.GuessImageFormat(vName));
-            MyShotImage.Dispose();
+            shotImage.Save(Path.Combine(dirPath, fileName), Common.GuessImageFormat(fileName));
+            shotImage.Dispose();
         }
 
         /// <summary>
@@ -2462,15 +2456,15 @@ namespace UIRobotCore
         /// </summary>
         public void Shot(int iTop, int iLeft, int iWidth, int iHeight, string imagePath)
         {
-            string abPath = Path.GetDirectoryName(imagePath);
-            if (abPath != null && abPath.Length > 0 && !Directory.Exists(abPath))
+            string dirPath = Path.GetDirectoryName(imagePath);
+            if (dirPath != null && dirPath.Length > 0 && !Directory.Exists(dirPath))
             {
-                Directory.CreateDirectory(abPath);
+                Directory.CreateDirectory(dirPath);
             }
-            string vName = Path.GetFileName(imagePath);
-            if (vName == null || vName.Length == 0)
+            string fileName = Path.GetFileName(imagePath);
+            if (fileName == null || fileName.Length == 0)
             {
-                vName = "0.png";
+                fileName = "0.png";
             }
             Rect sRect = new Rect(_uiaElement.Current.BoundingRectangle.Left, _uiaElement.Current.BoundingRectangle.Top, _uiaElement.Current.BoundingRectangle.Width, _uiaElement.Current.BoundingRectangle.Height);
             System.Drawing.Point sLocation = new System.Drawing.Point((int)(sRect.Left + iLeft), (int)(sRect.Top + iTop));
@@ -2491,7 +2485,7 @@ namespace UIRobotCore
             GDI32.DeleteObject(myBitmap);
             User32.ReleaseDC(_mainWindowHandle, dclWndDc);
 
-            bitmap.Save(Path.Combine(abPath, vName), Common.GuessImageFormat(vName));
+            bitmap.Save(Path.Combine(dirPath, fileName), Common.GuessImageFormat(fileName));
             bitmap.Dispose();
         }
 
