@@ -73,7 +73,7 @@ namespace WebBrowserPlugin
         public delegate void notify(string msg, int state);
 
         /// <summary>Downloads url to file, telling callback the progress (DOWNLOADING), then FINISHED or ERROR with its message.</summary>
-        public static bool DeownloadFile(string file, string url, notify callback)
+        public static bool DownloadFile(string file, string url, notify callback)
         {
             try
             {

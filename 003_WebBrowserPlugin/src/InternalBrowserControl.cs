@@ -95,7 +95,7 @@ namespace WebBrowserPlugin
                     int winId = mainClient.GetWindowId(tabId);
 
                     mainClient.SetWindowFocused(winId);
-                    mainClient.ActiveTab(tabId);
+                    mainClient.ActivateTab(tabId);
 
                     return true;
                 }
@@ -790,10 +790,9 @@ namespace WebBrowserPlugin
                 res = msg;
                 code = state;
             };
-            bool bsuc = false;
             Task t = new Task(() => 
             {
-                bsuc = HttpFileDownload.DeownloadFile(sFile, sURL, nt);          
+                HttpFileDownload.DownloadFile(sFile, sURL, nt);          
             });
             t.Start();
             if (bSync)
@@ -835,7 +834,7 @@ namespace WebBrowserPlugin
                     {
                         // Reads outerhtml of the root document element, which gives the whole page
                         // markup.
-                        string elementId = mainClient.GetRootDocment(tabId);
+                        string elementId = mainClient.GetRootDocument(tabId);
                         return mainClient.GetElementAttr(tabId, elementId, "outerhtml");
                     }
                     else
@@ -1087,7 +1086,7 @@ namespace WebBrowserPlugin
                             // window time to come to the front before the foreground check.
                             for (int i = 0; i < 3; ++i)
                             {
-                                mainClient.ActiveTab(tabId);
+                                mainClient.ActivateTab(tabId);
                                 mainClient.SetWindowFocused(winId);
                                 Thread.Sleep(250);
                             }
@@ -1111,7 +1110,7 @@ namespace WebBrowserPlugin
                             }
 
 
-                            mainClient.ActiveTab(tabId);
+                            mainClient.ActivateTab(tabId);
                             mainClient.SetWindowFocused(winId);
 
 
@@ -1133,23 +1132,23 @@ namespace WebBrowserPlugin
                                 throw new Exception("Can not get AutomationElement");
                             }
 
-                            object tmpVar = element.GetCurrentPropertyValue(AutomationElement.BoundingRectangleProperty);
-                            if (tmpVar == AutomationElement.NotSupported)
+                            object bounds = element.GetCurrentPropertyValue(AutomationElement.BoundingRectangleProperty);
+                            if (bounds == AutomationElement.NotSupported)
                             {
                                 throw new Exception("Can not get BoundingRectangleProperty");
                             }
-                            System.Windows.Rect rc = (System.Windows.Rect)tmpVar;
+                            System.Windows.Rect rc = (System.Windows.Rect)bounds;
 
                             // The window bounds come from UI Automation in screen coordinates.
                             // They are rounded to the nearest pixel after scaling.
                             int x1 = (int)rc.Left;
-                            x1 = (int)((double)(x1) * bmpRatio / 100.0 + 0.5);
+                            x1 = (int)(x1 * bmpRatio / 100.0 + 0.5);
                             int y1 = (int)rc.Top;
-                            y1 = (int)((double)(y1) * bmpRatio / 100.0 + 0.5);
+                            y1 = (int)(y1 * bmpRatio / 100.0 + 0.5);
                             int x2 = (int)rc.Right;
-                            x2 = (int)((double)(x2) * bmpRatio / 100.0 + 0.5);
+                            x2 = (int)(x2 * bmpRatio / 100.0 + 0.5);
                             int y2 = (int)rc.Bottom;
-                            y2 = (int)((double)(y2) * bmpRatio / 100.0 + 0.5);
+                            y2 = (int)(y2 * bmpRatio / 100.0 + 0.5);
                             WindowHelper.SetForegroundWindow(hwndActive);
                             int ret = -1;
                             if (rect == null || (rect != null && rect.Length == 0))
@@ -1177,10 +1176,10 @@ namespace WebBrowserPlugin
                                     }
                                     else
                                     {
-                                        x = (int)((double)(x) * bmpRatio / 100.0 + 0.5);
-                                        y = (int)((double)(y) * bmpRatio / 100.0 + 0.5);
-                                        width = (int)((double)(width) * bmpRatio / 100.0 + 0.5);
-                                        height = (int)((double)(height) * bmpRatio / 100.0 + 0.5);
+                                        x = (int)(x * bmpRatio / 100.0 + 0.5);
+                                        y = (int)(y * bmpRatio / 100.0 + 0.5);
+                                        width = (int)(width * bmpRatio / 100.0 + 0.5);
+                                        height = (int)(height * bmpRatio / 100.0 + 0.5);
                                         // The end coordinates are inclusive, hence the -1. With a
                                         // left edge of 100, x = 10 and width = 50, the capture
                                         // covers columns 110 through 159.

@@ -107,10 +107,10 @@ namespace WebBrowserPlugin
             if ((string)Call("Browser.getWindowBounds", new JObject { ["windowId"] = winId })["bounds"]["windowState"] == "minimized")
                 SetWindowState(winId, "normal");
             int tabId = Pages().Select(p => TabId((string)p["id"])).FirstOrDefault(t => GetWindowId(t) == winId);
-            ActiveTab(tabId);
+            ActivateTab(tabId);
         }
 
-        public void ActiveTab(int tabId)
+        public void ActivateTab(int tabId)
         {
             Call("Target.activateTarget", new JObject { ["targetId"] = targetIds[tabId] });
         }
@@ -163,7 +163,7 @@ namespace WebBrowserPlugin
             return (string)element?["objectId"];
         }
 
-        public string GetRootDocment(int tabId)
+        public string GetRootDocument(int tabId)
         {
             return (string)Run(tabId, "", "function(e) { return document.documentElement; }", false)?["objectId"];
         }
