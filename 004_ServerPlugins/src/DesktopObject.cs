@@ -155,13 +155,13 @@ namespace ServerPlugins
             }
             IAccessible pacc = null;
             object child = null;
-            int accx, accy, accwidth, accheigth;
+            int accx, accy, accwidth, accheight;
             // MSAA hit test within _currentHandle; it yields the object, its child id and its
             // screen rectangle.
             DesktopUtils.AAElementFromPointWrapper(_currentHandle, ptScreen.x, ptScreen.y, 3, out pacc, out child,
-                out accx, out accy, out accwidth, out accheigth);
+                out accx, out accy, out accwidth, out accheight);
 
-            _accLocation = new System.Drawing.Rectangle(accx, accy, accwidth, accheigth);
+            _accLocation = new System.Drawing.Rectangle(accx, accy, accwidth, accheight);
             SystemAccessibleObject tmpAcc = null;
             if (pacc != null)
             {
@@ -357,7 +357,7 @@ namespace ServerPlugins
             get
             {
                 List<JObject> pathNodeList = new List<JObject>();
-                List<JObject> uinodeNodeList = new List<JObject>();
+                List<JObject> uiNodeList = new List<JObject>();
                 List<WindowDescription> attrs = DesktopUtils.GetWindowAttrList(_mainWindowHandle, _currentHandle);
                 // Both attribute lists are read from the end, so their last entry becomes the
                 // first JSON node. Only that first wnd node carries "app".
@@ -411,26 +411,26 @@ namespace ServerPlugins
                         if (attr.index > 0)
                             uiObject["idx"] = attr.index;
 
-                        uinodeNodeList.Add(uiObject);
+                        uiNodeList.Add(uiObject);
                     }
                 }
 
                 JObject jSelector = new JObject();
-                JArray pathArry = new JArray();
+                JArray pathArray = new JArray();
                 for (int i = 0; i < pathNodeList.Count; i++)
                 {
-                    pathArry.Add(pathNodeList[i]);
+                    pathArray.Add(pathNodeList[i]);
                 }
-                jSelector["wnd"] = pathArry;
+                jSelector["wnd"] = pathArray;
 
-                if (uinodeNodeList.Count > 0)
+                if (uiNodeList.Count > 0)
                 {
-                    JArray uiArry = new JArray();
-                    for (int i = 0; i < uinodeNodeList.Count; i++)
+                    JArray uiArray = new JArray();
+                    for (int i = 0; i < uiNodeList.Count; i++)
                     {
-                        uiArry.Add(uinodeNodeList[i]);
+                        uiArray.Add(uiNodeList[i]);
                     }
-                    jSelector["ctrl"] = uiArry;
+                    jSelector["ctrl"] = uiArray;
                 }
                 //调试信息
                 Console.WriteLine(jSelector);
@@ -442,22 +442,22 @@ namespace ServerPlugins
         {
             get
             {
-                JArray pathArry = new JArray();
+                JArray pathArray = new JArray();
                 JObject windowObject = new JObject();
                 // One-level selector for the main window only. cls is written even when it is
                 // empty.
                 AutomationElement element = AutomationElement.FromHandle(_mainWindowHandle);
-                string _class = element.Current.ClassName;
+                string className = element.Current.ClassName;
                 string title = element.Current.Name;
 
-                windowObject["cls"] = _class;
+                windowObject["cls"] = className;
                 if (!string.IsNullOrEmpty(title))
                     windowObject["title"] = title;
                 windowObject["app"] = _processName;
-                pathArry.Add(windowObject);
+                pathArray.Add(windowObject);
 
                 JObject jSelector = new JObject();
-                jSelector["wnd"] = pathArry;
+                jSelector["wnd"] = pathArray;
 
                 return jSelector;
             }
@@ -500,11 +500,11 @@ namespace ServerPlugins
                             ((ExpandCollapsePattern)pattern).Collapse();
 
                             //获取子节点
-                            AutomationElementCollection ttz = element.FindAll(TreeScope.Subtree, cond);
-                            for (int i = 0; i < ttz.Count; i++)
+                            AutomationElementCollection items = element.FindAll(TreeScope.Subtree, cond);
+                            for (int i = 0; i < items.Count; i++)
                             {
-                                Console.WriteLine(ttz[i].Current.Name + "," + ttz[i].Current.ControlType.Id);
-                                jArray.Add(ttz[i].Current.Name);
+                                Console.WriteLine(items[i].Current.Name + "," + items[i].Current.ControlType.Id);
+                                jArray.Add(items[i].Current.Name);
                             }
                         }
 
@@ -517,11 +517,11 @@ namespace ServerPlugins
                             //如果是下拉菜单的话
                             if (element.Current.ControlType == ControlType.List)
                             {
-                                AutomationElementCollection ttz = element.FindAll(TreeScope.Children, cond);
-                                for (int i = 0; i < ttz.Count; i++)
+                                AutomationElementCollection items = element.FindAll(TreeScope.Children, cond);
+                                for (int i = 0; i < items.Count; i++)
                                 {
-                                    Console.WriteLine(ttz[i].Current.Name);
-                                    jArray.Add(ttz[i].Current.Name);
+                                    Console.WriteLine(items[i].Current.Name);
+                                    jArray.Add(items[i].Current.Name);
                                 }
 
                             }
@@ -540,11 +540,11 @@ namespace ServerPlugins
                                         listParentElement = parentElement.FindFirst(TreeScope.Children,
                                             new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.List));
                                     }
-                                    AutomationElementCollection ttz = listParentElement.FindAll(TreeScope.Children, cond);
-                                    for (int i = 0; i < ttz.Count; i++)
+                                    AutomationElementCollection items = listParentElement.FindAll(TreeScope.Children, cond);
+                                    for (int i = 0; i < items.Count; i++)
                                     {
-                                        Console.WriteLine(ttz[i].Current.Name);
-                                        jArray.Add(ttz[i].Current.Name);
+                                        Console.WriteLine(items[i].Current.Name);
+                                        jArray.Add(items[i].Current.Name);
                                     }
                                 }
                             }
@@ -857,15 +857,15 @@ namespace ServerPlugins
                     IAccessible acc = null;
                     object child = null;
 
-                    int accx, accy, accwidth, accheigth;
+                    int accx, accy, accwidth, accheight;
                     DesktopUtils.AAElementFindByIdWrapper(_currentHandle, prevChild, role, autoId, name, text, index,
-                        out acc, out child, out accx, out accy, out accwidth, out accheigth);
+                        out acc, out child, out accx, out accy, out accwidth, out accheight);
 
                     if (acc != null)
                     {
                         prevChild = acc;
                         childId = child;
-                        accRect = new Rectangle(accx, accy, accwidth, accheigth);
+                        accRect = new Rectangle(accx, accy, accwidth, accheight);
                     }
                     else
                     {
@@ -912,7 +912,7 @@ namespace ServerPlugins
 
             if (_accObject == null)
             {
-                return other._accObject == null ? true : false;
+                return other._accObject == null;
             }
 
             return _accObject.QuickEquals(other._accObject);
@@ -1219,13 +1219,13 @@ namespace ServerPlugins
                 wndObject["wnd"] = new JArray(wndArr.TakeWhile((n, index) => index < wndArr.Count - 1));
                 topHwnd = PluginManager.MatchWindow(wndObject);
 
-                string _class = (string)wndArr[wndArr.Count - 1]["cls"];
+                string className = (string)wndArr[wndArr.Count - 1]["cls"];
                 string title = (string)wndArr[wndArr.Count - 1]["title"];
-                List<IntPtr> hWnds = DesktopUtils.FindChildren(topHwnd, _class, title);
+                List<IntPtr> hWnds = DesktopUtils.FindChildren(topHwnd, className, title);
                 int index = hWnds.IndexOf(_currentHandle);
                 if (index < 0)
                 {
-                    hWnds.AddRange(DesktopUtils.FindDescendants(topHwnd, _class, title));
+                    hWnds.AddRange(DesktopUtils.FindDescendants(topHwnd, className, title));
                     index = hWnds.IndexOf(_currentHandle);
                 }
 
@@ -1259,14 +1259,14 @@ namespace ServerPlugins
                         IAccessible acc = null;
                         object child = null;
 
-                        int accx, accy, accwidth, accheigth;
+                        int accx, accy, accwidth, accheight;
                         DesktopUtils.AAElementFindByIdWrapper(topHwnd, prevChild, role, autoId, name, text, index,
-                            out acc, out child, out accx, out accy, out accwidth, out accheigth);
+                            out acc, out child, out accx, out accy, out accwidth, out accheight);
 
                         if (acc != null)
                         {
                             prevChild = acc;
-                            keepViewRect = new Rectangle(accx, accy, accwidth, accheigth);
+                            keepViewRect = new Rectangle(accx, accy, accwidth, accheight);
                         }
                         else
                         {
@@ -1329,14 +1329,14 @@ namespace ServerPlugins
                         IAccessible acc = null;
                         object child = null;
 
-                        int accx, accy, accwidth, accheigth;
+                        int accx, accy, accwidth, accheight;
                         DesktopUtils.AAElementFindByIdWrapper(hwnd, prevChild, role, autoId, name, text, index,
-                            out acc, out child, out accx, out accy, out accwidth, out accheigth);
+                            out acc, out child, out accx, out accy, out accwidth, out accheight);
 
                         if (acc != null)
                         {
                             prevChild = acc;
-                            accRect = new Rectangle(accx, accy, accwidth, accheigth);
+                            accRect = new Rectangle(accx, accy, accwidth, accheight);
                         }
                         else
                         {

@@ -430,9 +430,9 @@ namespace ServerPlugins
 						// Each child may be either an id string or a JSON object, and both are
 						// turned into text before construction. The first child that fails to
 						// resolve stops the loop, leaving only the children built so far.
-						JArray jChjildren=(JArray)JObject.Parse(sChildren)["children"];
+						JArray jChildren=(JArray)JObject.Parse(sChildren)["children"];
                      
-						foreach(JToken child in jChjildren)
+						foreach(JToken child in jChildren)
 						{
 							
 							string jsonChild;
@@ -464,16 +464,16 @@ namespace ServerPlugins
 				// bounds the walk if a parent chain loops.
 				int depth=50;
 
-				string jsonChild=_elementIdInfo;
+				string elementId=_elementIdInfo;
 				while(depth-->0)
 				{
 					// The element itself is added first, so the list always begins with this
 					// element, rebuilt from its own id.
-					ancestors.Add(new PluginTemplateObject(_module,_currentHandle,jsonChild));
-					string sParent=_module.GetElementParentId(_currentHandle,jsonChild);
+					ancestors.Add(new PluginTemplateObject(_module,_currentHandle,elementId));
+					string sParent=_module.GetElementParentId(_currentHandle,elementId);
 					if(string.IsNullOrEmpty(sParent) )
 						break;
-					jsonChild=sParent;
+					elementId=sParent;
 				}
 
 				try

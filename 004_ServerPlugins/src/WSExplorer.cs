@@ -40,7 +40,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 JObject result = new JObject();
                 result["ReqId"] = reqId;
@@ -103,7 +103,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 JObject result = new JObject();
                 result["ReqId"] = reqId;
@@ -121,14 +121,14 @@ namespace ServerPlugins
                         Console.WriteLine("##node={0},{1}", nodeId, _cache[nodeId].NodeName);
 
                         StringBuilder wclass = new StringBuilder(256);
-                        IntPtr handler = _cache[nodeId].NodeHandle;
+                        IntPtr hWnd = _cache[nodeId].NodeHandle;
                         User32.GetClassName(_cache[nodeId].NodeHandle, wclass, 256);
 
                         if (_cache[nodeId].NodeType == "desktop")
                         {
                             if (wclass.ToString() == "Internet Explorer_Server")
                             {
-                                _cache[nodeId] = new BrowserIEObject(handler,"");
+                                _cache[nodeId] = new BrowserIEObject(hWnd,"");
                             }
                             else
                             {
@@ -188,7 +188,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 JObject result = new JObject();
                 result["ReqId"] = reqId;
@@ -223,7 +223,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 JObject result = new JObject();
                 result["ReqId"] = reqId;
@@ -259,7 +259,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 JObject result = new JObject();
                 result["ReqId"] = reqId;
@@ -299,7 +299,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 JObject result = new JObject();
                 result["ReqId"] = reqId;
@@ -337,7 +337,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 JObject result = new JObject();
                 result["ReqId"] = reqId;
@@ -346,25 +346,25 @@ namespace ServerPlugins
 
                 JObject selector = (JObject)message["Selector"];
 
-                IntPtr handler=PluginManager.MatchWindow(selector);
-                if (handler!=IntPtr.Zero)
+                IntPtr hWnd=PluginManager.MatchWindow(selector);
+                if (hWnd!=IntPtr.Zero)
                 {
                     try
                     {
                         StringBuilder wclass = new StringBuilder(256);
-                        User32.GetClassName(handler, wclass, 256);
+                        User32.GetClassName(hWnd, wclass, 256);
 
                         if (wclass.ToString() == "Internet Explorer_Server")
                         {
-                            MakeNewNode(new BrowserIEObject(handler,selector), ref result);
+                            MakeNewNode(new BrowserIEObject(hWnd,selector), ref result);
                         }
                         else
                         {
-                            int moduleIndex = PluginManager.MatchPluginModule(handler);
+                            int moduleIndex = PluginManager.MatchPluginModule(hWnd);
                             if (moduleIndex<0)
-                                MakeNewNode(new DesktopObject(handler,selector),ref result);
+                                MakeNewNode(new DesktopObject(hWnd,selector),ref result);
                             else
-                                MakeNewNode(new PluginTemplateObject(PluginManager.Modules[moduleIndex],handler,selector), ref result);
+                                MakeNewNode(new PluginTemplateObject(PluginManager.Modules[moduleIndex],hWnd,selector), ref result);
 
                         }
                         result["Status"] = 0;
@@ -391,7 +391,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 JObject result = new JObject();
                 result["ReqId"] = reqId;
@@ -442,7 +442,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 string capSavePath = null;
                 if (message["Cap"] != null)
@@ -547,11 +547,9 @@ namespace ServerPlugins
 
         public bool SendUTF8String(string s)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(s);
-            string str = Encoding.UTF8.GetString(bytes);
             try
             {
-                Send(str);
+                Send(s);
             }
             catch (Exception)
             {

@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using System.Runtime.InteropServices;
 using WebSocketSharp;
 using WebSocketSharp.Server;
@@ -28,7 +27,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 RecordCommands command;
                 Enum.TryParse((string)message["Method"], out command);
@@ -103,7 +102,7 @@ namespace ServerPlugins
             JToken reqId = 0;
 
             if (message["ReqId"] != null)
-                reqId = (JToken)message["ReqId"];
+                reqId = message["ReqId"];
 
             JObject result = new JObject();
             result["ReqId"] = reqId;
@@ -138,7 +137,7 @@ namespace ServerPlugins
             JToken reqId = 0;
 
             if (message["ReqId"] != null)
-                reqId = (JToken)message["ReqId"];
+                reqId = message["ReqId"];
 
             JObject result = new JObject();
             result["ReqId"] = reqId;
@@ -155,7 +154,7 @@ namespace ServerPlugins
             JToken reqId = 0;
 
             if (message["ReqId"] != null)
-                reqId = (JToken)message["ReqId"];
+                reqId = message["ReqId"];
 
             CVPorts.InitUiElementsCache_((string)((JArray)message["Param"])[0]);
 
@@ -185,7 +184,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 JObject result = new JObject();
                 result["ReqId"] = reqId;
@@ -281,7 +280,7 @@ namespace ServerPlugins
                 JToken reqId = 0;
 
                 if (message["ReqId"] != null)
-                    reqId = (JToken)message["ReqId"];
+                    reqId = message["ReqId"];
 
                 string capSavePath = null;
                 if (message["Cap"] != null)
@@ -457,11 +456,9 @@ namespace ServerPlugins
 
         public bool SendUTF8String(string s)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(s);
-            string str = Encoding.UTF8.GetString(bytes);
             try
             {
-                Send(str);
+                Send(s);
             }
             catch (Exception)
             {
